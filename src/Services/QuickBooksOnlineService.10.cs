@@ -1,0 +1,150 @@
+using MelveVo.Plugin.Misc.QuickBooksOnline.Domain;
+using Intuit.Ipp.Core;
+using Intuit.Ipp.Data;
+using Intuit.Ipp.DataService;
+using Intuit.Ipp.QueryFilter;
+using Address = Nop.Core.Domain.Common.Address;
+using Order = Nop.Core.Domain.Orders.Order;
+
+namespace MelveVo.Plugin.Misc.QuickBooksOnline.Services;
+
+/// <summary>
+/// Represents a service to work with the QuickBooks Online API
+/// </summary>
+public partial class QuickBooksOnlineService : IQuickBooksOnlineService
+{
+    #region Methods
+
+    /// <summary>
+    /// Create customer account
+    /// </summary>
+    /// <param name="quickBooksOnlineSettings">QuickBooksOnline settings</param>
+    /// <param name="quickBooksResponce">QuickBooksOnline responce</param>
+    /// <param name="email"></param>
+    /// <param name="billingAddress">Bill address; pass null to get automatically</param>
+    /// <param name="shippingAddress">Shipp address; pass null to get automatically</param>
+    /// <param name="serviceContext"></param>
+    /// <param name="order"></param>
+    /// <returns>QuickBooksOnline ID</returns>
+    private async Task<string> CreateCustomerAsync(
+        QuickBooksOnlineSettings quickBooksOnlineSettings,
+        QuickBooksResponce quickBooksResponce,
+        string email,
+        Order order,
+        Address billingAddress,
+        Address shippingAddress,
+        ServiceContext serviceContext)
+    {
+        try
+        {
+            var quickBooksService = new QueryService<Customer>(serviceContext);
+
+            var currentCustomer = quickBooksService.ExecuteIdsQuery($"SELECT * FROM Customer WHERE PrimaryEmailAddr = '{EscapeQueryValue(email)}'")
+                .FirstOrDefault();
+
+            if (_debugMode)
+                await DebugAsync("QuickBooksOnline. Customer: " + ToJson(currentCustomer, false));
+
+            if (currentCustomer is not null)
+            {
+                return currentCustomer.Id;
+            }
+
+            var address = billingAddress ?? shippingAddress;
+
+            if (address is null)
+            {
+                quickBooksResponce.ErrorMessage = $"Can`t get address to sync QuickBooks customer for order #{order.Id}. The address is missing.";
+
+                return string.Empty;
+            }
+
+            var customer = new Customer
+            {
+                GivenName = address.FirstName,
+                FamilyName = address.LastName,
+                CompanyName = address.Company,
+                PrimaryEmailAddr = new EmailAddress { Address = address.Email },
+                BillAddr = await GetPhysicalAddressAsync(address),
+                Notes = $"Customer email='{email}'"
+            };
+
+            //Build a display name that is not used yet
+            var nextNumber = 0;
+            var customerDisplayName = string.Empty;
+            if (!string.IsNullOrWhiteSpace(address.Company) && address.Company != "N/A")
+                customerDisplayName = address.Company ?? string.Empty;
+            else
+                customerDisplayName = address.FirstName + " " + address.LastName;
+
+            while (true)
+            {
+                var displayName = customerDisplayName + (nextNumber > 0 ? $" {nextNumber}" : string.Empty);
+                displayName = EscapeQueryValue(displayName);
+                var displayNameQuery = $"SELECT * FROM Customer WHERE DisplayName = '{displayName}'";
+
+                if (_debugMode)
+                    await DebugAsync($"QuickBooksOnline. Check customer display name: {customerDisplayName}, value: {displayName}, query: {displayNameQuery}");
+
+                var existingCustomer = quickBooksService.ExecuteIdsQuery(displayNameQuery).FirstOrDefault();
+
+                if (_debugMode)
+                    await DebugAsync("QuickBooksOnline. Display name " + displayName + ", found customer: " + ToJson(existingCustomer, false));
+
+                if (existingCustomer is null)
+                {
+                    customerDisplayName = displayName;
+                    break;
+                }
+
+                nextNumber++;
+            }
+
+            customer.DisplayName = customerDisplayName;
+
+            if (!string.IsNullOrWhiteSpace(address.PhoneNumber))
+            {
+                var phoneNumber = address.PhoneNumber.Trim();
+                if (phoneNumber.Length > 30)
+                    phoneNumber = phoneNumber.Substring(0, 30);
+
+                customer.PrimaryPhone = new TelephoneNumber { FreeFormNumber = phoneNumber };
+            }
+
+            //'Shipping Address' is available through the DataService
+            if (shippingAddress is not null)
+            {
+                customer.ShipAddr = await GetPhysicalAddressAsync(shippingAddress);
+            }
+
+            if (_debugMode)
+                await DebugAsync("QuickBooksOnline. Create customer: " + ToJson(customer, false));
+
+            var dataService = new DataService(serviceContext);
+
+            //The exception is handled into DataServiceExceptionHandling
+            currentCustomer = dataService.Add(customer);
+
+            if (_debugMode)
+                await DebugAsync("QuickBooksOnline. Customer: " + ToJson(currentCustomer, false));
+
+            await _quickBooksLogService.LogAsync(quickBooksOnlineSettings, order.StoreId, QuickBooksLogType.Sync, QuickBooksLogLevel.Information, $"Customer successfully created or updated.  Display Name: {currentCustomer?.DisplayName} - ID: {currentCustomer?.Id} - Order ID: {order.CustomOrderNumber}", CombineLogData(ToJson(customer, true), ToJson(currentCustomer, true), null), order.Id, null);
+
+            //Return customer ID
+            return currentCustomer?.Id;
+        }
+        catch (Exception ex)
+        {
+            if (_debugMode)
+                await DebugAsync("QuickBooksOnline. Customer sync error: " + ex.Message);
+
+            await _logger.ErrorAsync($"QuickBooksOnlinePlugin: Can`t sync a customer during export the order {order.Id}", ex);
+
+            quickBooksResponce.ErrorMessage = ex.Message;
+
+            return string.Empty;
+        }
+    }
+
+    #endregion
+}
