@@ -145,6 +145,55 @@ namespace MelveVo.Plugin.Misc.QuickBooksOnline
         /// </summary>
         public static TimeSpan ManualRunWait => TimeSpan.FromSeconds(60);
 
+        /// <summary>Plugin tables.</summary>
+        public const string MappingTableName = "ZENDATRA_QBO_AdvancedTaxMapping";
+        public const string OrderSyncTableName = "ZENDATRA_QBO_OrderSync";
+        public const string LogTableName = "ZENDATRA_QBO_Log";
+        public const string StateTableName = "ZENDATRA_QBO_State";
+
+        /// <summary>Schedule tasks (queue worker; price and stock download).</summary>
+        public const string ProcessQueueTask = TaskType;
+        public const string ProcessQueueTaskName = TaskName;
+        public const string PurgeIntegrationsTask = PriceQuantityTaskType;
+        public const string PurgeIntegrationsTaskName = PriceQuantityTaskName;
+        public const string SCHEDULE_TASK_TYPE = PriceQuantityTaskType;
+
+        /// <summary>State names.</summary>
+        public const string SETTING_REFRESH_ACCESS_TOKEN = StateRefreshAccessToken;
+        public const string SETTING_LAST_UPDATED = StateLastUpdated;
+        public const string BackfillStateKey = StateOrderSyncBackfillCompleted;
+        public const string InstallDateStateKey = "InstallDate";
+
+        /// <summary>Prefix of the per-admin generic attributes removed at uninstall.</summary>
+        public const string StateKeyPrefix = AdminPageAttributePrefix;
+        public const string ShowOrderSyncForAllDocuments_CustomerAttributeName = AdminPageAttributePrefix + ".ShowOrderSyncForAllDocuments";
+
+        /// <summary>Configuration page path (relative to the store location).</summary>
+        public const string ConfigurationRouteName = "Admin/QuickBooksOnlineSettings/Configure";
+
+        /// <summary>QuickBooks Online API.</summary>
+        public const string SandboxUrl = "https://sandbox-quickbooks.api.intuit.com/";
+        public const string ProductionUrl = "https://quickbooks.api.intuit.com/";
+        public const string QboMinorApiVersion = "75";
+
+        /// <summary>Setting-key prefixes per payment method system name.</summary>
+        public const string PAYMENT_METHODS = "QuickBooksOnline.PaymentMethod.";
+        public const string PAYMENT_METHODS_DEPOSIT_TO_ACCOUNT = "QuickBooksOnline.DepositToAccount.";
+        public const string PAYMENT_METHODS_UPLOAD_UNPAID = "QuickBooksOnline.UploadUnpaid.";
+
+        /// <summary>Common prefix of the plugin's cache keys.</summary>
+        public const string PREFIX_PRIMARY_KEY = "MelveVo.QuickBooksOnline.";
+
+        /// <summary>Order generic attributes (markers) of uploaded documents and payments.</summary>
+        public const string OrderInvoiceIdAttribute = "Invoice";
+        public const string OrderSalesReceiptIdAttribute = "SalesReceipt";
+        public const string OrderSalesOrderIdAttribute = "NopCommerceWebOrderNumber";
+        public const string OrderPaymentIdAttribute = "QuickBooksPaymentId";
+        public const string OrderConnectionKeyAttribute = "QuickBooksConnectionKey";
+
+        /// <summary>Payment marker of a sales receipt (payment included).</summary>
+        public const string SalesOrderId = "0";
+
         #endregion
 
         /// <summary>
@@ -191,7 +240,7 @@ namespace MelveVo.Plugin.Misc.QuickBooksOnline
         /// <returns>True for the sandbox environment; otherwise, false.</returns>
         public static bool IsSandboxConnection(string connectionKey)
         {
-            return !string.IsNullOrWhiteSpace(connectionKey) && connectionKey.Trim().EndsWith(":sandbox", StringComparison.OrdinalIgnoreCase);
+            return !string.IsNullOrWhiteSpace(connectionKey) && connectionKey.Trim().EndsWith("|sandbox", StringComparison.OrdinalIgnoreCase);
         }
     }
 }

@@ -58,7 +58,7 @@ namespace MelveVo.Plugin.Misc.QuickBooksOnline.Components
         public async Task<IViewComponentResult> InvokeAsync(string widgetZone, object additionalData = null)
         {
             if (widgetZone.Equals(AdminWidgetZones.OrderListButtons))
-                return (await _permissionService.AuthorizeAsync(QuickBooksOnlinePermissionProvider.SettingsPermissionRecord) ? View("~/Plugins/Misc.QuickBooksOnline/Views/OrderListButtons.cshtml") : (IViewComponentResult)Content(string.Empty));
+                return (await _permissionService.AuthorizeAsync(QuickBooksOnlinePermissionProvider.SettingsPermissionRecord) ? View("~/Plugins/Misc.MelveVo.QuickBooksOnline/Views/OrderListButtons.cshtml") : (IViewComponentResult)Content(string.Empty));
 
             if (
                 !widgetZone.Equals(AdminWidgetZones.OrderDetailsBlock) ||
@@ -178,7 +178,7 @@ namespace MelveVo.Plugin.Misc.QuickBooksOnline.Components
                 await _workContext.GetCurrentCustomerAsync(),
                 QuickBooksOnlineDefaults.ShowOrderSyncForAllDocuments_CustomerAttributeName
             );
-            return View("~/Plugins/Misc.QuickBooksOnline/Views/OrderDetails.cshtml", viewModel);
+            return View("~/Plugins/Misc.MelveVo.QuickBooksOnline/Views/OrderDetails.cshtml", viewModel);
         }
     }
 }

@@ -14,6 +14,7 @@ using Nop.Services.Helpers;
 using Nop.Services.Localization;
 using Nop.Services.Messages;
 using Nop.Services.Orders;
+using Nop.Services.Security;
 using Nop.Services.Stores;
 using Nop.Web.Areas.Admin.Controllers;
 using Nop.Web.Framework.Models.Extensions;
@@ -109,8 +110,8 @@ public class QuickBooksOnlineOrderSyncController : BaseAdminController
     {
         var records = await _orderSyncService.SearchAsync(
             storeId: searchModel.StoreId > 0 ? searchModel.StoreId : null,
-            status: searchModel.StatusId > 0 ? searchModel.StatusId : null,
-            paymentStatus: searchModel.PaymentStatusId >= 0 ? searchModel.PaymentStatusId : null,
+            statusId: searchModel.StatusId > 0 ? searchModel.StatusId : null,
+            paymentStatusId: searchModel.PaymentStatusId >= 0 ? searchModel.PaymentStatusId : null,
             orderId: searchModel.OrderId > 0 ? searchModel.OrderId : null,
             documentText: searchModel.DocumentText,
             pageIndex: searchModel.Page - 1,
@@ -157,7 +158,7 @@ public class QuickBooksOnlineOrderSyncController : BaseAdminController
     {
         var (_, result) = await _quickBooksOnlineService.UploadOrderManuallyAsync(orderId);
         var succeeded = string.IsNullOrEmpty(result.ErrorMessage)
-            && (result.Outcome == QuickBooksUploadResult.UploadOutcome.Ok || result.Outcome == QuickBooksUploadResult.UploadOutcome.AlreadyUploaded);
+            && (result.Outcome == QuickBooksUploadResult.UploadOutcome.Uploaded || result.Outcome == QuickBooksUploadResult.UploadOutcome.AlreadyUploaded);
 
         if (succeeded)
         {
@@ -215,7 +216,7 @@ public class QuickBooksOnlineOrderSyncController : BaseAdminController
 
         return Json(new
         {
-            Message = string.Format(await _localizationService.GetResourceAsync("Admin.Catalog.Categories.Products.BulkChange.Queued"), queued, skipped)
+            Message = string.Format(await _localizationService.GetResourceAsync("Plugins.Misc.MelveVo.QuickBooksOnline.Sync.Queued"), queued, skipped)
         });
     }
 

@@ -102,7 +102,7 @@ public class QuickBooksOnlineSettingsController : BaseAdminController
 
     private string GetTemplateFileName(string viewName)
     {
-        return "RealmCallback?code=" + viewName + "&realmId=";
+        return "~/Plugins/Misc.MelveVo.QuickBooksOnline/Views/" + viewName;
     }
 
     private async Task DisplayLicenceMessageAsync()
@@ -218,7 +218,7 @@ public class QuickBooksOnlineSettingsController : BaseAdminController
             QuickBooksToken qbo_token = await _quickBooksOnlineService.GetAndSaveAccessTokenAsync(quickBooksOnlineSettings, store);
             if (String.IsNullOrWhiteSpace(qbo_token.AccessToken))
             {
-                ErrorNotification("Plugins.ZENDATRA.QBO.Error.CannotRefreshToken", true);
+                ErrorNotification(await _localizationService.GetResourceAsync("Plugins.ZENDATRA.QBO.Error.CannotRefreshToken"), true);
             }
             else
             {
@@ -404,7 +404,7 @@ public class QuickBooksOnlineSettingsController : BaseAdminController
             await _notificationService.ErrorNotificationAsync(ex);
         }
 
-        return RedirectToAction("Configure", "ZENDATRAPlugin", new { area = "QuickBooksOnline" });
+        return RedirectToAction("Configure", "QuickBooksOnlineSettings", new { area = "Admin" });
     }
 
     [CheckPermission(StandardPermission.Configuration.MANAGE_SETTINGS)]
@@ -412,7 +412,7 @@ public class QuickBooksOnlineSettingsController : BaseAdminController
     {
         _zendaTraLogger.ClearLogFile();
 
-        return RedirectToAction("Configure", "QuickBooksOnlineSettings", new { area = "QuickBooksOnline" });
+        return RedirectToAction("Configure", "QuickBooksOnlineSettings", new { area = "Admin" });
     }
 
     [CheckPermission(StandardPermission.Configuration.MANAGE_SETTINGS)]
@@ -426,7 +426,7 @@ public class QuickBooksOnlineSettingsController : BaseAdminController
             return File(data, MimeTypes.TextPlain, fileName);
         }
 
-        return RedirectToAction("Configure", "ZENDATRAPlugin", new { area = "QuickBooksOnline" });
+        return RedirectToAction("Configure", "QuickBooksOnlineSettings", new { area = "Admin" });
     }
 
     [HttpPost]
@@ -534,7 +534,7 @@ public class QuickBooksOnlineSettingsController : BaseAdminController
         catch (Exception ex)
         {
             ErrorNotification(string.Concat("Ocurrió una Excepción : ", ex.Message), true);
-            return RedirectToAction("Configure", "ZENDATRAPlugin", new { area = "QuickBooksOnline" });
+            return RedirectToAction("Configure", "QuickBooksOnlineSettings", new { area = "Admin" });
         }
         return Redirect(oauthLink);
     }
@@ -556,8 +556,8 @@ public class QuickBooksOnlineSettingsController : BaseAdminController
             accessToken = await _quickBooksOnlineService.GetRefreshTokenAsync(quickBooksOnlineSettings, store, code);
             if (string.IsNullOrWhiteSpace(accessToken))
             {
-                ErrorNotification("Plugins.ZENDATRA.QBO.Error.CannotRefreshToken", true);
-                return RedirectToAction("Configure", "ZENDATRAPlugin", new { area = "QuickBooksOnline" });
+                ErrorNotification(await _localizationService.GetResourceAsync("Plugins.ZENDATRA.QBO.Error.CannotRefreshToken"), true);
+                return RedirectToAction("Configure", "QuickBooksOnlineSettings", new { area = "Admin" });
             }
 
             quickBooksOnlineSettings.RefreshAccessToken = accessToken;
@@ -576,7 +576,7 @@ public class QuickBooksOnlineSettingsController : BaseAdminController
             await NoteDebugInfo("Callback Auth Exception : " + ex.Message);
             ErrorNotification(String.Concat("Ocurrió Excepción al recuperar el token : ", ex.Message), true);
         }
-        return RedirectToAction("Configure", "ZENDATRAPlugin", new { area = "QuickBooksOnline" });
+        return RedirectToAction("Configure", "QuickBooksOnlineSettings", new { area = "Admin" });
     }
 
     [HttpPost, ActionName("Configure")]
@@ -604,7 +604,7 @@ public class QuickBooksOnlineSettingsController : BaseAdminController
                     quickBooksOnlineSettings.RefreshAccessToken = qbo_token.RefreshToken;
                     await DeleteSettingAsync(quickBooksOnlineSettings.RefreshAccessToken, storeScope != 0, storeScope);
                 }
-                SuccessNotification("Plugins.ZENDATRA.QBO.Info.TokenRefreshed", true);
+                SuccessNotification(await _localizationService.GetResourceAsync("Plugins.ZENDATRA.QBO.Info.TokenRefreshed"), true);
             }
             else
             {
@@ -615,7 +615,7 @@ public class QuickBooksOnlineSettingsController : BaseAdminController
         {
             ErrorNotification(String.Concat("Ocurrió Excepción al recuperar el token : ", ex.Message), true);
         }
-        return RedirectToAction("Configure", "ZENDATRAPlugin", new { area = "QuickBooksOnline" });
+        return RedirectToAction("Configure", "QuickBooksOnlineSettings", new { area = "Admin" });
     }
 
     [HttpPost, ActionName("Configure")]
@@ -635,18 +635,18 @@ public class QuickBooksOnlineSettingsController : BaseAdminController
         {
             if (await _quickBooksOnlineService.TestAPIAsync(store))
             {
-                SuccessNotification("Plugins.ZENDATRA.QBO.Info.ApiSuccess", true);
+                SuccessNotification(await _localizationService.GetResourceAsync("Plugins.ZENDATRA.QBO.Info.ApiSuccess"), true);
             }
             else
             {
-                ErrorNotification("Plugins.ZENDATRA.QBO.Error.CannotRecoverCompanyName", true);
+                ErrorNotification(await _localizationService.GetResourceAsync("Plugins.ZENDATRA.QBO.Error.CannotRecoverCompanyName"), true);
             }
         }
         catch (Exception ex)
         {
             ErrorNotification(string.Concat("Ocurrió una Excepción al Recuperar QueryService : ", ex.Message), true);
         }
-        return RedirectToAction("Configure", "ZENDATRAPlugin", new { area = "QuickBooksOnline" });
+        return RedirectToAction("Configure", "QuickBooksOnlineSettings", new { area = "Admin" });
     }
 
     [CheckPermission(StandardPermission.Configuration.MANAGE_SETTINGS)]
@@ -665,9 +665,9 @@ public class QuickBooksOnlineSettingsController : BaseAdminController
         }
         else
         {
-            SuccessNotification("Plugins.ZENDATRA.QBO.Info.TrialExtended", true);
+            SuccessNotification(await _localizationService.GetResourceAsync("Plugins.ZENDATRA.QBO.Info.TrialExtended"), true);
         }
 
-        return RedirectToAction("Configure", "ZENDATRAPlugin", new { area = "QuickBooksOnline" });
+        return RedirectToAction("Configure", "QuickBooksOnlineSettings", new { area = "Admin" });
     }
 }

@@ -82,7 +82,7 @@ public class QuickBooksOnlineTaxMappingController : Nop.Web.Areas.Admin.Controll
 
     private string GetViewPath(string viewName)
     {
-        return "~/Plugins/MelveVo.QuickBooksOnline/Areas/Admin/Views/QuickBooksOnlineTaxMapping/" + viewName + ".cshtml";
+        return "~/Plugins/Misc.MelveVo.QuickBooksOnline/Areas/Admin/Views/QuickBooksOnlineTaxMapping/" + viewName + ".cshtml";
     }
     #endregion
     #region Methods

@@ -17,7 +17,7 @@ public class QuickBooksOrderSyncBuilder : NopEntityBuilder<QuickBooksOrderSync>
     /// <param name="table">Create table expression builder</param>
     public override void MapEntity(CreateTableExpressionBuilder table)
     {
-        _ = table.WithColumn(nameof(QuickBooksOrderSync.TaxDetailName)).AsString(100).Nullable();
+        _ = table.WithColumn(nameof(QuickBooksOrderSync.SalesDocumentId)).AsString(QuickBooksOnlineDefaults.MaxSalesDocumentIdLength).Nullable();
     }
 
     #endregion

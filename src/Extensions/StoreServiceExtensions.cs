@@ -13,6 +13,6 @@ public static class StoreServiceExtensions
     /// <param name="store">Store</param>
     public static string CallbackAuthUrl(this Store store)
     {
-        return store.Url + $"QuickBooks/auth";
+        return store.Url + "admin/quickbooksonlinesettings/callbackauth";
     }
 }

@@ -34,10 +34,10 @@ namespace MelveVo.Plugin.Misc.QuickBooksOnline.Services
         /// both parts; only the tax code and tax rate lookups take enableDebug, which defaults to
         /// true.
         /// </summary>
-        Task<(System.Collections.Generic.IList<TaxCode> taxCodes, string validationMessage)> GetTaxIdsAsync(QuickBooksOnlineSettings quickBooksOnlineSettings, string accessToken, bool enableDebug = true);
-        Task<(System.Collections.Generic.IList<TaxRate> taxRates, string validationMessage)> GetTaxRatesAsync(QuickBooksOnlineSettings quickBooksOnlineSettings, string accessToken, bool enableDebug = true);
-        Task<(System.Collections.Generic.IList<Account> accounts, string validationMessage)> GetAccountIdsAsync(QuickBooksOnlineSettings quickBooksOnlineSettings, string accessToken);
-        Task<(System.Collections.Generic.IList<PaymentMethod> paymentMethods, string validationMessage)> GetPaymentMethodsAsync(QuickBooksOnlineSettings quickBooksOnlineSettings, string accessToken);
+        Task<(System.Collections.Generic.IList<TaxCode> taxIds, string errorMessage)> GetTaxIdsAsync(QuickBooksOnlineSettings quickBooksOnlineSettings, string accessToken, bool enableDebug = true);
+        Task<(System.Collections.Generic.IList<TaxRate> taxRates, string errorMessage)> GetTaxRatesAsync(QuickBooksOnlineSettings quickBooksOnlineSettings, string accessToken, bool enableDebug = true);
+        Task<(System.Collections.Generic.IList<Account> depositAccounts, string errorMessage)> GetAccountIdsAsync(QuickBooksOnlineSettings quickBooksOnlineSettings, string accessToken);
+        Task<(System.Collections.Generic.IList<PaymentMethod> depositAccounts, string errorMessage)> GetPaymentMethodsAsync(QuickBooksOnlineSettings quickBooksOnlineSettings, string accessToken);
 
         /// <summary>
         /// This is the only synchronous member, so it can serve as a quick guard before any awaited
@@ -56,8 +56,8 @@ namespace MelveVo.Plugin.Misc.QuickBooksOnline.Services
         /// The manual variants need only an order id and return both the sync record and the upload
         /// result.
         /// </summary>
-        Task<(MelveVo.Plugin.Misc.QuickBooksOnline.Domain.QuickBooksOrderSync sync, MelveVo.Plugin.Misc.QuickBooksOnline.Domain.QuickBooksUploadResult result)> UploadOrderManuallyAsync(int orderId);
-        Task<(MelveVo.Plugin.Misc.QuickBooksOnline.Domain.QuickBooksOrderSync sync, MelveVo.Plugin.Misc.QuickBooksOnline.Domain.QuickBooksUploadResult result)> CreatePaymentManuallyAsync(int orderId);
+        Task<(MelveVo.Plugin.Misc.QuickBooksOnline.Domain.QuickBooksOrderSync Record, MelveVo.Plugin.Misc.QuickBooksOnline.Domain.QuickBooksUploadResult Result)> UploadOrderManuallyAsync(int orderId);
+        Task<(MelveVo.Plugin.Misc.QuickBooksOnline.Domain.QuickBooksOrderSync Record, MelveVo.Plugin.Misc.QuickBooksOnline.Domain.QuickBooksUploadResult Result)> CreatePaymentManuallyAsync(int orderId);
         /// <summary>
         /// Reports how many of the given ids were queued and how many were skipped.
         /// </summary>

@@ -42,8 +42,8 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
             var currentCustomer = quickBooksService.ExecuteIdsQuery($"SELECT * FROM Customer WHERE PrimaryEmailAddr = '{EscapeQueryValue(email)}'")
                 .FirstOrDefault();
 
-            if (_debugMode)
-                await DebugAsync("QuickBooksOnline. Customer: " + ToJson(currentCustomer, false));
+            if (_showDebugInfo)
+                await LogMessageAsync("QuickBooksOnline. Customer: " + ObjectToJson(currentCustomer, false));
 
             if (currentCustomer is not null)
             {
@@ -83,13 +83,13 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
                 displayName = EscapeQueryValue(displayName);
                 var displayNameQuery = $"SELECT * FROM Customer WHERE DisplayName = '{displayName}'";
 
-                if (_debugMode)
-                    await DebugAsync($"QuickBooksOnline. Check customer display name: {customerDisplayName}, value: {displayName}, query: {displayNameQuery}");
+                if (_showDebugInfo)
+                    await LogMessageAsync($"QuickBooksOnline. Check customer display name: {customerDisplayName}, value: {displayName}, query: {displayNameQuery}");
 
                 var existingCustomer = quickBooksService.ExecuteIdsQuery(displayNameQuery).FirstOrDefault();
 
-                if (_debugMode)
-                    await DebugAsync("QuickBooksOnline. Display name " + displayName + ", found customer: " + ToJson(existingCustomer, false));
+                if (_showDebugInfo)
+                    await LogMessageAsync("QuickBooksOnline. Display name " + displayName + ", found customer: " + ObjectToJson(existingCustomer, false));
 
                 if (existingCustomer is null)
                 {
@@ -117,26 +117,26 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
                 customer.ShipAddr = await GetPhysicalAddressAsync(shippingAddress);
             }
 
-            if (_debugMode)
-                await DebugAsync("QuickBooksOnline. Create customer: " + ToJson(customer, false));
+            if (_showDebugInfo)
+                await LogMessageAsync("QuickBooksOnline. Create customer: " + ObjectToJson(customer, false));
 
             var dataService = new DataService(serviceContext);
 
             //The exception is handled into DataServiceExceptionHandling
             currentCustomer = dataService.Add(customer);
 
-            if (_debugMode)
-                await DebugAsync("QuickBooksOnline. Customer: " + ToJson(currentCustomer, false));
+            if (_showDebugInfo)
+                await LogMessageAsync("QuickBooksOnline. Customer: " + ObjectToJson(currentCustomer, false));
 
-            await _quickBooksLogService.LogAsync(quickBooksOnlineSettings, order.StoreId, QuickBooksLogType.Sync, QuickBooksLogLevel.Information, $"Customer successfully created or updated.  Display Name: {currentCustomer?.DisplayName} - ID: {currentCustomer?.Id} - Order ID: {order.CustomOrderNumber}", CombineLogData(ToJson(customer, true), ToJson(currentCustomer, true), null), order.Id, null);
+            await _logService.LogAsync(quickBooksOnlineSettings, order.StoreId, QuickBooksLogType.Sync, QuickBooksLogLevel.Information, $"Customer successfully created or updated.  Display Name: {currentCustomer?.DisplayName} - ID: {currentCustomer?.Id} - Order ID: {order.CustomOrderNumber}", BuildLog(ObjectToJson(customer, true), ObjectToJson(currentCustomer, true), null), order.Id, null);
 
             //Return customer ID
             return currentCustomer?.Id;
         }
         catch (Exception ex)
         {
-            if (_debugMode)
-                await DebugAsync("QuickBooksOnline. Customer sync error: " + ex.Message);
+            if (_showDebugInfo)
+                await LogMessageAsync("QuickBooksOnline. Customer sync error: " + ex.Message);
 
             await _logger.ErrorAsync($"QuickBooksOnlinePlugin: Can`t sync a customer during export the order {order.Id}", ex);
 
@@ -144,6 +144,14 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
 
             return string.Empty;
         }
+    }
+
+    /// <summary>
+    /// Escapes single quotes of a value put into a QuickBooks query literal
+    /// </summary>
+    private static string EscapeQueryValue(string value)
+    {
+        return value?.Replace("'", "\\'");
     }
 
     #endregion

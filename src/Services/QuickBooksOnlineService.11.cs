@@ -31,19 +31,20 @@ namespace MelveVo.Plugin.Misc.QuickBooksOnline.Services
         /// <param name="orderId">Order identifier</param>
         /// <param name="quickProduct">QuickBooks item to add</param>
         /// <returns>The task of the product response</returns>
-        private async Task<QuickBooksProductResponce> AddItemAsync(ServiceContext serviceContext, Store store, QuickBooksOnlineSettings quickBooksOnlineSettings, int orderId, QuickBooksProduct quickProduct)
+        private async Task<QuickBooksProductResponce> AddItemAsync(ServiceContext serviceContext, Store store, QuickBooksOnlineSettings quickBooksOnlineSettings, int orderId, QuickProduct quickProduct)
         {
+            const string logPrefix = "QuickBooksOnline. AddItem:";
             QuickBooksProductResponce responce = new();
 
             try
             {
                 var queryService = new QueryService<Item>(serviceContext);
-                var productQuery = $"SELECT * FROM Item WHERE Sku = '{EscapeQuickBooksSingleQuotes(quickProduct.Sku)}'";
+                var productQuery = $"SELECT * FROM Item WHERE Sku = '{EscapeQueryValue(quickProduct.Sku)}'";
                 var items = queryService.ExecuteIdsQuery(productQuery);
 
-                if (allowLog)
+                if (_showDebugInfo)
                 {
-                    await LogMessageAsync($"{logPrefix} Executed query: {productQuery}, results: {ObjectToString(items)}");
+                    await LogMessageAsync($"{logPrefix} Executed query: {productQuery}, results: {ObjectToJson(items)}");
                 }
 
                 Item item = null;
@@ -57,9 +58,9 @@ namespace MelveVo.Plugin.Misc.QuickBooksOnline.Services
                 {
                     item = items.FirstOrDefault(i => i.Type == ItemTypeEnum.Inventory || i.Type == ItemTypeEnum.Service);
                 }
-                if (allowLog)
+                if (_showDebugInfo)
                 {
-                    await LogMessageAsync($"{logPrefix} Executed query: {productQuery}, item: {ObjectToString(item)}");
+                    await LogMessageAsync($"{logPrefix} Executed query: {productQuery}, item: {ObjectToJson(item)}");
                 }
 
                 if (item == null)
@@ -97,9 +98,9 @@ namespace MelveVo.Plugin.Misc.QuickBooksOnline.Services
                         TrackQtyOnHand = true,
                         QtyOnHandSpecified = true,
                         InvStartDateSpecified = true,
-                        IncomeAccountRef = new ReferenceType() { Value = await GetAccountIdAsync(serviceContext, store, AccountTypeEnum.Income, quickBooksOnlineSettings) },
-                        ExpenseAccountRef = new ReferenceType() { Value = await GetAccountIdAsync(serviceContext, store, AccountTypeEnum.CostofGoodsSold, quickBooksOnlineSettings) },
-                        AssetAccountRef = new ReferenceType() { Value = await GetAccountIdAsync(serviceContext, store, AccountTypeEnum.OtherCurrentAsset, quickBooksOnlineSettings) }
+                        IncomeAccountRef = new ReferenceType() { Value = await GetAccountIdAsync(AccountTypeEnum.Income, serviceContext, quickBooksOnlineSettings, store) },
+                        ExpenseAccountRef = new ReferenceType() { Value = await GetAccountIdAsync(AccountTypeEnum.CostofGoodsSold, serviceContext, quickBooksOnlineSettings, store) },
+                        AssetAccountRef = new ReferenceType() { Value = await GetAccountIdAsync(AccountTypeEnum.OtherCurrentAsset, serviceContext, quickBooksOnlineSettings, store) }
                     };
 
                     if (quickProduct.Product == null)
@@ -111,16 +112,16 @@ namespace MelveVo.Plugin.Misc.QuickBooksOnline.Services
                         newItem.InvStartDateSpecified = false;
                     }
 
-                    if (allowLog)
+                    if (_showDebugInfo)
                     {
-                        await LogMessageAsync($"{logPrefix} Add item:: {ObjectToString(newItem)}");
+                        await LogMessageAsync($"{logPrefix} Add item:: {ObjectToJson(newItem)}");
                     }
 
                     var dataService = new DataService(serviceContext);
                     item = dataService.Add(newItem);
-                    if (allowLog)
+                    if (_showDebugInfo)
                     {
-                        await LogMessageAsync($"{logPrefix} Added item: {ObjectToString(item)}");
+                        await LogMessageAsync($"{logPrefix} Added item: {ObjectToJson(item)}");
                     }
 
                     await _logService.LogAsync(
@@ -129,13 +130,13 @@ namespace MelveVo.Plugin.Misc.QuickBooksOnline.Services
                          QuickBooksLogType.SyncOrder,
                          QuickBooksLogLevel.Information,
                         $"Added new item {item?.Name}, SKU: {item?.Id}, For product SKU {quickProduct.Sku}",
-                        comment: CombineComments(ObjectToString(newItem, true), ObjectToString(item, true), null),
+                        comment: BuildLog(ObjectToJson(newItem, true), ObjectToJson(item, true), null),
                         orderId: orderId,
                         sku: quickProduct.Sku
                     );
                 }
 
-                if (allowLog)
+                if (_showDebugInfo)
                 {
                     await LogMessageAsync($"{logPrefix} Existing item found for SKU = '{quickProduct.Id}', item = {item?.Id}");
                 }
@@ -165,9 +166,9 @@ namespace MelveVo.Plugin.Misc.QuickBooksOnline.Services
             }
             catch (IdsException idsException)
             {
-                if (allowLog)
+                if (_showDebugInfo)
                 {
-                    await LogMessageAsync($"{logPrefix} IdsException: {GetExceptionMessage(idsException)}");
+                    await LogMessageAsync($"{logPrefix} IdsException: {FormatIdsException(idsException)}");
                 }
 
                 responce.ErrorMessage = idsException.Message;
@@ -178,7 +179,7 @@ namespace MelveVo.Plugin.Misc.QuickBooksOnline.Services
             }
             catch (Exception exception)
             {
-                if (allowLog)
+                if (_showDebugInfo)
                 {
                     await LogMessageAsync($"{logPrefix} Exception: {exception.Message}");
                 }

@@ -9,6 +9,7 @@ using Nop.Core.Domain.Customers;
 using Nop.Core.Domain.Security;
 using Nop.Core.Domain.Stores;
 using Nop.Core.Domain.Tax;
+using Customer = Nop.Core.Domain.Customers.Customer;
 using Nop.Services.Catalog;
 using Nop.Services.Common;
 using Nop.Services.Configuration;
@@ -57,11 +58,11 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
         System.Collections.Generic.List<Line> lineList
     )
     {
-        QuickBooksProductResponce quickBooksProduct = await QueryQuickBooksProduct(
+        QuickBooksProductResponce quickBooksProduct = await CreateOrUpdateInQboAsync(
             serviceContext,
             quickProduct,
-            store,
             quickBooksOnlineSettings,
+            store,
             orderId
         );
 
@@ -74,9 +75,9 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
         {
             itemId = quickBooksProduct.Id;
 
-            if (this._isDebugMode)
+            if (this._showDebugInfo)
             {
-                await WriteDebugLogAsync(
+                await LogMessageAsync(
                     $"Insert product request, Id : {itemId} product id : {quickProduct.Id} taxexempted : {quickProduct.IsTaxExempt} isbundle : {quickBooksProduct.IsBundle}"
                 );
             }
@@ -85,7 +86,7 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
 
             if (
                 quickBooksOnlineSettings.OverwriteTaxes
-                && quickBooksOnlineSettings.CompanyType == QBOCompanyType.US
+                && quickBooksOnlineSettings.CompanyType == CompanyType.USA
             )
             {
                 if (quickProduct.IsTaxExempt)
@@ -103,13 +104,13 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
                 {
                     if (
                         !string.Equals(
-                            this._taxExemptTaxCodeId,
+                            this._indiaTaxExemptId,
                             MelveVo.Plugin.Misc.QuickBooksOnline.Domain.QuickBooksOnline.TaxCodeNonTaxable,
                             StringComparison.OrdinalIgnoreCase
                         )
                     )
                     {
-                        taxCodeId = this._taxExemptTaxCodeId;
+                        taxCodeId = this._indiaTaxExemptId;
                     }
                 }
                 else
@@ -231,9 +232,9 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
                     }
                 }
 
-                if (this._isDebugMode)
+                if (this._showDebugInfo)
                 {
-                    await this.WriteDebugLogAsync(debugLog.ToString());
+                    await this.LogMessageAsync(debugLog.ToString());
                 }
 
                 foreach (var itemGroupDetail in quickBooksProduct.ItemGroupDetails)
@@ -330,9 +331,9 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
         }
         else
         {
-            if (this._isDebugMode)
+            if (this._showDebugInfo)
             {
-                await WriteDebugLogAsync($"Product id : {quickProduct.Id} error : {quickBooksProduct.ErrorMessage}");
+                await LogMessageAsync($"Product id : {quickProduct.Id} error : {quickBooksProduct.ErrorMessage}");
             }
             return quickBooksProduct.ErrorMessage!;
         }
@@ -347,9 +348,9 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
     {
         if (discount != decimal.Zero)
         {
-            if (this._isDebugMode)
+            if (this._showDebugInfo)
             {
-                await this.WriteDebugLogAsync($"Inserting {discount} in Line");
+                await this.LogMessageAsync($"Inserting {discount} in Line");
             }
 
             var line = new Line()

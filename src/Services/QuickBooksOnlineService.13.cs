@@ -26,7 +26,7 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
         }
         catch (Exception exc)
         {
-            await WriteLogAsync($"Error while adding note to order {orderId}: {exc.Message}");
+            await LogMessageAsync($"Error while adding note to order {orderId}: {exc.Message}");
         }
     }
 
@@ -34,8 +34,8 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
     {
         var shippingItemName = "Shipping";
 
-        if (_isDebugMode)
-            await WriteLogAsync("Shipping item: " + shippingItemName);
+        if (_showDebugInfo)
+            await LogMessageAsync("Shipping item: " + shippingItemName);
 
         var itemLineDetail = new SalesItemLineDetail();
         itemLineDetail.ItemRef = new ReferenceType { Value = shippingItemName };
@@ -74,7 +74,7 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
     /// <returns>A task that represents the asynchronous operation</returns>
     public async Task UploadPaymentAndPersistAsync(ServiceContext serviceContext, Order order, string customerId, string invoiceId, QuickBooksUploadResult result)
     {
-        var uploadResult = await UploadDataPaymentAsync(serviceContext, order, customerId, invoiceId);
+        var uploadResult = await ApiRequestJsonAsync(order, invoiceId: invoiceId, customerId: customerId, serviceContext: serviceContext);
 
         result.PaymentStatus = uploadResult.PaymentStatus;
         result.PaymentId = uploadResult.PaymentStatus == QuickBooksPaymentStatus.Created ? uploadResult.Id : null;
@@ -93,9 +93,9 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
     /// </returns>
     public async Task<string> GetLicenseStatusAsync()
     {
-        if (await _licensedPlugin.GetLicenseStatusAsync() is LicenseStatus.Expired or LicenseStatus.TrialExpired)
+        if (await _testdData.GetLicenseStatusAsync() is LicenseStatus.Expired or LicenseStatus.TrialExpired)
         {
-            var message = await _licensedPlugin.GetMessageAboutLicenceAsync();
+            var message = await _testdData.GetMessageAboutLicenceAsync();
 
             return string.IsNullOrWhiteSpace(message) ?
                 "The license has expired." : message;

@@ -27,6 +27,9 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
     private async Task<QuickBooksUploadResult> UploadOrderAsync(Order order, QuickBooksOnlineSettings quickBooksOnlineSettings,
         ServiceContext serviceContext, string customerId, Customer customer, Store store, bool reconcileFirst = false)
     {
+        const string reconcileDuplicateCheckFailedMessage = "Duplicate check failed for order ";
+        const string paymentFeeItemSku = "PaymentMethodAdditionalFee";
+        const string paymentFeeItemName = "Payment method additional fee";
         var result = new QuickBooksUploadResult();
 
         var quickBooksDestination = (int)quickBooksOnlineSettings.QuickBooksDesctination == (int)QuickBooksDesctination.SalesReceipt
@@ -34,9 +37,9 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
             ? QuickBooksDesctination.SalesReceipt
             : QuickBooksDesctination.Invoice;
 
-        if (debug)
+        if (_showDebugInfo)
         {
-            await WriteLogAsync($"UploadToQuickBookOnlineAsync() start, ORDER ID: {order.Id}");
+            await LogMessageAsync($"UploadToQuickBookOnlineAsync() start, ORDER ID: {order.Id}");
         }
 
         // optional duplicate check, keyed off the order number
@@ -44,13 +47,13 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
         {
             try
             {
-                if (await TryReconcileExistingDocumentAsync(result, order, quickBooksOnlineSettings, serviceContext, customerId, quickBooksDestination))
+                if (await HandleOrderStateSetAsync(customerId, order, quickBooksDestination, serviceContext, result, quickBooksOnlineSettings))
                     return result;
             }
             catch (IdsException restEx)
             {
                 result.ErrorMessage = $"{reconcileDuplicateCheckFailedMessage}{order.CustomOrderNumber}: {restEx.Message}";
-                result.ErrorDetails = GetIdsExceptionDetails(restEx);
+                result.ErrorDetails = FormatIdsException(restEx);
                 return result;
             }
             catch (Exception restEx)
@@ -61,12 +64,12 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
             }
         }
 
-        var defaultTaxRate = await GetDefaultTaxRateAsync(order);
+        var defaultTaxRate = await GetAdvancedTaxIdAsync(order);
         defaultTaxRate = !string.IsNullOrWhiteSpace(defaultTaxRate)
             ? defaultTaxRate
-            : TaxCodeTax;
+            : _indiaDefaultTaxId;
 
-        var nonTaxableTaxRate = NonTaxCodeTax;
+        var nonTaxableTaxRate = Domain.QuickBooksOnline.TaxCodeNonTaxable;
 
         var orderItems = await _orderService.GetOrderItemsAsync(order.Id);
         var lines = new List<Line>();
@@ -113,7 +116,7 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
                 Product = product
             };
 
-            var codeResult = await SetItemCode(serviceContext, lines, customer, store, quickProduct, quickBooksOnlineSettings, defaultTaxRate, order.Id);
+            var codeResult = await PreparePropertiesForQuickBooksProductItem(serviceContext, quickProduct, store, quickBooksOnlineSettings, order.Id, defaultTaxRate, customer, lines);
             if (!string.IsNullOrWhiteSpace(codeResult))
             {
                 result.ErrorMessage = codeResult;
@@ -125,7 +128,7 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
 
         if (order.OrderShippingExclTax > decimal.Zero)
         {
-            var codeResult = await SetShippingRateAsync(lines, order, nonTaxableTaxRate);
+            var codeResult = await AddShippingDetailsAsync(order, nonTaxableTaxRate, lines);
             if (!string.IsNullOrWhiteSpace(codeResult))
             {
                 result.ErrorMessage = codeResult;
@@ -147,7 +150,7 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
                 IsTaxExempt = true,
             };
 
-            var codeResult = await SetItemCode(serviceContext, lines, customer, store, quickProduct, quickBooksOnlineSettings, defaultTaxRate, order.Id);
+            var codeResult = await PreparePropertiesForQuickBooksProductItem(serviceContext, quickProduct, store, quickBooksOnlineSettings, order.Id, defaultTaxRate, customer, lines);
             if (!string.IsNullOrWhiteSpace(codeResult))
             {
                 result.ErrorMessage = codeResult;
@@ -183,7 +186,7 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
                             Quantity = 1
                         };
 
-                        var codeResult = await SetItemCode(serviceContext, lines, customer, store, quickProduct, quickBooksOnlineSettings, defaultTaxRate, order.Id);
+                        var codeResult = await PreparePropertiesForQuickBooksProductItem(serviceContext, quickProduct, store, quickBooksOnlineSettings, order.Id, defaultTaxRate, customer, lines);
                         if (!string.IsNullOrWhiteSpace(codeResult))
                         {
                             result.ErrorMessage = codeResult;
@@ -205,7 +208,7 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
 
         if (orderDiscountExclTax != decimal.Zero)
         {
-            await SetSubTotalDiscountAsync(lines, orderDiscountExclTax);
+            await InsertDiscountInLine(lines, orderDiscountExclTax);
         }
 
         var txnTaxDetail = new TxnTaxDetail
@@ -216,7 +219,7 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
 
         if (quickBooksOnlineSettings.OverwriteTaxes)
         {
-            if (quickBooksOnlineSettings.CompanyType == QuickBooksCompanyType.US)
+            if (quickBooksOnlineSettings.CompanyType == CompanyType.USA)
             {
                 txnTaxDetail.TxnTaxCodeRef = new ReferenceType() { Value = defaultTaxRate };
             }
@@ -228,12 +231,12 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
                 var taxRates = _orderService.ParseTaxRates(order, order.TaxRates);
                 var resultTaxRates = new List<TaxRate>();
 
-                foreach (var rate in GetQuickBooksTaxRates(defaultTaxRate).Concat(GetQuickBooksTaxRates(nonTaxableTaxRate)))
+                foreach (var rate in GetFilteredTaxRateListByTaxCodeId(defaultTaxRate).Concat(GetFilteredTaxRateListByTaxCodeId(nonTaxableTaxRate)))
                     if (resultTaxRates.All(r => r.Id != rate.Id))
                         resultTaxRates.Add(rate);
 
                 if (!resultTaxRates.Any())
-                    resultTaxRates = NonTaxCodeTaxRates.ToList();
+                    resultTaxRates = _taxRatesCache.ToList();
 
                 var taxRatesString = resultTaxRates.Select(r => r.Id).ToList();
                 var nonTaxableOrderTotal = new decimal();
@@ -312,8 +315,8 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
         {
             if (quickBooksDestination == QuickBooksDesctination.SalesReceipt)
             {
-                var paymentMethodRefValue = await GetPaymentMethodRefAccountAsync(order);
-                var depositToAccountRefValue = await GetDepositToAccountRefAccountAsync(order);
+                var paymentMethodRefValue = await GetPaymentTypeNameAsync(order);
+                var depositToAccountRefValue = await GetPaymentGatewayMethodNameAsync(order);
 
                 var salesReceipt = new SalesReceipt
                 {
@@ -347,13 +350,13 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
                     TxnDateSpecified = true,
                 };
 
-                if (!string.IsNullOrWhiteSpace(paymentMethodRefValue) && !paymentMethodRefValue.Equals(noneSelectedValue))
+                if (!string.IsNullOrWhiteSpace(paymentMethodRefValue) && !paymentMethodRefValue.Equals(QuickBooksOnlineDefaults.PaymentNotRequired))
                     salesReceipt.PaymentMethodRef = new ReferenceType()
                     {
                         Value = paymentMethodRefValue,
                     };
 
-                if (!string.IsNullOrWhiteSpace(depositToAccountRefValue) && !depositToAccountRefValue.Equals(noneSelectedValue))
+                if (!string.IsNullOrWhiteSpace(depositToAccountRefValue) && !depositToAccountRefValue.Equals(QuickBooksOnlineDefaults.PaymentNotRequired))
                     salesReceipt.DepositToAccountRef = new ReferenceType()
                     {
                         Value = depositToAccountRefValue,
@@ -365,7 +368,7 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
                     salesReceipt.ApplyTaxAfterDiscountSpecified = true;
                 }
 
-                if (!string.Equals(defaultTaxRate, NonTaxCodeTax, StringComparison.OrdinalIgnoreCase))
+                if (!string.Equals(defaultTaxRate, Domain.QuickBooksOnline.TaxCodeNonTaxable, StringComparison.OrdinalIgnoreCase))
                 {
                     salesReceipt.TxnTaxDetail = txnTaxDetail;
                     salesReceipt.GlobalTaxCalculationSpecified = true;
@@ -377,21 +380,21 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
                     salesReceipt.GlobalTaxCalculation = GlobalTaxCalculationEnum.TaxInclusive;
                 }
 
-                if (debug)
+                if (_showDebugInfo)
                 {
                     var requestLogText = new StringBuilder();
                     requestLogText.AppendLine("UploadToQuickBookOnlineAsync() SalesReceipt create:");
-                    requestLogText.AppendLine($"Message: {SerializeObject(salesReceipt, false)}");
-                    await WriteLogAsync(requestLogText.ToString());
+                    requestLogText.AppendLine($"Message: {ObjectToJson(salesReceipt, false)}");
+                    await LogMessageAsync(requestLogText.ToString());
                 }
 
-                result.RequestJson = SerializeObject(salesReceipt, true);
+                result.RequestJson = ObjectToJson(salesReceipt, true);
 
                 var dataService = new DataService(serviceContext);
                 var salesReceiptAdded = dataService.Add(salesReceipt);
-                if (debug)
+                if (_showDebugInfo)
                 {
-                    await WriteLogAsync($"UploadToQuickBookOnlineAsync() AddedItem {SerializeObject(salesReceiptAdded, false)}");
+                    await LogMessageAsync($"UploadToQuickBookOnlineAsync() AddedItem {ObjectToJson(salesReceiptAdded, false)}");
                 }
 
                 result.Id = salesReceiptAdded.Id;
@@ -399,12 +402,12 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
                 result.DocNumber = !string.IsNullOrWhiteSpace(salesReceiptAdded.DocNumber)
                     ? salesReceiptAdded.DocNumber
                     : order.CustomOrderNumber;
-                result.ResponseJson = SerializeObject(salesReceiptAdded, true);
+                result.ResponseJson = ObjectToJson(salesReceiptAdded, true);
                 result.Outcome = QuickBooksUploadResult.UploadOutcome.Uploaded;
 
-                await SaveLogAsync(order, QuickBooksDesctination.SalesReceipt, salesReceiptAdded.Id, quickBooksOnlineSettings);
-                await _genericAttributeService.SaveAttributeAsync(order, quickBooksOrderNumber, salesReceiptPaymentId, order.StoreId);
-                result.PaymentId = salesReceiptPaymentId;
+                await SaveDocumentPaymentMetadataAsync(order, QuickBooksDesctination.SalesReceipt, salesReceiptAdded.Id, quickBooksOnlineSettings);
+                await _genericAttributeService.SaveAttributeAsync(order, QuickBooksOnlineDefaults.OrderPaymentIdAttribute, QuickBooksOnlineDefaults.SalesOrderId, order.StoreId);
+                result.PaymentId = QuickBooksOnlineDefaults.SalesOrderId;
                 result.PaymentStatus = QuickBooksPaymentStatus.None;
             }
             else
@@ -445,7 +448,7 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
                     invoice.ApplyTaxAfterDiscountSpecified = true;
                 }
 
-                if (!string.Equals(defaultTaxRate, NonTaxCodeTax, StringComparison.OrdinalIgnoreCase))
+                if (!string.Equals(defaultTaxRate, Domain.QuickBooksOnline.TaxCodeNonTaxable, StringComparison.OrdinalIgnoreCase))
                 {
                     invoice.TxnTaxDetail = txnTaxDetail;
                     invoice.GlobalTaxCalculationSpecified = true;
@@ -457,21 +460,21 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
                     invoice.GlobalTaxCalculation = GlobalTaxCalculationEnum.TaxInclusive;
                 }
 
-                if (debug)
+                if (_showDebugInfo)
                 {
                     var requestLogText = new StringBuilder();
                     requestLogText.AppendLine("UploadToQuickBookOnlineAsync() Invoice create:");
-                    requestLogText.AppendLine($"Message: {SerializeObject(invoice, false)}");
-                    await WriteLogAsync(requestLogText.ToString());
+                    requestLogText.AppendLine($"Message: {ObjectToJson(invoice, false)}");
+                    await LogMessageAsync(requestLogText.ToString());
                 }
 
-                result.RequestJson = SerializeObject(invoice, true);
+                result.RequestJson = ObjectToJson(invoice, true);
 
                 var dataService = new DataService(serviceContext);
                 var invoiceAdded = dataService.Add(invoice);
-                if (debug)
+                if (_showDebugInfo)
                 {
-                    await WriteLogAsync($"UploadToQuickBookOnlineAsync() AddedItem {SerializeObject(invoiceAdded, false)}");
+                    await LogMessageAsync($"UploadToQuickBookOnlineAsync() AddedItem {ObjectToJson(invoiceAdded, false)}");
                 }
 
                 result.Id = invoiceAdded.Id;
@@ -479,39 +482,39 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
                 result.DocNumber = !string.IsNullOrWhiteSpace(invoiceAdded.DocNumber)
                     ? invoiceAdded.DocNumber
                     : order.CustomOrderNumber;
-                result.ResponseJson = SerializeObject(invoiceAdded, true);
+                result.ResponseJson = ObjectToJson(invoiceAdded, true);
                 result.Outcome = QuickBooksUploadResult.UploadOutcome.Uploaded;
 
-                await SaveLogAsync(order, QuickBooksDesctination.Invoice, invoiceAdded.Id, quickBooksOnlineSettings);
+                await SaveDocumentPaymentMetadataAsync(order, QuickBooksDesctination.Invoice, invoiceAdded.Id, quickBooksOnlineSettings);
 
                 if (order.PaymentStatus == PaymentStatus.Paid)
                 {
-                    await SetInvoicePaymentAsync(result, serviceContext, order, customerId, invoiceAdded.Id);
+                    await UploadPaymentAndPersistAsync(serviceContext, order, customerId, invoiceAdded.Id, result);
                 }
                 else
                 {
-                    await _genericAttributeService.SaveAttributeAsync(order, quickBooksOrderNumber, default(string), order.StoreId);
+                    await _genericAttributeService.SaveAttributeAsync(order, QuickBooksOnlineDefaults.OrderPaymentIdAttribute, default(string), order.StoreId);
                     result.PaymentStatus = QuickBooksPaymentStatus.None;
                 }
             }
         }
         catch (IdsException idEx)
         {
-            if (debug)
+            if (_showDebugInfo)
             {
-                await WriteLogAsync($"UploadToQuickBookOnlineAsync() error { GetIdsExceptionDetails(idEx)}");
+                await LogMessageAsync($"UploadToQuickBookOnlineAsync() error { FormatIdsException(idEx)}");
             }
 
-            return BuildUploadFailure(result, order, quickBooksDestination, idEx.Message, GetIdsExceptionDetails(idEx));
+            return PostProcessResult(result, order, quickBooksDestination, idEx.Message, FormatIdsException(idEx));
         }
         catch (Exception ex)
         {
-            if (debug)
+            if (_showDebugInfo)
             {
-                await WriteLogAsync($"UploadToQuickBookOnlineAsync() error {ex.Message}");
+                await LogMessageAsync($"UploadToQuickBookOnlineAsync() error {ex.Message}");
             }
 
-            return BuildUploadFailure(result, order, quickBooksDestination, ex.Message, ex.ToString());
+            return PostProcessResult(result, order, quickBooksDestination, ex.Message, ex.ToString());
         }
 
         return result;

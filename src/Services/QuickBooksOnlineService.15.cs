@@ -16,6 +16,8 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService {
 
 	private const string TRANSACTION_TYPE_INVOICE = "Invoice";
 
+	private string _defaultQuickBooksCountryCode;
+
 	#endregion
 
 	#endregion
@@ -26,8 +28,8 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService {
 		var result = new QuickBooksUploadResult();
 
 		// 1) Get the bank and deposit accounts for the order's payment method
-		var bankAccountId = await GetBankAccountIdAsync(order);
-		var depositToAccountId = await GetDepositToAccountIdAsync(order);
+		var bankAccountId = await GetPaymentTypeNameAsync(order);
+		var depositToAccountId = await GetPaymentGatewayMethodNameAsync(order);
 
 		if (string.IsNullOrWhiteSpace(bankAccountId) || bankAccountId == global::b.a("", 62994)) {
 			result.PaymentStatus = QuickBooksPaymentStatus.Skipped;
@@ -74,37 +76,47 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService {
 			};
 		}
 
-		if (_debugMode)
-			await LogAsync($"Prepared payment payload (preview): {ToJson(payment, false)}");
+		if (_showDebugInfo)
+			await LogMessageAsync($"Prepared payment payload (preview): {ObjectToJson(payment, false)}");
 
-		result.RequestJson = ToJson(payment, true);
+		result.RequestJson = ObjectToJson(payment, true);
 
 		// 3) Create in QBO and save the payment id on the order
 		try {
 			var dataService = new DataService(serviceContext);
 			var createdPayment = dataService.Add(payment);
 
-			if (_debugMode)
-				await LogAsync($"QuickBooks response payment payload: {ToJson(createdPayment, false)}");
+			if (_showDebugInfo)
+				await LogMessageAsync($"QuickBooks response payment payload: {ObjectToJson(createdPayment, false)}");
 
 			result.Id = createdPayment.Id;
 			result.PaymentStatus = QuickBooksPaymentStatus.Created;
-			result.ResponseJson = ToJson(createdPayment, true);
+			result.ResponseJson = ObjectToJson(createdPayment, true);
 
-			await _genericAttributeService.SaveAttributeAsync(order, QuickBooksOnlineDefaults.InvoicePaymentIdAttribute, result.Id, order.StoreId);
+			await _genericAttributeService.SaveAttributeAsync(order, QuickBooksOnlineDefaults.OrderPaymentIdAttribute, result.Id, order.StoreId);
 		} catch (IdsException ex) {
-			if (_debugMode)
-				await LogAsync($"QuickBooks error: {ExceptionDetails(ex)}");
+			if (_showDebugInfo)
+				await LogMessageAsync($"QuickBooks error: {FormatIdsException(ex)}");
 
-			SetErrorInfo(result, ex.Message, ExceptionDetails(ex));
+			SetPaymentFailure(result, ex.Message, FormatIdsException(ex));
 		} catch (Exception ex) {
-			if (_debugMode)
-				await LogAsync($"Unexpected error: {ex.Message}");
+			if (_showDebugInfo)
+				await LogMessageAsync($"Unexpected error: {ex.Message}");
 
-			SetErrorInfo(result, ex.Message, ex.ToString());
+			SetPaymentFailure(result, ex.Message, ex.ToString());
 		}
 
 		return result;
+	}
+
+	/// <summary>
+	/// Gets the two-letter country code of the order's billing address
+	/// </summary>
+	private async System.Threading.Tasks.Task<string> GetQuickBooksCountryCodeAsync(Nop.Core.Domain.Orders.Order order) {
+		var address = await _addressService.GetAddressByIdAsync(order.BillingAddressId);
+		var country = await _countryService.GetCountryByIdAsync(address?.CountryId ?? 0);
+
+		return country?.TwoLetterIsoCode;
 	}
 
 	#endregion

@@ -51,11 +51,11 @@ namespace MelveVo.Plugin.Misc.QuickBooksOnline.Services
         /// <param name="store">Store</param>
         public async Task<bool> UploadStockPriceAsync(Store store)
         {
-            var settings = await settingService.LoadSettingsAsync<QuickBooksOnlineSettings>(store.Id);
+            var settings = await _stateService.LoadSettingsAsync(store.Id);
 
-            if (await _licenseService.GetLicenseStatusAsync() is LicenseStatus.Expired or LicenseStatus.TrialExpired)
+            if (await _testdData.GetLicenseStatusAsync() is LicenseStatus.Expired or LicenseStatus.TrialExpired)
             {
-                await logger.WarningAsync(await _licenseService.GetMessageAboutLicenceAsync());
+                await _logger.WarningAsync(await _testdData.GetMessageAboutLicenceAsync());
                 return false;
             }
 
@@ -66,19 +66,19 @@ namespace MelveVo.Plugin.Misc.QuickBooksOnline.Services
             if (string.IsNullOrWhiteSpace(qboToken.AccessToken))
                 return false;
 
-            if (_quickstartMode)
-                await LogInfoAsync($"QBO, UploadStockPrice, store={store.Id}, token exists");
+            if (_showDebugInfo)
+                await LogMessageAsync($"QBO, UploadStockPrice, store={store.Id}, token exists");
 
             var serviceContext = GetServiceContext(settings, qboToken.AccessToken);
-            ContextStructure context = new()
+            TaxChangeReport context = new()
             {
-                debug = new StringBuilder()
+                Debug = new StringBuilder()
             };
             bool success = true;
 
-            context.changes = new StringBuilder();
-            context.changeHeader = null;
-            context.changedItems = 0;
+            context.Changes = new StringBuilder();
+            context.ChangeHeader = null;
+            context.ChangedItems = 0;
             var itemCount = 0;
 
             String exceptionMessage = null;
@@ -86,7 +86,7 @@ namespace MelveVo.Plugin.Misc.QuickBooksOnline.Services
 
             try
             {
-                var items = QueryWithRetry<Item>(serviceContext, "select * from item where type ='inventory'");
+                var items = QueryAll<Item>(serviceContext, "select * from item where type ='inventory'");
                 itemCount = items.Count;
 
                 foreach (var item in items)
@@ -109,17 +109,17 @@ namespace MelveVo.Plugin.Misc.QuickBooksOnline.Services
 
                     if (product != null)
                     {
-                        context.changeHeader = $"P; SKU - {product.Sku}, MPN - {product.ManufacturerPartNumber}";
-                        context.debug.AppendLine(context.changeHeader);
+                        context.ChangeHeader = $"P; SKU - {product.Sku}, MPN - {product.ManufacturerPartNumber}";
+                        context.Debug.AppendLine(context.ChangeHeader);
 
                         var productUpdated = false;
 
                         if (settings.UploadPrice && item.UnitPriceSpecified)
                         {
-                            var price = FormPrice(item.UnitPrice, settings.PriceMarkup);
+                            var price = AddPercent(item.UnitPrice, settings.PriceMarkup);
                             if (product.Price != price)
                             {
-                                AddChange($"price - {product.Price} > {price} ({item.UnitPrice})", ref context);
+                                AppendChange($"price - {product.Price} > {price} ({item.UnitPrice})", ref context);
                                 product.Price = price;
                                 productUpdated = true;
                             }
@@ -142,17 +142,17 @@ namespace MelveVo.Plugin.Misc.QuickBooksOnline.Services
                                     var warehouseId = product.WarehouseId;
                                     if (warehouseId == 0)
                                     {
-                                        var warehouse = (await _shippingService.GetAllWarehousesAsync()).FirstOrDefault();
+                                        var warehouse = (await _warehouseService.GetAllWarehousesAsync()).FirstOrDefault();
                                         warehouseId = warehouse?.Id ?? 0;
                                     }
 
                                     if (warehouseId == 0)
                                     {
-                                        AddChange($"no warehouses found for product Id = {product.Id}", ref context);
+                                        AppendChange($"no warehouses found for product Id = {product.Id}", ref context);
                                     }
                                     else
                                     {
-                                        AddChange($"no inventory for warehouse Id = {warehouseId}, quantity = {stockQuantity}", ref context);
+                                        AppendChange($"no inventory for warehouse Id = {warehouseId}, quantity = {stockQuantity}", ref context);
                                         await _productService.InsertProductWarehouseInventoryAsync(new ProductWarehouseInventory()
                                         {
                                             ProductId = product.Id,
@@ -163,7 +163,7 @@ namespace MelveVo.Plugin.Misc.QuickBooksOnline.Services
                                 }
                                 else if (inventory.StockQuantity != stockQuantity)
                                 {
-                                    AddChange($"inventory for warehouse Id = {inventory.WarehouseId} - quantity {inventory.StockQuantity} > {stockQuantity}", ref context);
+                                    AppendChange($"inventory for warehouse Id = {inventory.WarehouseId} - quantity {inventory.StockQuantity} > {stockQuantity}", ref context);
                                     inventory.StockQuantity = stockQuantity;
                                     await _productService.UpdateProductWarehouseInventoryAsync(inventory);
                                 }
@@ -172,7 +172,7 @@ namespace MelveVo.Plugin.Misc.QuickBooksOnline.Services
                             {
                                 if (product.StockQuantity != stockQuantity)
                                 {
-                                    AddChange($"quantity - {product.StockQuantity} > {stockQuantity}", ref context);
+                                    AppendChange($"quantity - {product.StockQuantity} > {stockQuantity}", ref context);
                                     product.StockQuantity = stockQuantity;
                                     productUpdated = true;
                                 }
@@ -203,16 +203,16 @@ namespace MelveVo.Plugin.Misc.QuickBooksOnline.Services
 
                         if (productAttributeCombination == null) continue;
 
-                        context.changeHeader = $"PAC; SKU - {productAttributeCombination.Sku}, MPN - {productAttributeCombination.ManufacturerPartNumber}";
-                        context.debug.AppendLine(context.changeHeader);
+                        context.ChangeHeader = $"PAC; SKU - {productAttributeCombination.Sku}, MPN - {productAttributeCombination.ManufacturerPartNumber}";
+                        context.Debug.AppendLine(context.ChangeHeader);
                         var productAttributeCombinationUpdated = false;
 
                         if (settings.UploadPrice && item.UnitPriceSpecified)
                         {
-                            var price = FormPrice(item.UnitPrice, settings.PriceMarkup);
+                            var price = AddPercent(item.UnitPrice, settings.PriceMarkup);
                             if (productAttributeCombination.OverriddenPrice != price)
                             {
-                                AddChange($"price - {productAttributeCombination.OverriddenPrice} > {price} ({item.UnitPrice})", ref context);
+                                AppendChange($"price - {productAttributeCombination.OverriddenPrice} > {price} ({item.UnitPrice})", ref context);
                                 productAttributeCombination.OverriddenPrice = price;
                                 productAttributeCombinationUpdated = true;
                             }
@@ -222,7 +222,7 @@ namespace MelveVo.Plugin.Misc.QuickBooksOnline.Services
                             var stockQuantity = (int)item.QtyOnHand;
                             if (productAttributeCombination.StockQuantity != stockQuantity)
                             {
-                                AddChange($"inventory quantity - {productAttributeCombination.StockQuantity} > {item.QtyOnHand}", ref context);
+                                AppendChange($"inventory quantity - {productAttributeCombination.StockQuantity} > {item.QtyOnHand}", ref context);
                                 productAttributeCombination.StockQuantity = stockQuantity;
                                 productAttributeCombinationUpdated = true;
                             }
@@ -235,19 +235,19 @@ namespace MelveVo.Plugin.Misc.QuickBooksOnline.Services
             }
             catch (Exception exception)
             {
-                context.debug.AppendLine($"Upload stock to price ended with error - {exception.Message}");
+                context.Debug.AppendLine($"Upload stock to price ended with error - {exception.Message}");
                 success = false;
                 exceptionMessage = exception.Message;
-                exceptionDebug = exception is IdsException qboInvalidResponseException ? GetQBOInvalidResponse(qboInvalidResponseException) : exception.ToString();
+                exceptionDebug = exception is IdsException qboInvalidResponseException ? FormatIdsException(qboInvalidResponseException) : exception.ToString();
             }
 
-            if (_quickstartMode)
-                await LogInfoAsync(context.debug.ToString());
+            if (_showDebugInfo)
+                await LogMessageAsync(context.Debug.ToString());
 
             if (success)
-                await _quickBooksLogService.LogAsync(settings, store.Id, QuickBooksLogType.StockPrice, QuickBooksLogLevel.Information, $"{itemCount} items, {context.changedItems} records were updated", context.changes.Length > 0 ? context.changes.ToString() : null);
+                await _logService.LogAsync(settings, store.Id, QuickBooksLogType.StockPrice, QuickBooksLogLevel.Information, $"{itemCount} items, {context.ChangedItems} records were updated", context.Changes.Length > 0 ? context.Changes.ToString() : null);
             else
-                await _quickBooksLogService.LogAsync(settings, store.Id, QuickBooksLogType.StockPrice, QuickBooksLogLevel.Error, $"An error occurred: {exceptionMessage}", FormatQBOLogDetails(null, null, exceptionDebug + (context.changes.Length > 0 ? $"{Environment.NewLine}Attempted changes:{Environment.NewLine}" + context.changes?.ToString() : "")));
+                await _logService.LogAsync(settings, store.Id, QuickBooksLogType.StockPrice, QuickBooksLogLevel.Error, $"An error occurred: {exceptionMessage}", BuildLog(null, null, exceptionDebug + (context.Changes.Length > 0 ? $"{Environment.NewLine}Attempted changes:{Environment.NewLine}" + context.Changes?.ToString() : "")));
 
             return success;
         }

@@ -5,10 +5,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
-using MelveVo.Plugin.Misc.QuickBooksOnline.Core;
 using MelveVo.Plugin.Misc.QuickBooksOnline.Domain;
 using MelveVo.Plugin.Misc.QuickBooksOnline.Infrastructure.Cache;
-using MelveVo.Plugin.Misc.QuickBooksOnline.QueryFilter;
 using Intuit.Ipp.Core;
 using Intuit.Ipp.Data;
 using Intuit.Ipp.OAuth2PlatformClient;
@@ -22,13 +20,13 @@ namespace MelveVo.Plugin.Misc.QuickBooksOnline.Services;
 
 public partial class QuickBooksOnlineService : IQuickBooksOnlineService
 {
-	public async Task<QuickBooksToken> RefreshAccessTokenAsync(QuickBooksOnlineSettings quickBooksOnlineSettings, Store store)
+	public async Task<QuickBooksToken> GetAccessTokenAsync(QuickBooksOnlineSettings quickBooksOnlineSettings, Store store)
 	{
 		var quickBooksToken = new QuickBooksToken();
-		var oauthClient     = CreateOAuth2Client(quickBooksOnlineSettings, store);
+		var oauthClient     = GetOAuth2Client(quickBooksOnlineSettings, store);
 
 		var logDetailStringBuilder = new StringBuilder();
-		logDetailStringBuilder.AppendLine($"Refrehsing AccessToken for: {MaskToken(quickBooksOnlineSettings.RefreshAccessToken)}");
+		logDetailStringBuilder.AppendLine($"Refrehsing AccessToken for: {MaskSecret(quickBooksOnlineSettings.RefreshAccessToken)}");
 
 		try
 		{
@@ -50,7 +48,7 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
 		}
 		catch(Exception e)
 		{
-			if (LogEverything)
+			if (_showDebugInfo)
 			{
 				logDetailStringBuilder.AppendLine($"Exception {e.Message}");
 			}
@@ -58,16 +56,16 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
 			quickBooksToken.ErrorMessage = $"Could not refresh accessToken. Please check your settings. Detailed Error Message: {e.Message}";
 		}
 
-		if(LogEverything)
+		if(_showDebugInfo)
 		{
 			if(!string.IsNullOrWhiteSpace(quickBooksToken.AccessToken))
 			{
-				logDetailStringBuilder.AppendLine($"AccessToken aquired: {MaskToken(quickBooksToken.AccessToken)}");
+				logDetailStringBuilder.AppendLine($"AccessToken aquired: {MaskSecret(quickBooksToken.AccessToken)}");
 			}
 
 			if(!string.IsNullOrWhiteSpace(quickBooksToken.RefreshToken))
 			{
-				logDetailStringBuilder.AppendLine($"RefreshToken aquired:{MaskToken(quickBooksToken.RefreshToken)}");
+				logDetailStringBuilder.AppendLine($"RefreshToken aquired:{MaskSecret(quickBooksToken.RefreshToken)}");
 			}
 
 			if(!string.IsNullOrWhiteSpace(quickBooksToken.ErrorMessage))
@@ -75,7 +73,7 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
 				logDetailStringBuilder.AppendLine($"Aquiring Tokens failed:{quickBooksToken.ErrorMessage}");
 			}
 
-			await InsertDebugLogAsync(logDetailStringBuilder.ToString());
+			await LogMessageAsync(logDetailStringBuilder.ToString());
 		}
 
 		return quickBooksToken;
@@ -83,12 +81,12 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
 
 	public async Task<string> GetPaymentTypeNameAsync(Order order)
 	{
-		var paymentGateway = $"{QuickBooksOnlineDefaults.PaymentTypeSetting}{order.PaymentMethodSystemName}";
+		var paymentGateway = $"{QuickBooksOnlineDefaults.PAYMENT_METHODS}{order.PaymentMethodSystemName}";
 		var paymentTypeName = await _settingService.GetSettingByKeyAsync(paymentGateway, string.Empty, order.StoreId, true);
 
-		if (LogEverything)
+		if (_showDebugInfo)
 		{
-			await InsertDebugLogAsync($"GetPaymentTypeName for:{order.Id}, paymentMethod:{order.PaymentMethodSystemName}, paymentTsatus: {order.PaymentStatus}" +
+			await LogMessageAsync($"GetPaymentTypeName for:{order.Id}, paymentMethod:{order.PaymentMethodSystemName}, paymentTsatus: {order.PaymentStatus}" +
 				$", paymentTypeName: {paymentTypeName}, bankName: {order.CardType}");
 		}
 
@@ -97,12 +95,12 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
 
 	public async Task<string> GetPaymentGatewayMethodNameAsync(Order order)
 	{
-		var paymentGateway = $"{QuickBooksOnlineDefaults.PaymentGatewayMethodSetting}{order.PaymentMethodSystemName}";
+		var paymentGateway = $"{QuickBooksOnlineDefaults.PAYMENT_METHODS_DEPOSIT_TO_ACCOUNT}{order.PaymentMethodSystemName}";
 		var paymentGatewayName = await _settingService.GetSettingByKeyAsync(paymentGateway, string.Empty, order.StoreId, true);
 
-		if (LogEverything)
+		if (_showDebugInfo)
 		{
-			await InsertDebugLogAsync($"GetPaymentGatewayMethodName for:{order.Id}, paymentMethod:{order.PaymentMethodSystemName}, paymentTsatus: {order.PaymentStatus}" +
+			await LogMessageAsync($"GetPaymentGatewayMethodName for:{order.Id}, paymentMethod:{order.PaymentMethodSystemName}, paymentTsatus: {order.PaymentStatus}" +
 				$", paymentGatewayMethodName: {paymentGatewayName}, bankName: {order.CardType}");
 		}
 
@@ -112,13 +110,12 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
 	private async Task<string> GetAccountIdAsync(AccountTypeEnum accountType, ServiceContext serviceContext,
 			QuickBooksOnlineSettings quickBooksOnlineSettings, Store store)
 	{
-		CacheKey cacheKey = _staticCacheManager.PrepareKeyForDefaultCache(ModelCacheEventConsumer.QuickBooksAccountId_CacheKey, ResolveCompanyKey(quickBooksOnlineSettings), store.Id, accountType);
+		CacheKey cacheKey = _staticCacheManager.PrepareKeyForDefaultCache(ModelCacheEventConsumer.QuickBooksAccountId_CacheKey, BuildConnectionKey(quickBooksOnlineSettings), store.Id, accountType);
 
 		string accountId = await _staticCacheManager.GetAsync(cacheKey, async () =>
 		{
-			var querySvc = new QueryController<Account>(serviceContext);
-			var accountTypeFilter = new AccountTypeFilter(accountType);
-			IEnumerable<Account> accounts = querySvc.FilterBy(accountTypeFilter).ToList();
+			var querySvc = QueryAll<Account>(serviceContext, "SELECT * FROM Account");
+			IEnumerable<Account> accounts = querySvc.Where(a => a.AccountType == accountType).ToList();
 
 			//no account found
 			if(!accounts.Any())

@@ -48,7 +48,7 @@ namespace MelveVo.Plugin.Misc.QuickBooksOnline.Services
                 var customer = await _customerService.GetCustomerByIdAsync(order.CustomerId);
                 email = customer?.Email;
             }
-            if (_passedOnLogging)
+            if (_showDebugInfo)
                 await LogMessageAsync(string.Format("Use this email for QBO: {0}", email));
             if (string.IsNullOrWhiteSpace(email))
             {
@@ -58,18 +58,16 @@ namespace MelveVo.Plugin.Misc.QuickBooksOnline.Services
 
             var quickBooksCustomerCacheKey = _staticCacheManager.PrepareKeyForDefaultCache(
                 ModelCacheEventConsumer.QuickBooksCustomerId_CacheKey,
-                GetQuickBooksOnlineCacheKeyUsePattern(quickBooksOnlineSettings),
+                BuildConnectionKey(quickBooksOnlineSettings),
                 order.StoreId, order.CustomerId);
             quickBooksResponce.Id = await _staticCacheManager.GetAsync(quickBooksCustomerCacheKey, async () =>
             {
-                var quickBooksIntegrationService = await _quickBooksOnlineServiceManager
-                    .CreateOrUpdateCustomerInQboAsync(serviceContext, quickBooksOnlineSettings, billingAddress,
-                    shippingAddress, email, order.CustomerId);
-                quickBooksResponce.ErrorMessage = quickBooksIntegrationService.ErrorMessage;
-                return quickBooksIntegrationService.Id;
+                var quickBooksIntegrationService = await CreateCustomerAsync(quickBooksOnlineSettings, quickBooksResponce,
+                    email, order, billingAddress, shippingAddress, serviceContext);
+                return quickBooksIntegrationService;
             });
 
-            if (_passedOnLogging)
+            if (_showDebugInfo)
                 await LogMessageAsync($"Found Customer for email: {email} Id: {quickBooksResponce.Id}");
             if (string.IsNullOrWhiteSpace(quickBooksResponce.Id))
             {
@@ -93,19 +91,18 @@ namespace MelveVo.Plugin.Misc.QuickBooksOnline.Services
             QuickProduct quickProduct, QuickBooksOnlineSettings quickBooksOnlineSettings,
             Store store, int orderId)
         {
-            if (_passedOnLogging)
+            if (_showDebugInfo)
                 await LogMessageAsync($"Looking for product: {quickProduct.Id} ({quickProduct.Name})");
 
             var sku = !string.IsNullOrWhiteSpace(quickProduct.Sku) ? quickProduct.Sku : $"NopSku-{quickProduct.Id}";
 
             var quickBooksProductCacheKey = _staticCacheManager
                 .PrepareKeyForDefaultCache(ModelCacheEventConsumer.QuickBooksProductId_CacheKey,
-                GetQuickBooksOnlineCacheKeyUsePattern(quickBooksOnlineSettings),
+                BuildConnectionKey(quickBooksOnlineSettings),
                 store.Id, sku);
             var quickBooksProductResponce = await _staticCacheManager.GetAsync(quickBooksProductCacheKey, async () =>
             {
-                var quickBooksProductResponce = await _quickBooksOnlineServiceManager
-                    .CreateOrUpdateProductInQboAsync(serviceContext, quickProduct, quickBooksOnlineSettings, store, orderId);
+                var quickBooksProductResponce = await AddItemAsync(serviceContext, store, quickBooksOnlineSettings, orderId, quickProduct);
                 return quickBooksProductResponce;
             });
 
@@ -127,7 +124,7 @@ namespace MelveVo.Plugin.Misc.QuickBooksOnline.Services
         /// <param name="store"></param>
         /// <param name="code"></param>
         /// <returns>Return refresh token</returns>
-        public async Task<string> GetMemoryAccessToken(QuickBooksOnlineSettings quickBooksOnlineSettings,
+        public async Task<string> GetRefreshTokenAsync(QuickBooksOnlineSettings quickBooksOnlineSettings,
             Store store, string code)
         {
             var oauthClient = GetOAuth2Client(quickBooksOnlineSettings, store);
@@ -135,7 +132,7 @@ namespace MelveVo.Plugin.Misc.QuickBooksOnline.Services
             long refreshTokenExpiresIn = 0;
             var tokenResponse = await oauthClient.GetBearerTokenAsync(code);
 
-            if (_passedOnLogging)
+            if (_showDebugInfo)
             {
                 var combineCodeMessage = new StringBuilder();
                 combineCodeMessage.AppendLine($"SendTokenCode to QBO combineCode: {MaskSecret(code)}");
@@ -145,7 +142,7 @@ namespace MelveVo.Plugin.Misc.QuickBooksOnline.Services
             refreshtoken = tokenResponse.RefreshToken;
             refreshTokenExpiresIn = tokenResponse.RefreshTokenExpiresIn;
 
-            if (_passedOnLogging)
+            if (_showDebugInfo)
             {
                 var message = new StringBuilder();
                 message.AppendLine($"SendTokenCode to QBO combineCode: {MaskSecret(code)}");
@@ -156,23 +153,13 @@ namespace MelveVo.Plugin.Misc.QuickBooksOnline.Services
         }
 
         /// <summary>
-        /// Hide a secret value for logging
-        /// </summary>
-        /// <param name="value"></param>
-        /// <returns>Return masked value</returns>
-        private static string MaskSecret(string value)
-        {
-            return string.IsNullOrEmpty(value) ? string.Empty : "***";
-        }
-
-        /// <summary>
         /// Logging Message
         /// </summary>
         /// <param name="message"></param>
         private async Task LogMessageAsync(string message)
         {
-            if (_passedOnLogging)
-                await _logService.LogMessageAsync(message);
+            if (_showDebugInfo)
+                await (_zendatraLogger?.LogMessageAsync(message) ?? Task.CompletedTask);
         }
     }
 }

@@ -45,7 +45,7 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
         QuickBooksUploadResult result,
         QuickBooksOnlineSettings settings)
     {
-        var message = BuildUploadDocumentMessage(order, record);
+        var message = GetQboDocNumber(order, record);
 
         switch (record.PaymentStatus)
         {
@@ -65,7 +65,7 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
                     QuickBooksLogType.AutoUpload,
                     QuickBooksLogLevel.Information,
                     $"Payment created. PaymentId: {result.PaymentId}. Payment SalesDocumentId: {record.SalesDocumentId}. {message}",
-                    ToLogDetails(result.PaymentRequestJson, result.PaymentResponseJson, null),
+                    BuildLog(result.PaymentRequestJson, result.PaymentResponseJson, null),
                     orderId: record.OrderId);
                 break;
             case QuickBooksPaymentStatus.Failed:
@@ -76,7 +76,7 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
                     QuickBooksLogType.AutoUpload,
                     QuickBooksLogLevel.Error,
                     $"Payment SalesDocumentId: {record.SalesDocumentId}. {message} Payment Attempt {record.Attempts} of {Math.Max(1, settings.MaxUploadAttempts)} failed: {result.PaymentError}",
-                    ToLogDetails(result.PaymentRequestJson, result.PaymentResponseJson, result.PaymentErrorDetails),
+                    BuildLog(result.PaymentRequestJson, result.PaymentResponseJson, result.PaymentErrorDetails),
                     orderId: record.OrderId);
                 break;
         }
@@ -90,13 +90,13 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
     {
         var storeId = order.StoreId;
         var idAttributeName = documentType == QuickBooksDesctination.Invoice
-            ? AttributePrefix + "InvoiceId"
-            : AttributePrefix + "SalesReceiptId";
+            ? QuickBooksOnlineDefaults.OrderInvoiceIdAttribute
+            : QuickBooksOnlineDefaults.OrderSalesReceiptIdAttribute;
 
         await _genericAttributeService.SaveAttributeAsync(order, idAttributeName, documentId, storeId);
-        await _genericAttributeService.SaveAttributeAsync(order, AttributePrefix + "PaymentStatus", documentId, storeId);
-        await _genericAttributeService.SaveAttributeAsync(order, AttributePrefix + "PaymentDetails",
-            GetTaxSettingsKey(quickBooksOnlineSettings), storeId);
+        await _genericAttributeService.SaveAttributeAsync(order, QuickBooksOnlineDefaults.OrderSalesOrderIdAttribute, documentId, storeId);
+        await _genericAttributeService.SaveAttributeAsync(order, QuickBooksOnlineDefaults.OrderConnectionKeyAttribute,
+            BuildConnectionKey(quickBooksOnlineSettings), storeId);
     }
 
     private async Task EnsureTaxCachesAsync(
@@ -110,7 +110,7 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
         _indiaShippingTaxId = quickBooksOnlineSettings.ShippingTaxId ?? "";
         _indiaTaxExemptId = quickBooksOnlineSettings.TaxExemptId ?? "";
 
-        var settingsKey = GetTaxSettingsKey(quickBooksOnlineSettings);
+        var settingsKey = BuildConnectionKey(quickBooksOnlineSettings);
         if (!string.Equals(settingsKey, _indiaTaxCacheKey, StringComparison.OrdinalIgnoreCase))
         {
             _indiaTaxCodesCache = new List<TaxCode>();
@@ -118,7 +118,7 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
             _indiaTaxCacheKey = settingsKey;
         }
 
-        if (quickBooksOnlineSettings.CompanyType == QuickBooksCompanyType.Us)
+        if (quickBooksOnlineSettings.CompanyType == CompanyType.USA)
         {
             return;
         }
@@ -153,12 +153,12 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
         }
 
         var defaultTaxCode = _indiaTaxCodesCache.FirstOrDefault(t => t.Id == _indiaDefaultTaxId);
-        SetIndiaTaxRates(defaultTaxCode, _indiaTaxRatesCache, ref _taxIdsCache);
+        AddSubTypeTaxRateToTaxList(defaultTaxCode, _indiaTaxRatesCache, ref _taxIdsCache);
 
         var shippingTaxCode = _indiaTaxCodesCache.FirstOrDefault(t => t.Id == _indiaShippingTaxId);
-        SetIndiaTaxRates(shippingTaxCode, _indiaTaxRatesCache, ref _taxIdsCache);
+        AddSubTypeTaxRateToTaxList(shippingTaxCode, _indiaTaxRatesCache, ref _taxIdsCache);
 
         var exemptTaxCode = _indiaTaxCodesCache.FirstOrDefault(t => t.Id == _indiaTaxExemptId);
-        SetIndiaTaxRates(exemptTaxCode, _indiaTaxRatesCache, ref _taxRatesCache);
+        AddSubTypeTaxRateToTaxList(exemptTaxCode, _indiaTaxRatesCache, ref _taxRatesCache);
     }
 }

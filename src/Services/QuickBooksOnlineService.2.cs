@@ -27,7 +27,7 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
         if (!string.IsNullOrWhiteSpace(token.ErrorMessage))
         {
             await _logger.ErrorAsync(token.ErrorMessage);
-            await _quickBooksLogService.LogAsync(quickBooksOnlineSettings, store?.Id ?? 0, QuickBooksLogType.Connection, QuickBooksLogLevel.Error,
+            await _logService.LogAsync(quickBooksOnlineSettings, store?.Id ?? 0, QuickBooksLogType.Connection, QuickBooksLogLevel.Error,
                 $"GetAndSaveAccessTokenAsync for store '{store?.Name}' failed: {token.ErrorMessage}");
 
             return token;
@@ -36,7 +36,7 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
         if (string.IsNullOrWhiteSpace(token.AccessToken))
         {
             token.ErrorMessage = "Invalid token response.";
-            await _quickBooksLogService.LogAsync(quickBooksOnlineSettings, store?.Id ?? 0, QuickBooksLogType.Connection, QuickBooksLogLevel.Error,
+            await _logService.LogAsync(quickBooksOnlineSettings, store?.Id ?? 0, QuickBooksLogType.Connection, QuickBooksLogLevel.Error,
                 $"GetAndSaveAccessTokenAsync for store '{store?.Name}' failed: Invalid token response.");
 
             return token;
@@ -46,8 +46,8 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
         if (quickBooksOnlineSettings.RefreshAccessToken != token.RefreshToken && !string.IsNullOrWhiteSpace(token.RefreshToken))
         {
             quickBooksOnlineSettings.RefreshAccessToken = token.RefreshToken;
-            var storeId = string.IsNullOrWhiteSpace(await _settingService.GetSettingByKeyAsync<string>($"{nameof(QuickBooksOnlineSettings)}.{nameof(QuickBooksOnlineSettings.Enabled)}", string.Empty, store.Id, false)) ? 0 : store.Id;
-            await _quickBooksOnlineStateService.SetValueAsync($"{nameof(QuickBooksOnlineSettings)}.{nameof(quickBooksOnlineSettings.StoreTokens)}", token.RefreshToken ?? string.Empty, storeId);
+            var storeId = await _stateService.ValueExistsAsync(QuickBooksOnlineDefaults.StateRefreshAccessToken, store.Id) ? store.Id : 0;
+            await _stateService.SetValueAsync(QuickBooksOnlineDefaults.StateRefreshAccessToken, token.RefreshToken ?? string.Empty, storeId);
         }
 
         return token;
@@ -67,7 +67,7 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
     // Decides success/failure and marks a pending payment for the invoice of a paid order
     private static QuickBooksUploadResult PostProcessResult(QuickBooksUploadResult result, Order order, QuickBooksDesctination destination, string invoiceMessage, string deepLink)
     {
-        if (result.Outcome == QuickBooksUploadResult.UploadOutcome.Success && !string.IsNullOrWhiteSpace(result.Id))
+        if (result.Outcome == QuickBooksUploadResult.UploadOutcome.Uploaded && !string.IsNullOrWhiteSpace(result.Id))
         {
             if (destination == QuickBooksDesctination.Invoice && order.PaymentStatus == PaymentStatus.Paid && result.PaymentStatus == QuickBooksPaymentStatus.None)
                 result.PaymentStatus = QuickBooksPaymentStatus.Pending;
@@ -140,7 +140,7 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
         {
             case PaymentStatus.Pending:
             case PaymentStatus.Authorized:
-                return await _settingService.GetSettingByKeyAsync($"{nameof(QuickBooksOnlineSettings)}.{nameof(QuickBooksOnlineSettings.Enabled)}._{order.PaymentMethodSystemName}", false, storeId: order.StoreId, loadSharedValueIfNotFound: true);
+                return await _settingService.GetSettingByKeyAsync(QuickBooksOnlineDefaults.PAYMENT_METHODS_UPLOAD_UNPAID + order.PaymentMethodSystemName, false, storeId: order.StoreId, loadSharedValueIfNotFound: true);
         }
 
         return false;

@@ -137,7 +137,7 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
 
         if (documentType == QuickBooksDesctination.SalesReceipt)
         {
-            var foundReceipt = FindEntities<SalesReceipt>(serviceContext, "DocNumber ='" + replacedOrderNumber + "'")
+            var foundReceipt = QueryAll<SalesReceipt>(serviceContext, "SELECT * FROM SalesReceipt WHERE DocNumber ='" + replacedOrderNumber + "'")
                 .FirstOrDefault(
                     e => ((e.CustomerRef?.Value == customerId) || !string.IsNullOrEmpty(e.CustomerRef?.name))
                             && e.TotalAmt == orderTotal);
@@ -145,22 +145,22 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
                 return false;
             foundReceiptId = foundReceipt.Id;
             foundDocNumber = foundReceipt.DocNumber;
-            foundResponseJson = Serialize(foundReceipt, expandForClient: true);
+            foundResponseJson = ObjectToJson(foundReceipt, true);
         }
         else
         {
-            var foundInvoice = FindEntities<Invoice>(serviceContext, "DocNumber ='" + replacedOrderNumber + "'")
+            var foundInvoice = QueryAll<Invoice>(serviceContext, "SELECT * FROM Invoice WHERE DocNumber ='" + replacedOrderNumber + "'")
                 .FirstOrDefault(e => (e.CustomerRef?.Value == customerId) || !string.IsNullOrEmpty(e.CustomerRef?.name));
             if (foundInvoice is null)
                 return false;
             foundReceiptId = foundInvoice.Id;
             foundDocNumber = foundInvoice.DocNumber;
-            foundResponseJson = Serialize(foundInvoice, expandForClient: true);
+            foundResponseJson = ObjectToJson(foundInvoice, true);
             balance = foundInvoice.Balance;
         }
 
-        if (_enableVerboseLogging)
-            await LogAsync($"Order OK: Nop={order.Id} entity={documentType} id={foundReceiptId} docNo={foundDocNumber} balance={balance}");
+        if (_showDebugInfo)
+            await LogMessageAsync($"Order OK: Nop={order.Id} entity={documentType} id={foundReceiptId} docNo={foundDocNumber} balance={balance}");
 
         result.Outcome = QuickBooksUploadResult.UploadOutcome.AlreadyUploaded;
         result.Id = foundReceiptId;
@@ -168,19 +168,19 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
         result.DocNumber = !string.IsNullOrWhiteSpace(foundDocNumber) ? foundDocNumber : order.CustomOrderNumber;
         result.ResponseJson = foundResponseJson;
 
-        await SaveOrderSalesDocumentStateAsync(order, documentType, foundReceiptId, quickBooksOnlineSettings);
+        await SaveDocumentPaymentMetadataAsync(order, documentType, foundReceiptId, quickBooksOnlineSettings);
 
         if (documentType == QuickBooksDesctination.SalesReceipt)
         {
             // Sales receipts are transferred with their payment; marks order as transferred
-            await _genericAttributeService.SaveAttributeAsync(order, QuickBooksOnlineDefaults.OrderTransferredAttribute, QuickBooksOnlineDefaults.SalesOrderId, order.StoreId);
+            await _genericAttributeService.SaveAttributeAsync(order, QuickBooksOnlineDefaults.OrderPaymentIdAttribute, QuickBooksOnlineDefaults.SalesOrderId, order.StoreId);
             result.PaymentId = QuickBooksOnlineDefaults.SalesOrderId;
             result.PaymentStatus = QuickBooksPaymentStatus.None;
         }
         else if (order.PaymentStatus == Nop.Core.Domain.Payments.PaymentStatus.Paid && balance > 0)
         {
             // Paid order with an open invoice balance needs a payment
-            await RecordRefundAsync(result, serviceContext, order, customerId, foundReceiptId);
+            await UploadPaymentAndPersistAsync(serviceContext, order, customerId, foundReceiptId, result);
         }
 
         return true;

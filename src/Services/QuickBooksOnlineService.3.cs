@@ -68,7 +68,7 @@ namespace MelveVo.Plugin.Misc.QuickBooksOnline.Services
                     record,
                     order,
                     quickBooksOnlineSettings,
-                    BuildOrderSnapshot(record),
+                    ToOrderState(record),
                     "Existing QuickBooks marker linked.");
 
             if (order == null || order.Deleted)
@@ -82,7 +82,7 @@ namespace MelveVo.Plugin.Misc.QuickBooksOnline.Services
                 return await SkipRecordAsync(record, order, quickBooksOnlineSettings,
                     $"Skipping order {order.CustomOrderNumber} with payment status {order.PaymentStatus}.{(order.PaymentStatus is PaymentStatus.Pending or PaymentStatus.Authorized ? " It is waiting for paid or refunded status." : "")}");
 
-            var existingState = await TryGetExistingQuickBooksStateAsync(order);
+            var existingState = await GetQuickBooksOrderStateAsync(order);
             if (existingState.HasSalesDocument)
             {
                 existingState.DocNumber = order.CustomOrderNumber;
@@ -94,7 +94,7 @@ namespace MelveVo.Plugin.Misc.QuickBooksOnline.Services
             if (store == null)
                 return await FailUploadAsync(record, order, quickBooksOnlineSettings,
                     $"Order {order.Id} has invalid StoreId {order.StoreId}.",
-                    failedStep: QuickBooksLogType.OrderUpload,
+                    null, logType: QuickBooksLogType.OrderUpload,
                     retryable: false);
 
             if (!IsEnabledAndConfigured(quickBooksOnlineSettings))
@@ -106,29 +106,29 @@ namespace MelveVo.Plugin.Misc.QuickBooksOnline.Services
                 if (!string.IsNullOrWhiteSpace(token.ErrorMessage) || string.IsNullOrWhiteSpace(token.AccessToken))
                     return await FailUploadAsync(record, order, quickBooksOnlineSettings,
                         "Cannot get QuickBooks access token: " + (string.IsNullOrWhiteSpace(token.ErrorMessage) ? "token is empty" : token.ErrorMessage),
-                        failedStep: QuickBooksLogType.Connection,
+                        null, logType: QuickBooksLogType.Connection,
                         retryable: true);
 
-                serviceContext = CreateServiceContext(quickBooksOnlineSettings, token.AccessToken);
-                await UpdateStoreConnectionTimeAsync(quickBooksOnlineSettings, token.AccessToken, store.Id);
+                serviceContext = GetServiceContext(quickBooksOnlineSettings, token.AccessToken);
+                await EnsureTaxCachesAsync(quickBooksOnlineSettings, token.AccessToken, store.Id);
             }
 
             record.LastSource = source;
             var customer = await _customerService.GetCustomerByIdAsync(order.CustomerId);
-            var customerResponce = await CheckAndCreateCustomerAsync(order, serviceContext, quickBooksOnlineSettings);
+            var customerResponce = await CreateOrUpdateInQboAsync(serviceContext, order, quickBooksOnlineSettings);
             if (string.IsNullOrWhiteSpace(customerResponce.Id) || !string.IsNullOrWhiteSpace(customerResponce.ErrorMessage))
             {
-                if (_commandMode)
-                    await LogInfoAsync($"customer-diag order={order.Id}");
+                if (_showDebugInfo)
+                    await LogMessageAsync($"customer-diag order={order.Id}");
 
                 return await FailUploadAsync(record, order, quickBooksOnlineSettings,
                     "Cannot get QuickBooks customer: " + customerResponce.ErrorMessage,
-                    failedStep: QuickBooksLogType.Customer,
+                    null, logType: QuickBooksLogType.Customer,
                     retryable: true);
             }
 
-            var result = await CreateSalesDocumentAsync(order, quickBooksOnlineSettings, store, serviceContext,
-                customer, customerResponce.Id, retryCreate: record.Attempts > 0);
+            var result = await UploadOrderAsync(order, quickBooksOnlineSettings, serviceContext,
+                customerResponce.Id, customer, store, reconcileFirst: record.Attempts > 0);
 
             switch (result.Outcome)
             {
@@ -150,13 +150,13 @@ namespace MelveVo.Plugin.Misc.QuickBooksOnline.Services
                         },
                         "Duplicate QuickBooks document detected after retry. Existing document linked.",
                         result,
-                        BuildOperationJson(requestJson: null, responseJson: result.ResponseJson));
+                        BuildLog(null, result.ResponseJson));
                 case QuickBooksUploadResult.UploadOutcome.Skipped:
                     return await SkipRecordAsync(record, order, quickBooksOnlineSettings, result.ErrorMessage);
                 default:
                     return await FailUploadAsync(record, order, quickBooksOnlineSettings,
                         string.IsNullOrWhiteSpace(result.ErrorMessage) ? "Upload failed." : result.ErrorMessage,
-                        BuildOperationJson(result.RequestJson, result.ResponseJson, result.ErrorDetails),
+                        BuildLog(result.RequestJson, result.ResponseJson, result.ErrorDetails),
                         result.FailedStep,
                         result.Retryable,
                         result.Sku);
@@ -177,20 +177,20 @@ namespace MelveVo.Plugin.Misc.QuickBooksOnline.Services
             record.LastError = null;
             record.NextAttemptOnUtc = null;
 
-            AppendOperationLog(record, quickBooksOnlineSettings, result);
-            await _quickBooksOrderSyncService.UpdateAsync(record);
+            ApplyPaymentOutcome(record, quickBooksOnlineSettings, result);
+            await _orderSyncService.UpdateAsync(record);
 
-            var typeName = GetDocumentTypeName(result.DocumentType);
-            await _quickBooksLogService.LogAsync(
+            var typeName = GetQuickBooksEntityType(result.DocumentType);
+            await _logService.LogAsync(
                 quickBooksOnlineSettings,
                 order.StoreId,
                 QuickBooksLogType.OrderUpload,
                 QuickBooksLogLevel.Information,
-                $"Uploaded QuickBooks {GetDocumentFriendlyName(order, record)}: type={typeName}; id={result.Id}; docNumber={result.DocNumber}",
-                BuildOperationJson(result.RequestJson, result.ResponseJson),
+                $"Uploaded QuickBooks {GetQboDocNumber(order, record)}: type={typeName}; id={result.Id}; docNumber={result.DocNumber}",
+                BuildLog(result.RequestJson, result.ResponseJson),
                 order.Id);
 
-            await LinkPaymentAsync(record, order, quickBooksOnlineSettings, result);
+            await LogSalesDocumentUploadAsync(order, record, result, quickBooksOnlineSettings);
 
             var paymentSuffix = record.PaymentStatus == QuickBooksPaymentStatus.Created
                 ? $" Payment id: {record.PaymentId}"

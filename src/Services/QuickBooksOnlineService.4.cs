@@ -8,28 +8,26 @@ namespace MelveVo.Plugin.Misc.QuickBooksOnline.Services;
 
 public partial class QuickBooksOnlineService : IQuickBooksOnlineService
 {
-    private readonly IQuickBooksOrderSyncService _orderSyncService;
-    private readonly IQuickBooksLogService _logService;
 
     protected virtual async Task<QuickBooksUploadResult> LinkFromMarkersAsync(
         QuickBooksOrderSync record, Order order, QuickBooksOnlineSettings quickBooksOnlineSettings,
         QuickBooksOrderState state, string comment,
         QuickBooksUploadResult paymentResult = null, string details = null)
     {
-        var belongsToOtherConnection = state.BelongsToOtherConnection(GetActiveConnectionKey(quickBooksOnlineSettings));
-        MarkFromState(record, state, order);
+        var belongsToOtherConnection = state.BelongsToOtherConnection(BuildConnectionKey(quickBooksOnlineSettings));
+        ApplyOrderState(record, state, order);
         record.Attempts = 0;
         record.LastError = null;
         record.NextAttemptOnUtc = null;
         if (paymentResult != null && paymentResult.PaymentStatus != default)
-            ApplyPaymentState(record, quickBooksOnlineSettings, paymentResult);
+            ApplyPaymentOutcome(record, quickBooksOnlineSettings, paymentResult);
 
         if (belongsToOtherConnection)
             record.LastError = "Already uploaded via another QuickBooks connection (" + state.ConnectionKey + ").";
 
         await _orderSyncService.UpdateAsync(record);
 
-        var documentLabel = GetDocumentTypeLabel(record.SalesDocumentType);
+        var documentLabel = GetQuickBooksEntityType(record.SalesDocumentType);
         var result = new QuickBooksUploadResult
         {
             Outcome = QuickBooksUploadResult.UploadOutcome.AlreadyUploaded,
@@ -42,7 +40,7 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
         if (belongsToOtherConnection)
         {
             result.ErrorMessage =
-                $"Order {GetOrderLabel(order, record)} is already linked to another QuickBooks connection ({state.ConnectionKey}) as {documentLabel} {record.SalesDocumentId}.";
+                $"Order {GetQboDocNumber(order, record)} is already linked to another QuickBooks connection ({state.ConnectionKey}) as {documentLabel} {record.SalesDocumentId}.";
             await _logService.LogAsync(quickBooksOnlineSettings, record.StoreId, QuickBooksLogType.OrderUpload,
                 QuickBooksLogLevel.Error, result.ErrorMessage, details, orderId: record.OrderId);
         }
@@ -50,12 +48,12 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
         {
             await _logService.LogAsync(quickBooksOnlineSettings, record.StoreId, QuickBooksLogType.OrderUpload,
                 QuickBooksLogLevel.Information,
-                $"Order {GetOrderLabel(order, record)} already uploaded as {documentLabel} {record.SalesDocumentId} (DocNumber {record.DocNumber}): {comment}.",
+                $"Order {GetQboDocNumber(order, record)} already uploaded as {documentLabel} {record.SalesDocumentId} (DocNumber {record.DocNumber}): {comment}.",
                 details, orderId: record.OrderId);
         }
 
         if (paymentResult != null && paymentResult.PaymentStatus != default)
-            await FollowPaymentResultAsync(record, order, quickBooksOnlineSettings, paymentResult);
+            await LogSalesDocumentUploadAsync(order, record, paymentResult, quickBooksOnlineSettings);
 
         return result;
     }
@@ -68,7 +66,7 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
         record.NextAttemptOnUtc = null;
         await _orderSyncService.UpdateAsync(record);
         await _logService.LogAsync(quickBooksOnlineSettings, record.StoreId, QuickBooksLogType.OrderUpload,
-            QuickBooksLogLevel.Warning, "Order " + GetOrderLabel(order, record) + " skipped: " + reason, orderId: record.OrderId);
+            QuickBooksLogLevel.Warning, "Order " + GetQboDocNumber(order, record) + " skipped: " + reason, orderId: record.OrderId);
 
         return new QuickBooksUploadResult { Outcome = QuickBooksUploadResult.UploadOutcome.Skipped, ErrorMessage = reason };
     }
@@ -81,15 +79,15 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
             error = "AW25wayHPuJx5LW_TWG0wg";
 
         var maxAttempts = Math.Max(1, quickBooksOnlineSettings.MaxUploadAttempts);
-        var abandoned = ApplyRetryPolicy(record, quickBooksOnlineSettings, error, retryable);
-        record.Status = abandoned ? QuickBooksSyncStatus.Failed : QuickBooksSyncStatus.Retry;
+        var abandoned = ApplyDocumentFailure(record, quickBooksOnlineSettings, error, retryable);
+        record.Status = abandoned ? QuickBooksSyncStatus.Abandoned : QuickBooksSyncStatus.Failed;
         await _orderSyncService.UpdateAsync(record);
 
         await _logService.LogAsync(quickBooksOnlineSettings, record.StoreId, logType,
             QuickBooksLogLevel.Error,
-            $"Order {GetOrderLabel(order, record)} upload attempt {record.Attempts}/{maxAttempts} failed: {error}",
+            $"Order {GetQboDocNumber(order, record)} upload attempt {record.Attempts}/{maxAttempts} failed: {error}",
             details, orderId: record.OrderId, sku: sku);
-        await AccountOrderAsync(record.OrderId, $"Attempt {record.Attempts}/{maxAttempts} failed: {error}" +
+        await AddOrderNoteAsync(record.OrderId, $"Attempt {record.Attempts}/{maxAttempts} failed: {error}" +
             (abandoned ? " Abandoned." : $" Retry {record.NextAttemptOnUtc?.ToString("u")}."));
 
         return new QuickBooksUploadResult

@@ -54,7 +54,7 @@ namespace MelveVo.Plugin.Misc.QuickBooksOnline.Services
                 return result;
             }
 
-            order ??= await vd.GetOrderByIdAsync(record.OrderId);
+            order ??= await _orderService.GetOrderByIdAsync(record.OrderId);
             if (order == null || order.Deleted)
                 return await SkipPaymentAsync(record, order, quickBooksOnlineSettings, "The order is no longer available in nopCommerce.");
 
@@ -67,9 +67,9 @@ namespace MelveVo.Plugin.Misc.QuickBooksOnline.Services
                     $"Order #{order.CustomOrderNumber} is not marked as paid. Current nopCommerce payment status: {order.PaymentStatus}.");
             }
 
-            var existingMarker = await vg.GetAttributeAsync<string>(
+            var existingMarker = await _genericAttributeService.GetAttributeAsync<string>(
                 order,
-                QuickBooksOrderSyncService.PaymentGenericAttributeKey,
+                QuickBooksOnlineDefaults.OrderPaymentIdAttribute,
                 order.StoreId);
 
             if (!string.IsNullOrWhiteSpace(existingMarker))
@@ -79,14 +79,14 @@ namespace MelveVo.Plugin.Misc.QuickBooksOnline.Services
                 record.Attempts = 0;
                 record.LastError = null;
                 record.NextAttemptOnUtc = null;
-                await vu.UpdateAsync(record);
+                await _orderSyncService.UpdateAsync(record);
 
                 result.PaymentId = record.PaymentId;
                 result.PaymentStatus = record.PaymentStatus;
                 return result;
             }
 
-            store ??= await vo.GetStoreByIdAsync(order.StoreId);
+            store ??= await _storeService.GetStoreByIdAsync(order.StoreId);
             if (store == null)
                 return await FailPaymentAsync(record, order, quickBooksOnlineSettings, $"Order #{order.Id} refers to store {order.StoreId}, which no longer exists.", null, QuickBooksLogType.Payment, false);
 
@@ -112,14 +112,14 @@ namespace MelveVo.Plugin.Misc.QuickBooksOnline.Services
                 }
 
                 context = GetServiceContext(quickBooksOnlineSettings, token.AccessToken);
-                await EnsureCompanyInfoLoadedAsync(quickBooksOnlineSettings, token.AccessToken, store.Id);
+                await EnsureTaxCachesAsync(quickBooksOnlineSettings, token.AccessToken, store.Id);
             }
 
             record.LastSource = source;
-            if (wh)
-                await LogDebugAsync($"Creating QuickBooks payment for order #{order.Id}.");
+            if (_showDebugInfo)
+                await LogMessageAsync($"Creating QuickBooks payment for order #{order.Id}.");
 
-            var customer = await SetCustomerAsync(order, context, quickBooksOnlineSettings);
+            var customer = await CreateOrUpdateInQboAsync(context, order, quickBooksOnlineSettings);
             if (string.IsNullOrWhiteSpace(customer.Id) || !string.IsNullOrWhiteSpace(customer.ErrorMessage))
             {
                 return await FailPaymentAsync(record, order, quickBooksOnlineSettings,
@@ -127,7 +127,7 @@ namespace MelveVo.Plugin.Misc.QuickBooksOnline.Services
                     null, QuickBooksLogType.Customer, true);
             }
 
-            var payment = await CreatePaymentAsync(context, order, customer.Id, record.SalesDocumentId);
+            var payment = await ApiRequestJsonAsync(order, invoiceId: record.SalesDocumentId, customerId: customer.Id, serviceContext: context);
             switch (payment.PaymentStatus)
             {
                 case QuickBooksPaymentStatus.Created:
@@ -137,14 +137,14 @@ namespace MelveVo.Plugin.Misc.QuickBooksOnline.Services
                     record.Attempts = 0;
                     record.LastError = null;
                     record.NextAttemptOnUtc = null;
-                    await vu.UpdateAsync(record);
-                    await vv.LogAsync(
+                    await _orderSyncService.UpdateAsync(record);
+                    await _logService.LogAsync(
                         quickBooksOnlineSettings,
                         record.StoreId,
                         QuickBooksLogType.Payment,
                         QuickBooksLogLevel.Information,
-                        $"QuickBooks payment {payment.Id} created for invoice {record.SalesDocumentId} and order #{BuildNopOrderNumberMessage(order, record)}",
-                        StringifyDetails(payment.RequestJson, payment.ResponseJson, null),
+                        $"QuickBooks payment {payment.Id} created for invoice {record.SalesDocumentId} and order #{GetQboDocNumber(order, record)}",
+                        BuildLog(payment.RequestJson, payment.ResponseJson, null),
                         record.OrderId);
                     await AddOrderNoteAsync(record.OrderId,
                         $"QuickBooks payment {payment.Id} was uploaded for invoice {record.SalesDocumentId}.");
@@ -159,7 +159,7 @@ namespace MelveVo.Plugin.Misc.QuickBooksOnline.Services
                 default:
                     return await FailPaymentAsync(record, order, quickBooksOnlineSettings,
                         string.IsNullOrWhiteSpace(payment.ErrorMessage) ? "QuickBooks payment upload failed." : payment.ErrorMessage,
-                        StringifyDetails(payment.RequestJson, payment.ResponseJson, payment.ErrorDetails),
+                        BuildLog(payment.RequestJson, payment.ResponseJson, payment.ErrorDetails),
                         QuickBooksLogType.Payment,
                         retryable: true);
             }
@@ -171,14 +171,14 @@ namespace MelveVo.Plugin.Misc.QuickBooksOnline.Services
             record.Attempts = 0;
             record.LastError = CommonHelper.EnsureMaximumLength(reason, 4000, null);
             record.NextAttemptOnUtc = null;
-            await vu.UpdateAsync(record);
+            await _orderSyncService.UpdateAsync(record);
 
-            await vv.LogAsync(
+            await _logService.LogAsync(
                 quickBooksOnlineSettings,
                 record.StoreId,
                 QuickBooksLogType.Payment,
                 QuickBooksLogLevel.Warning,
-                $"Payment for order #{BuildNopOrderNumberMessage(order, record)} was skipped. Reason: {reason}",
+                $"Payment for order #{GetQboDocNumber(order, record)} was skipped. Reason: {reason}",
                 null,
                 record.OrderId);
 
@@ -200,17 +200,17 @@ namespace MelveVo.Plugin.Misc.QuickBooksOnline.Services
                 error = "QuickBooks payment upload failed.";
 
             var maxAttempts = Math.Max(1, quickBooksOnlineSettings.MaxUploadAttempts);
-            var abandoned = ScheduleRetry(record, quickBooksOnlineSettings, error, retryable);
+            var abandoned = ApplyDocumentFailure(record, quickBooksOnlineSettings, error, retryable);
             record.PaymentStatus = abandoned ? QuickBooksPaymentStatus.Abandoned : QuickBooksPaymentStatus.Failed;
 
-            await vu.UpdateAsync(record);
+            await _orderSyncService.UpdateAsync(record);
 
-            await vv.LogAsync(
+            await _logService.LogAsync(
                 quickBooksOnlineSettings,
                 record.StoreId,
                 logType,
                 QuickBooksLogLevel.Error,
-                $"QuickBooks payment upload for invoice {record.SalesDocumentId} and order #{BuildNopOrderNumberMessage(order, record)} failed. Attempt {record.Attempts} of {maxAttempts}: {error}",
+                $"QuickBooks payment upload for invoice {record.SalesDocumentId} and order #{GetQboDocNumber(order, record)} failed. Attempt {record.Attempts} of {maxAttempts}: {error}",
                 details,
                 record.OrderId);
 
@@ -248,8 +248,8 @@ namespace MelveVo.Plugin.Misc.QuickBooksOnline.Services
 
             var authorizeUrl = auth2Client.GetAuthorizationURL(list);
 
-            if (wh)
-                await LogDebugAsync($"Authorization URL generated. Length: {authorizeUrl?.Length ?? 0}.");
+            if (_showDebugInfo)
+                await LogMessageAsync($"Authorization URL generated. Length: {authorizeUrl?.Length ?? 0}.");
 
             return authorizeUrl;
         }

@@ -20,11 +20,11 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
 
     public virtual async Task<bool> TestAPIAsync(Store store)
     {
-        QuickBooksOnlineSettings quickBooksOnlineSettings = await _quickBooksOnlineStateService.LoadSettingsAsync(store.Id);
+        QuickBooksOnlineSettings quickBooksOnlineSettings = await _stateService.LoadSettingsAsync(store.Id);
         if (!IsEnabledAndConfigured(quickBooksOnlineSettings))
         {
             await _logger.ErrorAsync($"The plugin is not enabled. {store.Name}: ");
-            await _quickBooksLogService.LogAsync(quickBooksOnlineSettings, store.Id, QuickBooksLogType.Connection, QuickBooksLogLevel.Error, $"QuickBooksOnline: The plugin is not enabled. {store.Name}.");
+            await _logService.LogAsync(quickBooksOnlineSettings, store.Id, QuickBooksLogType.Connection, QuickBooksLogLevel.Error, $"QuickBooksOnline: The plugin is not enabled. {store.Name}.");
             return false;
         }
 
@@ -41,9 +41,9 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
             return false;
         }
 
-        if (_isDebug)
+        if (_showDebugInfo)
         {
-            await LogDebugAsync($"GetAccessTokenIdsAsync: quickBooksToken.AccessToken: {store.Id}");
+            await LogMessageAsync($"GetAccessTokenIdsAsync: quickBooksToken.AccessToken: {store.Id}");
         }
 
         try
@@ -53,29 +53,37 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
             QueryService<CompanyInfo> querySvc = new QueryService<CompanyInfo>(serviceContext);
 
             CompanyInfo companyInfo = querySvc.ExecuteIdsQuery("Select * From CompanyInfo", QueryOperationType.query).FirstOrDefault();
-            if (_isDebug)
+            if (_showDebugInfo)
             {
-                await LogDebugAsync($"CompanyInfo: {GetProperties(companyInfo, false)}");
+                await LogMessageAsync($"CompanyInfo: {ObjectToJson(companyInfo, false)}");
             }
 
             if (companyInfo == null)
             {
                 await _logger.ErrorAsync($"QuickBooksOnline: Connection Fail for storeId: {store.Id}. Check the plugin configuration.");
-                await _quickBooksLogService.LogAsync(quickBooksOnlineSettings, store.Id, QuickBooksLogType.Connection, QuickBooksLogLevel.Error, $"QuickBooksOnline: Connection Fail. Store: {store.Name}. Check the plugin configuration.");
+                await _logService.LogAsync(quickBooksOnlineSettings, store.Id, QuickBooksLogType.Connection, QuickBooksLogLevel.Error, $"QuickBooksOnline: Connection Fail. Store: {store.Name}. Check the plugin configuration.");
                 return false;
             }
 
-            await _quickBooksLogService.LogAsync(quickBooksOnlineSettings, store.Id, QuickBooksLogType.Connection, QuickBooksLogLevel.Information, $"Connected to Store['{store.Name}'], QuickBooksCompany['{companyInfo.CompanyName}'] - {GetLastSyncedInfo(quickBooksOnlineSettings)}");
+            await _logService.LogAsync(quickBooksOnlineSettings, store.Id, QuickBooksLogType.Connection, QuickBooksLogLevel.Information, $"Connected to Store['{store.Name}'], QuickBooksCompany['{companyInfo.CompanyName}'] - {GetLastSyncedInfo(quickBooksOnlineSettings)}");
         }
         catch (Exception exc)
         {
-            await LogDebugAsync($"QuickBooksOnline: Error - Connection Fail. {exc.Message}");
+            await LogMessageAsync($"QuickBooksOnline: Error - Connection Fail. {exc.Message}");
             await _logger.ErrorAsync($"QuickBooksOnline: Connection Fail for storeId: {store.Id}.", exc);
-            await _quickBooksLogService.LogAsync(quickBooksOnlineSettings, store.Id, QuickBooksLogType.Connection, QuickBooksLogLevel.Error, $"QuickBooksOnline: Connection Fail. Store: {store.Name}. {exc.Message}", exc is IdsException _exc ? GetIdsExceptionDetail(_exc) : exc.ToString());
+            await _logService.LogAsync(quickBooksOnlineSettings, store.Id, QuickBooksLogType.Connection, QuickBooksLogLevel.Error, $"QuickBooksOnline: Connection Fail. Store: {store.Name}. {exc.Message}", exc is IdsException _exc ? FormatIdsException(_exc) : exc.ToString());
             return false;
         }
 
         return true;
+    }
+
+    /// <summary>
+    /// Describes when orders were last synced (for the connection log line)
+    /// </summary>
+    private static string GetLastSyncedInfo(QuickBooksOnlineSettings settings)
+    {
+        return settings.LastUpdated == default ? "Last synced: never" : $"Last synced: {settings.LastUpdated:u}";
     }
 
     #endregion TestAPIAsync
@@ -87,19 +95,19 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
         string errorMessage = String.Empty;
         List<TaxCode> taxCodes = new List<TaxCode>();
 
-        if (_isDebug && enableDebug)
+        if (_showDebugInfo && enableDebug)
         {
-            await LogDebugAsync($"GetTaxIdsAsync: {String.Empty}");
+            await LogMessageAsync($"GetTaxIdsAsync: {String.Empty}");
         }
 
         ServiceContext serviceContext = GetServiceContext(quickBooksOnlineSettings, accessToken);
 
         try
         {
-            List<TaxCode> taxInfoIds = GetEntity<TaxCode>(serviceContext, "Select * From TaxCode MAXRESULTS 1000");
-            if (_isDebug && enableDebug)
+            List<TaxCode> taxInfoIds = QueryAll<TaxCode>(serviceContext, "Select * From TaxCode");
+            if (_showDebugInfo && enableDebug)
             {
-                await LogDebugAsync($"GetTaxIdsAsync Success {GetProperties(taxInfoIds, false)}");
+                await LogMessageAsync($"GetTaxIdsAsync Success {ObjectToJson(taxInfoIds, false)}");
             }
 
             if (taxInfoIds != null && taxInfoIds.Any())
@@ -109,9 +117,9 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
         }
         catch (Exception exc)
         {
-            if (_isDebug)
+            if (_showDebugInfo)
             {
-                await LogDebugAsync($"GetTaxIdsAsync Exception: {exc.Message}");
+                await LogMessageAsync($"GetTaxIdsAsync Exception: {exc.Message}");
             }
 
             await _logger.ErrorAsync($"QuickBooksOnline: Error - Get Tax Id Fails. {exc.Message}", exc);
@@ -130,19 +138,19 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
         string errorMessage = String.Empty;
         List<TaxRate> taxTaxRates = new List<TaxRate>();
 
-        if (_isDebug && enableDebug)
+        if (_showDebugInfo && enableDebug)
         {
-            await LogDebugAsync($"GetTaxRateByIdAsync: {String.Empty}");
+            await LogMessageAsync($"GetTaxRateByIdAsync: {String.Empty}");
         }
 
         ServiceContext serviceContext = GetServiceContext(quickBooksOnlineSettings, accessToken);
 
         try
         {
-            List<TaxRate> taxInfoIds = GetEntity<TaxRate>(serviceContext, "Select * From TaxRate");
-            if (_isDebug && enableDebug)
+            List<TaxRate> taxInfoIds = QueryAll<TaxRate>(serviceContext, "Select * From TaxRate");
+            if (_showDebugInfo && enableDebug)
             {
-                await LogDebugAsync($"GetTaxRateById Success {GetProperties(taxInfoIds, false)}");
+                await LogMessageAsync($"GetTaxRateById Success {ObjectToJson(taxInfoIds, false)}");
             }
 
             if (taxInfoIds != null && taxInfoIds.Any())
@@ -152,9 +160,9 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
         }
         catch (Exception exc)
         {
-            if (_isDebug)
+            if (_showDebugInfo)
             {
-                await LogDebugAsync($"GetTaxIdsAsync Exception: {exc.Message}");
+                await LogMessageAsync($"GetTaxIdsAsync Exception: {exc.Message}");
             }
 
             await _logger.ErrorAsync($"QuickBooksOnline: Error - GetTaxRateById Fails. {exc.Message}", exc);
@@ -172,26 +180,26 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
     {
         string errorMessage = String.Empty;
         List<Account> depositAccounts = new List<Account>();
-        if (_isDebug)
+        if (_showDebugInfo)
         {
-            await LogDebugAsync($"GetAccountIdsAsync");
+            await LogMessageAsync($"GetAccountIdsAsync");
         }
 
         ServiceContext serviceContext = GetServiceContext(quickBooksOnlineSettings, accessToken);
         try
         {
-            depositAccounts.AddRange(GetEntity<Account>(serviceContext, "Select * From Account Where Active = true and FullyQualifiedName = 'Sales'"));
-            depositAccounts.AddRange(GetEntity<Account>(serviceContext, "SELECT * FROM Account Where Active = true and AccountType  = Income ORDERBY Name MAX 1000"));
+            depositAccounts.AddRange(QueryAll<Account>(serviceContext, "Select * From Account Where Active = true and FullyQualifiedName = 'Sales'"));
+            depositAccounts.AddRange(QueryAll<Account>(serviceContext, "SELECT * FROM Account Where Active = true and AccountType  = Income ORDERBY Name"));
 
-            if (_isDebug)
+            if (_showDebugInfo)
             {
-                await LogDebugAsync($"GeEntityAsync allAccounts: {GetProperties(depositAccounts, false)}");
+                await LogMessageAsync($"GeEntityAsync allAccounts: {ObjectToJson(depositAccounts, false)}");
             }
 
             depositAccounts = depositAccounts.Where(a => (a.AccountType == AccountTypeEnum.Bank) || (a.AccountType == AccountTypeEnum.FixedAsset && a.AccountSubType == "SalesOfProductIncome")).ToList();
-            if (_isDebug)
+            if (_showDebugInfo)
             {
-                await LogDebugAsync($"GeEntityAsync depositAccounts: {GetProperties(depositAccounts, false)}");
+                await LogMessageAsync($"GeEntityAsync depositAccounts: {ObjectToJson(depositAccounts, false)}");
             }
 
             if (depositAccounts != null && depositAccounts.Any())
@@ -201,9 +209,9 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
         }
         catch (Exception exc)
         {
-            if (_isDebug)
+            if (_showDebugInfo)
             {
-                await LogDebugAsync($"GetAccountIdsAsync Exception: {exc.Message}");
+                await LogMessageAsync($"GetAccountIdsAsync Exception: {exc.Message}");
             }
 
             await _logger.ErrorAsync($"QuickBooksOnline: Error - Get Account Ids Fails. {exc.Message}", exc);
@@ -221,18 +229,18 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
         string errorMessage = String.Empty;
         List<PaymentMethod> paymentMethods = new List<PaymentMethod>();
         string searchTerm = $"Select * From PaymentMethod";
-        if (_isDebug)
+        if (_showDebugInfo)
         {
-            await LogDebugAsync($"GetPaymentMethodsAsync {searchTerm}");
+            await LogMessageAsync($"GetPaymentMethodsAsync {searchTerm}");
         }
 
         ServiceContext serviceContext = GetServiceContext(quickBooksOnlineSettings, accessToken);
         try
         {
-            paymentMethods = GetEntity<PaymentMethod>(serviceContext, searchTerm);
-            if (_isDebug)
+            paymentMethods = QueryAll<PaymentMethod>(serviceContext, searchTerm);
+            if (_showDebugInfo)
             {
-                await LogDebugAsync($"GeEntityAsync paymentMethods: {GetProperties(paymentMethods, false)}");
+                await LogMessageAsync($"GeEntityAsync paymentMethods: {ObjectToJson(paymentMethods, false)}");
             }
 
             if (paymentMethods != null && paymentMethods.Any())
@@ -242,9 +250,9 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
         }
         catch (Exception exc)
         {
-            if (_isDebug)
+            if (_showDebugInfo)
             {
-                await LogDebugAsync($"GetPaymentMethodsAsync XXXXXXXXXXXXXXXXXXXXXXXXXException: {exc.Message}");
+                await LogMessageAsync($"GetPaymentMethodsAsync XXXXXXXXXXXXXXXXXXXXXXXXXException: {exc.Message}");
             }
 
             await _logger.ErrorAsync($"QuickBooksOnline: Error - Get Payment Methods Fails. {exc.Message}", exc);

@@ -19,7 +19,7 @@ namespace MelveVo.Plugin.Misc.QuickBooksOnline.Services
 
         public virtual async Task<bool> UploadOrdersPerStoreAsync(Store store)
         {
-            var licenseError = await LicenseErrorAsync();
+            var licenseError = await GetLicenseStatusAsync();
             if (!string.IsNullOrEmpty(licenseError))
             {
                 await _logger.WarningAsync(licenseError);
@@ -34,7 +34,7 @@ namespace MelveVo.Plugin.Misc.QuickBooksOnline.Services
             QuickBooksUploadResult uploadResult = null;
             Exception failure = null;
 
-            var quickBooksOnlineSettings = await _quickBooksOnlineStateService.LoadSettingsAsync(store.Id);
+            var quickBooksOnlineSettings = await _stateService.LoadSettingsAsync(store.Id);
             if (!IsEnabledAndConfigured(quickBooksOnlineSettings))
                 return true;
 
@@ -55,8 +55,8 @@ namespace MelveVo.Plugin.Misc.QuickBooksOnline.Services
                         ? quickBooksOnlineSettings.LastUpdated
                         : searchLimitUtc;
 
-                    if (_debugEnabled)
-                        await DebugAsync($"AutomaticSearchStart, Store: {store.Id}, SinceUtc: {searchFromUtc:O}");
+                    if (_showDebugInfo)
+                        await LogMessageAsync($"AutomaticSearchStart, Store: {store.Id}, SinceUtc: {searchFromUtc:O}");
 
                     var paymentStatusIds = new List<int>
                     {
@@ -124,7 +124,7 @@ namespace MelveVo.Plugin.Misc.QuickBooksOnline.Services
                     return false;
 
                 var serviceContext = GetServiceContext(quickBooksOnlineSettings, accessToken.AccessToken);
-                await CreateQboMappingsAsync(quickBooksOnlineSettings, accessToken.AccessToken, store.Id);
+                await EnsureTaxCachesAsync(quickBooksOnlineSettings, accessToken.AccessToken, store.Id);
 
                 foreach (var record in dueRecords)
                 {
@@ -205,7 +205,7 @@ namespace MelveVo.Plugin.Misc.QuickBooksOnline.Services
         public virtual async Task<QuickBooksResponce> CreatetQuickBooksPaymentAsync(Order order, QuickBooksOnlineSettings quickBooksOnlineSettings, string invoiceId)
         {
             var quickBooksPaymentResponce = new QuickBooksResponce();
-            var licenseError = await LicenseErrorAsync();
+            var licenseError = await GetLicenseStatusAsync();
             if (!string.IsNullOrEmpty(licenseError))
             {
                 quickBooksPaymentResponce.ErrorMessage = licenseError;
@@ -231,11 +231,11 @@ namespace MelveVo.Plugin.Misc.QuickBooksOnline.Services
             if (order == null)
                 throw new ArgumentNullException(nameof(order));
 
-            var licenseError = await LicenseErrorAsync();
+            var licenseError = await GetLicenseStatusAsync();
             if (!string.IsNullOrEmpty(licenseError))
             {
                 await _logger.WarningAsync(licenseError);
-                var licenseBlockedResult = FailedResult(licenseError);
+                var licenseBlockedResult = Failure(licenseError);
                 licenseBlockedResult.Retryable = false;
                 return licenseBlockedResult;
             }
@@ -254,19 +254,19 @@ namespace MelveVo.Plugin.Misc.QuickBooksOnline.Services
         {
             var order = await _orderService.GetOrderByIdAsync(orderId);
             if (order == null || order.Deleted)
-                return (null, FailedResult($"No order with id {orderId} was found."));
+                return (null, Failure($"No order with id {orderId} was found."));
 
-            var settings = await _quickBooksOnlineStateService.LoadSettingsAsync(order.StoreId);
+            var settings = await _stateService.LoadSettingsAsync(order.StoreId);
             if (!IsEnabledAndConfigured(settings))
-                return (null, FailedResult("The plugin does not have all of its settings yet."));
+                return (null, Failure("The plugin does not have all of its settings yet."));
 
-            var licenseError = await LicenseErrorAsync();
+            var licenseError = await GetLicenseStatusAsync();
             if (!string.IsNullOrEmpty(licenseError))
-                return (null, FailedResult(licenseError));
+                return (null, Failure(licenseError));
 
             var uploadLock = GetUploadLock(order.StoreId);
             if (!await uploadLock.WaitAsync(QuickBooksOnlineDefaults.ManualRunWait))
-                return (null, FailedResult("The store's QuickBooks upload is busy. Try again in a moment."));
+                return (null, Failure("The store's QuickBooks upload is busy. Try again in a moment."));
 
             try
             {

@@ -15,29 +15,29 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
 {
     public virtual async Task<(QuickBooksOrderSync? Record, QuickBooksUploadResult Result)> CreatePaymentManuallyAsync(int orderId)
     {
-        Order order = await vd.GetOrderByIdAsync(orderId);
+        Order order = await _orderService.GetOrderByIdAsync(orderId);
         if (order == null || order.Deleted)
         {
             DefaultInterpolatedStringHandler handler = new DefaultInterpolatedStringHandler(25, 1);
             handler.AppendLiteral(b.a("", 58714));
             handler.AppendFormatted(orderId);
             handler.AppendLiteral(b.a("", 60404));
-            return ((QuickBooksOrderSync)null, i(handler.ToStringAndClear()));
+            return ((QuickBooksOrderSync)null, Failure(handler.ToStringAndClear()));
         }
-        QuickBooksOnlineSettings quickBooksOnlineSettings = await vw.LoadSettingsAsync(order.StoreId);
+        QuickBooksOnlineSettings quickBooksOnlineSettings = await _stateService.LoadSettingsAsync(order.StoreId);
         if (!IsEnabledAndConfigured(quickBooksOnlineSettings))
         {
-            return ((QuickBooksOrderSync)null, i(b.a("", 57837)));
+            return ((QuickBooksOrderSync)null, Failure(b.a("", 57837)));
         }
-        string licenseError = await j();
+        string licenseError = await GetLicenseStatusAsync();
         if (!string.IsNullOrEmpty(licenseError))
         {
-            return ((QuickBooksOrderSync)null, i(licenseError));
+            return ((QuickBooksOrderSync)null, Failure(licenseError));
         }
         SemaphoreSlim uploadLock = GetUploadLock(order.StoreId);
         if (!(await uploadLock.WaitAsync(QuickBooksOnlineDefaults.ManualRunWait)))
         {
-            return ((QuickBooksOrderSync)null, i(b.a("", 59903)));
+            return ((QuickBooksOrderSync)null, Failure(b.a("", 59903)));
         }
         try
         {
@@ -45,11 +45,11 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
             QuickBooksOrderSync syncRecord = orderState.SyncRecord;
             if (syncRecord == null || syncRecord.Status != QuickBooksSyncStatus.Uploaded || syncRecord.SalesDocumentType.GetValueOrDefault() != QuickBooksDesctination.Invoice)
             {
-                return (syncRecord, i(b.a("", 59522)));
+                return (syncRecord, Failure(b.a("", 59522)));
             }
             if (!string.IsNullOrWhiteSpace(syncRecord.PaymentId))
             {
-                return (syncRecord, i(b.a("", 57497) + syncRecord.PaymentId + b.a("", 59646)));
+                return (syncRecord, Failure(b.a("", 57497) + syncRecord.PaymentId + b.a("", 59646)));
             }
             if (syncRecord.PaymentStatus != QuickBooksPaymentStatus.Failed)
             {
@@ -77,7 +77,7 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
         }
         int queued = 0;
         Dictionary<int, QuickBooksOnlineSettings> settingsByStore = new Dictionary<int, QuickBooksOnlineSettings>();
-        foreach (Order order in await vd.GetOrdersByIdsAsync(ids))
+        foreach (Order order in await _orderService.GetOrdersByIdsAsync(ids))
         {
             if (order.Deleted || (order.OrderStatus == OrderStatus.Cancelled))
             {
@@ -89,7 +89,7 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
             }
             if (!settingsByStore.TryGetValue(order.StoreId, out QuickBooksOnlineSettings settings))
             {
-                settings = await vw.LoadSettingsAsync(order.StoreId);
+                settings = await _stateService.LoadSettingsAsync(order.StoreId);
                 settingsByStore[order.StoreId] = settings;
             }
             if (!IsEnabledAndConfigured(settings))
@@ -107,19 +107,19 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
                     syncRecord.LastError = null;
                     syncRecord.NextAttemptOnUtc = null;
                     syncRecord.LastSource = source;
-                    await vu.UpdateAsync(syncRecord);
+                    await _orderSyncService.UpdateAsync(syncRecord);
                     queued++;
                 }
                 continue;
             }
-            QuickBooksOrderSync quickBooksOrderSync = orderState.SyncRecord ?? await vu.GetOrCreateAsync(order, QuickBooksSyncStatus.Pending, source, null);
+            QuickBooksOrderSync quickBooksOrderSync = orderState.SyncRecord ?? await _orderSyncService.GetOrCreateAsync(order, QuickBooksSyncStatus.Pending, source, null);
             QuickBooksOrderSync quickBooksOrderSync2 = quickBooksOrderSync;
             quickBooksOrderSync2.Status = QuickBooksSyncStatus.Pending;
             quickBooksOrderSync2.Attempts = 0;
             quickBooksOrderSync2.LastError = null;
             quickBooksOrderSync2.NextAttemptOnUtc = null;
             quickBooksOrderSync2.LastSource = source;
-            await vu.UpdateAsync(quickBooksOrderSync2);
+            await _orderSyncService.UpdateAsync(quickBooksOrderSync2);
             queued++;
         }
         return (Queued: queued, Skipped: ids.Length - queued);
@@ -144,7 +144,7 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
                     syncRecord.LastError = null;
                     syncRecord.NextAttemptOnUtc = null;
                     syncRecord.LastSource = UploadSource.Event;
-                    await vu.UpdateAsync(syncRecord);
+                    await _orderSyncService.UpdateAsync(syncRecord);
                 }
                 return;
             }
@@ -162,7 +162,7 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
             }
             if (syncRecord == null)
             {
-                await vu.GetOrCreateAsync(order, QuickBooksSyncStatus.Pending, UploadSource.Event, null);
+                await _orderSyncService.GetOrCreateAsync(order, QuickBooksSyncStatus.Pending, UploadSource.Event, null);
             }
             else if (syncRecord.Status == QuickBooksSyncStatus.Skipped || syncRecord.Status == QuickBooksSyncStatus.Abandoned)
             {
@@ -171,7 +171,7 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
                 syncRecord.LastError = null;
                 syncRecord.NextAttemptOnUtc = null;
                 syncRecord.LastSource = UploadSource.Event;
-                await vu.UpdateAsync(syncRecord);
+                await _orderSyncService.UpdateAsync(syncRecord);
             }
         }
         catch (Exception ex)
@@ -181,23 +181,23 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
             handler.AppendFormatted(order.Id);
             handler.AppendLiteral(b.a("", 62419));
             handler.AppendFormatted(ex.Message);
-            await a(handler.ToStringAndClear());
+            await LogMessageAsync(handler.ToStringAndClear());
         }
     }
 
     public virtual async Task<QuickBooksRunResult> UploadOrdersAsync(int? storeId = null, bool waitForRun = false)
     {
         QuickBooksRunResult result = new QuickBooksRunResult();
-        string licenseError = await j();
+        string licenseError = await GetLicenseStatusAsync();
         if (!string.IsNullOrEmpty(licenseError))
         {
-            await vx.WarningAsync(licenseError, null, null);
+            await _logger.WarningAsync(licenseError, null, null);
             result.Errors.Add(licenseError);
             return result;
         }
         DateTime utcNow = DateTime.UtcNow;
         bool clean = true;
-        foreach (Store store in await vo.GetAllStoresAsync())
+        foreach (Store store in await _storeService.GetAllStoresAsync())
         {
             if (storeId.HasValue && store.Id != storeId.GetValueOrDefault())
             {
@@ -218,18 +218,18 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
                 errorHandler.AppendLiteral(b.a("", 63416));
                 errorHandler.AppendFormatted(store.Name);
                 errorHandler.AppendLiteral(b.a("", 61883));
-                await vx.ErrorAsync(errorHandler.ToStringAndClear(), exc, null);
-                QuickBooksOnlineSettings quickBooksOnlineSettings = await vw.LoadSettingsAsync(store.Id);
+                await _logger.ErrorAsync(errorHandler.ToStringAndClear(), exc, null);
+                QuickBooksOnlineSettings quickBooksOnlineSettings = await _stateService.LoadSettingsAsync(store.Id);
                 DefaultInterpolatedStringHandler handler = new DefaultInterpolatedStringHandler(31, 2);
                 handler.AppendLiteral(b.a("", 63356));
                 handler.AppendFormatted(store.Name);
                 handler.AppendLiteral(b.a("", 62604));
                 handler.AppendFormatted(exc.Message);
-                await vv.LogAsync(quickBooksOnlineSettings, store.Id, QuickBooksLogType.Connection, QuickBooksLogLevel.Error, handler.ToStringAndClear(), exc.ToString(), 0, null);
+                await _logService.LogAsync(quickBooksOnlineSettings, store.Id, QuickBooksLogType.Connection, QuickBooksLogLevel.Error, handler.ToStringAndClear(), exc.ToString(), 0, null);
             }
-            if (wh)
+            if (_showDebugInfo)
             {
-                await a(string.Format(b.a("", 57861), store.Name, resultPerStore));
+                await LogMessageAsync(string.Format(b.a("", 57861), store.Name, resultPerStore));
             }
             if (!resultPerStore)
             {
@@ -238,7 +238,7 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
         }
         if (clean && !storeId.HasValue)
         {
-            await vw.SetValueAsync(b.a("", 58831), utcNow, 0);
+            await _stateService.SetValueAsync(b.a("", 58831), utcNow, 0);
         }
         return result;
     }

@@ -47,10 +47,10 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
 
         foreach (var store in stores)
         {
-            var settings = await _quickBooksOnlineStateService.LoadSettingsAsync(store.Id);
+            var settings = await _stateService.LoadSettingsAsync(store.Id);
             if (IsEnabledAndConfigured(settings))
             {
-                var key = GetConnectionFingerprint(settings);
+                var key = BuildConnectionKey(settings);
                 if (!connectionGroups.Any(g => g.ConnectionKey == key))
                     connectionGroups.Add((key, store));
             }
@@ -60,18 +60,18 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
         if (connectionGroups.Count > 1)
         {
             var winner = connectionGroups[0];
-            var winnerSettings = await _quickBooksOnlineStateService.LoadSettingsAsync(0);
-            await _quickBooksLogService.LogAsync(
-                context: winnerSettings, storeId: 0,
-                type: QuickBooksLogType.StockDownloadConfig,
-                level: QuickBooksLogLevel.Warning,
-                message: $"⚠ {connectionGroups.Count} stores share the same QuickBooks connection — " +
+            var winnerSettings = await _stateService.LoadSettingsAsync(0);
+            await _logService.LogAsync(
+                winnerSettings, 0,
+                QuickBooksLogType.StockDownloadConfig,
+                QuickBooksLogLevel.Warning,
+                $"⚠ {connectionGroups.Count} stores share the same QuickBooks connection — " +
                          $"stock quantities will overwrite across stores. " +
                          $"Only store ID {winner.Store.Id} ({winner.Store.Name}) will download stock." +
                          " The other stores are skipped.",
-                fullMessage: null,
-                relatedEntityId: 0,
-                relatedEntityType: null);
+                null,
+                0,
+                null);
             connectionGroups = [winner];
         }
 
@@ -81,7 +81,7 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
             var resultPerStore = false;
             try
             {
-                resultPerStore = await DownloadStockQuantitiesPerStoreAsync(store);
+                resultPerStore = await UploadStockPriceAsync(store);
             }
             catch (System.Exception exc)
             {
@@ -91,8 +91,8 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
                     exc, null);
             }
 
-            if (_debugTax)
-                await this.SendActivityDebugEmail($"Store '{store.Name}' download result: {resultPerStore}");
+            if (_showDebugInfo)
+                await this.LogMessageAsync($"Store '{store.Name}' download result: {resultPerStore}");
         }
     }
 
@@ -104,6 +104,11 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
     /// Registry of semaphores keyed by ID.
     /// </summary>
     private static readonly ConcurrentDictionary<int, SemaphoreSlim> _pushMutexes = new();
+
+    /// <summary>
+    /// Configured tax code ids matched by the predicates below (not set by the current code).
+    /// </summary>
+    private string _taxCode_AK, _taxCode_GST, _taxCode_HST;
 
     /// <summary>
     /// Debug and change report state used while comparing tax data.

@@ -63,17 +63,17 @@ namespace MelveVo.Plugin.Misc.QuickBooksOnline.Services
         private readonly IQuickBooksLogService _logService;
         private readonly IQuickBooksOnlineStateService _stateService;
         private readonly ILogger _logger;
-        private IList<TaxRate> _allTaxRates;
-        private IList<TaxRate> _filteredTaxRates;
+        private IList<TaxRate> _taxIdsCache;
+        private IList<TaxRate> _taxRatesCache;
         private readonly TestDataPlugin _testdData;
         private bool _showDebugInfo;
         private readonly ZENDATRALogger _zendatraLogger;
-        private string _cachedValue1 = "";
-        private string _cachedValue2 = "";
-        private string _cachedValue3 = "";
-        private IList<TaxCode> _taxCodes = new List<TaxCode>();
-        private IList<TaxRate> _taxRates = new List<TaxRate>();
-        private string _cachedValue4 = "";
+        private string _indiaDefaultTaxId = "";
+        private string _indiaShippingTaxId = "";
+        private string _indiaTaxExemptId = "";
+        private IList<TaxCode> _indiaTaxCodesCache = new List<TaxCode>();
+        private IList<TaxRate> _indiaTaxRatesCache = new List<TaxRate>();
+        private string _indiaTaxCacheKey = "";
 
         #endregion
 
@@ -127,8 +127,8 @@ namespace MelveVo.Plugin.Misc.QuickBooksOnline.Services
             _logService = logService;
             _stateService = stateService;
             _logger = logger;
-            _allTaxRates = new List<TaxRate>();
-            _filteredTaxRates = new List<TaxRate>();
+            _taxIdsCache = new List<TaxRate>();
+            _taxRatesCache = new List<TaxRate>();
             _testdData = testdData;
             _showDebugInfo = quickBooksOnlineSettings.showDebugInfo;
             _zendatraLogger = zendatraLogger;
@@ -224,7 +224,7 @@ namespace MelveVo.Plugin.Misc.QuickBooksOnline.Services
         /// <returns>Semaphore shared by all uploads for that store</returns>
         protected static SemaphoreSlim GetUploadLock(int storeId)
         {
-            return wj.GetOrAdd(storeId, _ => new SemaphoreSlim(1, 1));
+            return _pushMutexes.GetOrAdd(storeId, _ => new SemaphoreSlim(1, 1));
         }
 
         /// <summary>
@@ -317,10 +317,10 @@ namespace MelveVo.Plugin.Misc.QuickBooksOnline.Services
                 return filteredTaxRates;
             }
 
-            TaxCode taxCode = _taxCodes.FirstOrDefault(t => t.Id == taxCodeId);
+            TaxCode taxCode = _indiaTaxCodesCache.FirstOrDefault(t => t.Id == taxCodeId);
 
             // Add the main tax rates
-            AddSubTypeTaxRateToTaxList(taxCode, _taxRates, ref filteredTaxRates);
+            AddSubTypeTaxRateToTaxList(taxCode, _indiaTaxRatesCache, ref filteredTaxRates);
 
             return filteredTaxRates;
         }
@@ -467,7 +467,7 @@ namespace MelveVo.Plugin.Misc.QuickBooksOnline.Services
                 return ToOrderState(syncRecord);
             }
 
-            QuickBooksOrderState state = await ReadOrderStateFromQuickBooksAsync(order);
+            QuickBooksOrderState state = await GetQuickBooksOrderStateAsync(order);
             state.SyncRecord = syncRecord;
             if (!state.HasSalesDocument)
             {

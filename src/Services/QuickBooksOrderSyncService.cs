@@ -320,7 +320,11 @@ public class QuickBooksOrderSyncService : IQuickBooksOrderSyncService
 
             var markers = (await _genericAttributeRepository.Table
                 .Where(attribute => attribute.KeyGroup == keyGroup && orderIds.Contains(attribute.EntityId)
-                                    && (attribute.Key == canonicalKey || attribute.Key.StartsWith(markerPrefix)))
+                                    && (attribute.Key == canonicalKey || attribute.Key == QuickBooksOnlineDefaults.OrderInvoiceIdAttribute
+                                        || attribute.Key == QuickBooksOnlineDefaults.OrderSalesReceiptIdAttribute
+                                        || attribute.Key == QuickBooksOnlineDefaults.OrderPaymentIdAttribute
+                                        || attribute.Key == QuickBooksOnlineDefaults.OrderConnectionKeyAttribute
+                                        || attribute.Key.StartsWith(markerPrefix)))
                 .ToListAsync())
                 .ToLookup(attribute => attribute.EntityId);
 

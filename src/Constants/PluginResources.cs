@@ -1,0 +1,7 @@
+namespace MelveVo.Plugin.Misc.QuickBooksOnline.Constants;
+
+/// <summary>Fixed display texts.</summary>
+public static class PluginResources
+{
+    public const string NotActive = " (not active)";
+}
