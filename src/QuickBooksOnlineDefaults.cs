@@ -156,7 +156,7 @@ namespace MelveVo.Plugin.Misc.QuickBooksOnline
         public const string ProcessQueueTaskName = TaskName;
         public const string PurgeIntegrationsTask = PriceQuantityTaskType;
         public const string PurgeIntegrationsTaskName = PriceQuantityTaskName;
-        public const string SCHEDULE_TASK_TYPE = PriceQuantityTaskType;
+        public const string SCHEDULE_TASK_TYPE = TaskType;
 
         /// <summary>State names.</summary>
         public const string SETTING_REFRESH_ACCESS_TOKEN = StateRefreshAccessToken;

@@ -1,7 +1,10 @@
 // Stand-in for nopCommerce's web host (Nop.Web): does for the plugin what nopCommerce does (services, install, routes, schedule tasks, a few admin pages), and no more.
+using Microsoft.AspNetCore.Mvc.ApplicationParts;
 using Microsoft.Extensions.FileProviders;
 using Nop.Core.Infrastructure;
+using Nop.Data;
 using Nop.Services.Plugins;
+using Nop.Web.Framework;
 using Nop.Web.Framework.Infrastructure;
 using Nop.Web.Framework.Mvc.Routing;
 using Nop.Web.Host;
@@ -9,9 +12,9 @@ using Nop.Web.Host;
 var builder = WebApplication.CreateBuilder(args);
 var configuration = builder.Configuration;
 
-var databasePath = Path.Combine(builder.Environment.ContentRootPath, configuration["Host:DatabasePath"] ?? "App_Data/nop.db");
-Directory.CreateDirectory(Path.GetDirectoryName(databasePath)!);
-builder.Services.AddNopStandIn($"Data Source={databasePath}", builder.Environment.ContentRootPath);
+//the database path is read when first used, so that configuration added later (tests) applies
+builder.Services.AddNopStandIn(ConnectionString(configuration, builder.Environment), builder.Environment.ContentRootPath);
+builder.Services.AddSingleton(provider => new NopDataProvider(ConnectionString(provider.GetRequiredService<IConfiguration>(), builder.Environment, true)));
 
 //plugins: found by their plugin.json under Plugins/ in the output folder
 var pluginHost = new PluginHost(AppContext.BaseDirectory);
@@ -19,29 +22,28 @@ builder.Services.AddSingleton(pluginHost);
 var mvc = builder.Services.AddControllersWithViews()
     .AddRazorRuntimeCompilation(options => options.FileProviders.Add(new PhysicalFileProvider(AppContext.BaseDirectory)))
     .AddJsonOptions(options => options.JsonSerializerOptions.PropertyNamingPolicy = null);
-var startups = new List<INopStartup>();
 foreach (var plugin in pluginHost.Plugins)
 {
+    //controllers and view components (application part), settings, consumers, mapper profiles
     mvc.ConfigureApplicationPartManager(manager =>
     {
-        if (!manager.ApplicationParts.Any(part => part is Microsoft.AspNetCore.Mvc.ApplicationParts.AssemblyPart assemblyPart && assemblyPart.Assembly == plugin.Assembly))
-            manager.ApplicationParts.Add(new Microsoft.AspNetCore.Mvc.ApplicationParts.AssemblyPart(plugin.Assembly));
+        if (!manager.ApplicationParts.Any(part => part is AssemblyPart assemblyPart && assemblyPart.Assembly == plugin.Assembly))
+            manager.ApplicationParts.Add(new AssemblyPart(plugin.Assembly));
     });
     builder.Services.AddNopTypesFrom(plugin.Assembly);
 }
-startups.AddRange(pluginHost.FindClasses<INopStartup>().Select(type => (INopStartup)Activator.CreateInstance(type)).OrderBy(startup => startup.Order));
+var startups = pluginHost.FindClasses<INopStartup>().Select(type => (INopStartup)Activator.CreateInstance(type)).OrderBy(startup => startup.Order).ToList();
 foreach (var startup in startups)
     startup.ConfigureServices(builder.Services, configuration);
 
-if (configuration.GetValue("Host:SchedulerEnabled", true))
-    builder.Services.AddHostedService<ScheduleTaskHostedService>();
+builder.Services.AddHostedService<ScheduleTaskHostedService>();
 
 var app = builder.Build();
 EngineContext.Create(app.Services);
 
 //the payment methods the host offers, and the plugins
 var pluginsInfo = app.Services.GetRequiredService<PluginsInfo>();
-foreach (var paymentMethod in configuration.GetSection("Host:PaymentMethods").GetChildren())
+foreach (var paymentMethod in app.Configuration.GetSection("Host:PaymentMethods").GetChildren())
 {
     pluginsInfo.PluginDescriptors.Add(new PluginDescriptor
     {
@@ -58,9 +60,9 @@ foreach (var plugin in pluginHost.Plugins)
 using (var scope = app.Services.CreateScope())
 using (EngineContext.Current.UseScope(scope.ServiceProvider))
 {
-    await HostDatabase.EnsureCreatedAsync(scope.ServiceProvider, configuration["Host:StoreUrl"] ?? "http://localhost:5000/");
-    if (!string.IsNullOrEmpty(configuration["seed"]))
-        await HostDatabase.SeedAsync(scope.ServiceProvider, configuration["seed"]);
+    await HostDatabase.EnsureCreatedAsync(scope.ServiceProvider, app.Configuration["Host:StoreUrl"] ?? "http://localhost:5000/");
+    if (!string.IsNullOrEmpty(app.Configuration["seed"]))
+        await HostDatabase.SeedAsync(scope.ServiceProvider, app.Configuration["seed"]);
     await pluginHost.StartAsync(scope.ServiceProvider);
 }
 
@@ -72,10 +74,18 @@ app.MapControllerRoute("areaRoute", "{area:exists}/{controller}/{action}/{id?}")
 foreach (var routeProvider in pluginHost.FindClasses<IRouteProvider>()
     .Select(type => (IRouteProvider)Activator.CreateInstance(type)).OrderByDescending(provider => provider.Priority))
     routeProvider.RegisterRoutes(app);
-app.MapControllerRoute("default", "{controller=Plugin}/{action=List}/{id?}");
+app.MapControllerRoute("default", "{controller=Plugin}/{action=List}/{id?}", new { area = AreaNames.ADMIN });
 
 app.Run();
 
 public partial class Program
 {
+    /// <summary>SQLite connection string for Host:DatabasePath (relative to the content root); creates its folder on request.</summary>
+    private static string ConnectionString(IConfiguration configuration, IWebHostEnvironment environment, bool createFolder = false)
+    {
+        var path = Path.Combine(environment.ContentRootPath, configuration["Host:DatabasePath"] ?? "App_Data/nop.db");
+        if (createFolder)
+            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        return $"Data Source={path}";
+    }
 }

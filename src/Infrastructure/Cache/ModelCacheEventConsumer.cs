@@ -1,12 +1,20 @@
+using MelveVo.Plugin.Misc.QuickBooksOnline.Domain;
 using Nop.Core.Caching;
+using Nop.Core.Events;
+using Nop.Services.Events;
 
 namespace MelveVo.Plugin.Misc.QuickBooksOnline.Infrastructure.Cache;
 
 /// <summary>
-/// The plugin's cache keys, all under <see cref="QuickBooksOnlineDefaults.PREFIX_PRIMARY_KEY"/>.
+/// The plugin's cache keys (all under <see cref="QuickBooksOnlineDefaults.PREFIX_PRIMARY_KEY"/>); drops the tax mapping cache when a mapping changes.
 /// </summary>
-public static class ModelCacheEventConsumer
+public class ModelCacheEventConsumer :
+    IConsumer<EntityInsertedEvent<AdvancedTaxMapping>>,
+    IConsumer<EntityUpdatedEvent<AdvancedTaxMapping>>,
+    IConsumer<EntityDeletedEvent<AdvancedTaxMapping>>
 {
+    #region Cache keys
+
     public const string AdvancedTaxMappingPrefix = QuickBooksOnlineDefaults.PREFIX_PRIMARY_KEY + "advancedtaxmapping.";
 
     public static CacheKey AdvancedTaxMappingAll_CacheKey => new(AdvancedTaxMappingPrefix + "all", AdvancedTaxMappingPrefix);
@@ -19,4 +27,32 @@ public static class ModelCacheEventConsumer
 
     /// <remarks>{0}: company key, {1}: store id, {2}: sku</remarks>
     public static CacheKey QuickBooksProductId_CacheKey => new(QuickBooksOnlineDefaults.PREFIX_PRIMARY_KEY + "productid.{0}-{1}-{2}", QuickBooksOnlineDefaults.PREFIX_PRIMARY_KEY);
+
+    #endregion
+
+    private readonly IStaticCacheManager _staticCacheManager;
+
+    public ModelCacheEventConsumer(IStaticCacheManager staticCacheManager)
+    {
+        _staticCacheManager = staticCacheManager;
+    }
+
+    #region Methods
+
+    public async Task HandleEventAsync(EntityInsertedEvent<AdvancedTaxMapping> eventMessage)
+    {
+        await _staticCacheManager.RemoveByPrefixAsync(AdvancedTaxMappingPrefix);
+    }
+
+    public async Task HandleEventAsync(EntityUpdatedEvent<AdvancedTaxMapping> eventMessage)
+    {
+        await _staticCacheManager.RemoveByPrefixAsync(AdvancedTaxMappingPrefix);
+    }
+
+    public async Task HandleEventAsync(EntityDeletedEvent<AdvancedTaxMapping> eventMessage)
+    {
+        await _staticCacheManager.RemoveByPrefixAsync(AdvancedTaxMappingPrefix);
+    }
+
+    #endregion
 }

@@ -5,9 +5,11 @@ using Nop.Core.Events;
 using Nop.Services.Common;
 using Nop.Services.Customers;
 using Nop.Web.Areas.Admin.Models.Common;
+using Nop.Web.Framework;
 
 namespace Nop.Web.Host.Controllers;
 
+[Area(AreaNames.ADMIN)]
 [AutoValidateAntiforgeryToken]
 public class CommonController : Controller
 {

@@ -7,9 +7,11 @@ using Nop.Data;
 using Nop.Services.Messages;
 using Nop.Services.Orders;
 using Nop.Web.Areas.Admin.Models.Orders;
+using Nop.Web.Framework;
 
 namespace Nop.Web.Host.Controllers;
 
+[Area(AreaNames.ADMIN)]
 [AutoValidateAntiforgeryToken]
 public class OrderController : Controller
 {
@@ -56,7 +58,7 @@ public class OrderController : Controller
         {
             order.PaymentStatus = PaymentStatus.Paid;
             order.PaidDateUtc = DateTime.UtcNow;
-            await _orderRepository.UpdateAsync(order);
+            await _orderService.UpdateOrderAsync(order);
             await _eventPublisher.PublishAsync(new OrderPaidEvent(order));
             _notificationService.SuccessNotification("The order has been marked as paid.");
         }

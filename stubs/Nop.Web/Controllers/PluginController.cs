@@ -1,9 +1,11 @@
 // Stand-in for nopCommerce's admin plugin list (Nop.Web.Areas.Admin.Controllers.PluginController): install, uninstall, configure link.
 using Microsoft.AspNetCore.Mvc;
 using Nop.Services.Messages;
+using Nop.Web.Framework;
 
 namespace Nop.Web.Host.Controllers;
 
+[Area(AreaNames.ADMIN)]
 [AutoValidateAntiforgeryToken]
 public class PluginController : Controller
 {

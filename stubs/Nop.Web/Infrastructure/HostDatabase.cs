@@ -25,11 +25,11 @@ public static class HostDatabase
         ["Admin.Common.AddNew"] = "Add new",
         ["Admin.Common.All"] = "All",
         ["Admin.Common.AreYouSure"] = "Are you sure?",
-        ["Admin.Common.BackToList"] = "back to list",
+        ["Admin.Common.BackToList"] = "Back to list",
         ["Admin.Common.Delete"] = "Delete",
         ["Admin.Common.Edit"] = "Edit",
         ["Admin.Common.Save"] = "Save",
-        ["Admin.Common.SaveContinue"] = "Save and Continue",
+        ["Admin.Common.SaveContinue"] = "Save and continue",
         ["Admin.Common.Search"] = "Search",
         ["Admin.Plugins.Saved"] = "The plugin has been saved successfully."
     };

@@ -3,7 +3,6 @@ using System.Reflection;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Nop.Core.Infrastructure;
 using Nop.Data.Migrations;
 using Nop.Services.Cms;
 using Nop.Services.Configuration;
@@ -47,7 +46,7 @@ public class PluginHost
 
     public HostedPlugin Get(string systemName) => Plugins.FirstOrDefault(plugin => plugin.Descriptor.SystemName == systemName);
 
-    /// <summary>Types of every plugin assembly that are concrete classes.</summary>
+    /// <summary>The concrete classes of the plugin assemblies that implement <typeparamref name="T"/>.</summary>
     public IEnumerable<Type> FindClasses<T>() => Plugins.SelectMany(plugin => plugin.Assembly.GetTypes())
         .Where(type => type.IsClass && !type.IsAbstract && typeof(T).IsAssignableFrom(type));
 

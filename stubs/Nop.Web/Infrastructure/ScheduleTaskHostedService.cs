@@ -1,4 +1,5 @@
 // Stand-in for nopCommerce's task scheduler: runs each enabled schedule task every Seconds through the schedule task runner.
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Nop.Core.Infrastructure;
@@ -8,17 +9,22 @@ namespace Nop.Web.Host;
 
 public class ScheduleTaskHostedService : BackgroundService
 {
-    private static readonly TimeSpan _tick = TimeSpan.FromSeconds(5);
+    private static readonly TimeSpan _tick = TimeSpan.FromSeconds(1);
     private readonly IServiceScopeFactory _scopeFactory;
+    private readonly IConfiguration _configuration;
     private readonly DateTime _startedUtc = DateTime.UtcNow;
 
-    public ScheduleTaskHostedService(IServiceScopeFactory scopeFactory)
+    public ScheduleTaskHostedService(IServiceScopeFactory scopeFactory, IConfiguration configuration)
     {
         _scopeFactory = scopeFactory;
+        _configuration = configuration;
     }
 
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
     {
+        if (!_configuration.GetValue("Host:SchedulerEnabled", true))
+            return;
+
         while (!stoppingToken.IsCancellationRequested)
         {
             try
@@ -30,25 +36,21 @@ public class ScheduleTaskHostedService : BackgroundService
                 return;
             }
 
-            using var scope = _scopeFactory.CreateScope();
-            using var engineScope = EngineContext.Current.UseScope(scope.ServiceProvider);
-            var tasks = await scope.ServiceProvider.GetRequiredService<IScheduleTaskService>().GetAllTasksAsync();
-            foreach (var task in tasks.Where(task => task.Enabled && task.Seconds > 0))
+            try
             {
-                if ((task.LastStartUtc ?? _startedUtc).AddSeconds(task.Seconds) > DateTime.UtcNow)
-                    continue;
-
-                // a fresh scope per run, as nop's task thread does
-                using var taskScope = _scopeFactory.CreateScope();
-                using var taskEngineScope = EngineContext.Current.UseScope(taskScope.ServiceProvider);
-                try
+                //the runner builds each task in its own scope
+                using var scope = _scopeFactory.CreateScope();
+                using var engineScope = EngineContext.Current.UseScope(scope.ServiceProvider);
+                var taskRunner = scope.ServiceProvider.GetRequiredService<IScheduleTaskRunner>();
+                foreach (var task in await scope.ServiceProvider.GetRequiredService<IScheduleTaskService>().GetAllTasksAsync())
                 {
-                    await taskScope.ServiceProvider.GetRequiredService<IScheduleTaskRunner>().ExecuteAsync(task);
+                    if (task.Seconds > 0 && (task.LastStartUtc ?? _startedUtc).AddSeconds(task.Seconds) <= DateTime.UtcNow)
+                        await taskRunner.ExecuteAsync(task);
                 }
-                catch (Exception)
-                {
-                    // the runner logs failures; the scheduler keeps going
-                }
+            }
+            catch (Exception)
+            {
+                //the runner logs task failures; the scheduler keeps going
             }
         }
     }
