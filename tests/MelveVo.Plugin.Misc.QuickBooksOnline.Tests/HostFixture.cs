@@ -1,0 +1,121 @@
+using AngleSharp.Html.Dom;
+using AngleSharp.Html.Parser;
+using MelveVo.Plugin.Misc.QuickBooksOnline.Domain;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.DependencyInjection;
+using Nop.Core.Infrastructure;
+using Nop.Data;
+using Xunit;
+
+//one host at a time: the nop stand-in's engine and the Intuit company are process-wide
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace MelveVo.Plugin.Misc.QuickBooksOnline.Tests;
+
+/// <summary>
+/// The real host with a temporary database; a browser-like client (cookies, forms with their antiforgery token).
+/// </summary>
+public class HostFixture : WebApplicationFactory<Program>
+{
+    public const string ConfigureUrl = "/Admin/QuickBooksOnlineSettings/Configure";
+
+    private readonly string _folder = Path.Combine(Path.GetTempPath(), "qbo-tests-" + Guid.NewGuid().ToString("N"));
+    private HttpClient _browser;
+
+    //a fresh QuickBooks company per host
+    public string ClientId { get; } = "client-" + Guid.NewGuid().ToString("N");
+
+    public HttpClient Browser => _browser ??= CreateClient(new WebApplicationFactoryClientOptions { BaseAddress = new Uri("http://localhost/") });
+
+    protected override void ConfigureWebHost(IWebHostBuilder builder)
+    {
+        builder.UseSetting("Host:DatabasePath", Path.Combine(_folder, "nop.db"));
+        builder.UseSetting("Host:StoreUrl", "http://localhost/");
+        builder.UseSetting("Host:SchedulerEnabled", "false");
+    }
+
+    public async Task<T> InScopeAsync<T>(Func<IServiceProvider, Task<T>> action)
+    {
+        using var scope = Services.CreateScope();
+        using (EngineContext.Current.UseScope(scope.ServiceProvider))
+            return await action(scope.ServiceProvider);
+    }
+
+    public Task InScopeAsync(Func<IServiceProvider, Task> action) => InScopeAsync(async provider => { await action(provider); return true; });
+
+    public Task<List<T>> AllAsync<T>() where T : Nop.Core.BaseEntity =>
+        InScopeAsync(provider => Task.FromResult(provider.GetRequiredService<IRepository<T>>().Table.ToList()));
+
+    public async Task<T> InsertAsync<T>(T entity) where T : Nop.Core.BaseEntity
+    {
+        await InScopeAsync(provider => provider.GetRequiredService<IRepository<T>>().InsertAsync(entity));
+        return entity;
+    }
+
+    public async Task<string> GetAsync(string url)
+    {
+        var response = await Browser.GetAsync(url);
+        response.EnsureSuccessStatusCode();
+        return await response.Content.ReadAsStringAsync();
+    }
+
+    /// <summary>Submits the form <paramref name="formSelector"/> of the page at <paramref name="pageUrl"/> as a browser does,
+    /// with <paramref name="values"/> changed (a null value leaves the field out, e.g. an unticked checkbox).</summary>
+    public async Task<HttpResponseMessage> SubmitAsync(string pageUrl, string formSelector, string button, Dictionary<string, string> values = null)
+    {
+        var document = new HtmlParser().ParseDocument(await GetAsync(pageUrl));
+        var form = (IHtmlFormElement)document.QuerySelector(formSelector);
+        var fields = new List<KeyValuePair<string, string>>();
+        foreach (var element in form.Elements)
+        {
+            var (name, value) = element switch
+            {
+                IHtmlInputElement { Type: "checkbox" or "radio", IsChecked: false } => (null, null),
+                IHtmlInputElement { Type: "submit" or "button" } => (null, null),
+                IHtmlInputElement { Type: "checkbox" } input => (input.Name, input.Value),
+                IHtmlInputElement input => (input.Name, input.Value),
+                IHtmlSelectElement select => (select.Name, select.Value),
+                IHtmlTextAreaElement area => (area.Name, area.Value),
+                _ => (null, null)
+            };
+            if (!string.IsNullOrEmpty(name) && values?.ContainsKey(name) != true)
+                fields.Add(new(name, value ?? string.Empty));
+        }
+        foreach (var (name, value) in values ?? new())
+            if (value != null)
+                fields.Add(new(name, value));
+        if (button != null)
+            fields.Add(new(button, button));
+        return await Browser.PostAsync(form.GetAttribute("action"), new FormUrlEncodedContent(fields));
+    }
+
+    /// <summary>Posts form fields to an action with the antiforgery token of the configure page (the AJAX calls of the views).</summary>
+    public async Task<string> PostAsync(string url, params (string Name, string Value)[] fields)
+    {
+        var document = new HtmlParser().ParseDocument(await GetAsync(ConfigureUrl));
+        var token = ((IHtmlInputElement)document.QuerySelector("input[name=__RequestVerificationToken]")).Value;
+        var content = fields.Select(field => new KeyValuePair<string, string>(field.Name, field.Value)).Append(new("__RequestVerificationToken", token));
+        var response = await Browser.PostAsync(url, new FormUrlEncodedContent(content));
+        response.EnsureSuccessStatusCode();
+        return await response.Content.ReadAsStringAsync();
+    }
+
+    /// <summary>Saves the client id and secret, then connects: Intuit's sign-in comes back through CallbackAuth.</summary>
+    public async Task<HttpResponseMessage> ConnectAsync(Dictionary<string, string> settings = null)
+    {
+        var values = new Dictionary<string, string> { ["ClientID"] = ClientId, ["ClientSecret"] = "secret", ["UseSandbox"] = "true" };
+        foreach (var (name, value) in settings ?? new())
+            values[name] = value;
+        (await SubmitAsync(ConfigureUrl, "#qbo-configure-form", "save", values)).EnsureSuccessStatusCode();
+        return await SubmitAsync(ConfigureUrl, "#qbo-configure-form", "createtoken");
+    }
+
+    public Task<List<QuickBooksLog>> LogsAsync() => AllAsync<QuickBooksLog>();
+
+    protected override void Dispose(bool disposing)
+    {
+        base.Dispose(disposing);
+        try { Directory.Delete(_folder, true); } catch (IOException) { }
+    }
+}
