@@ -4,6 +4,12 @@ using MelveVo.Plugin.Misc.QuickBooksOnline.Domain;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.DependencyInjection;
+using Nop.Core.Domain.Catalog;
+using Nop.Core.Domain.Common;
+using Nop.Core.Domain.Customers;
+using Nop.Core.Domain.Directory;
+using Nop.Core.Domain.Orders;
+using Nop.Core.Domain.Payments;
 using Nop.Core.Infrastructure;
 using Nop.Data;
 using Xunit;
@@ -109,6 +115,34 @@ public class HostFixture : WebApplicationFactory<Program>
             values[name] = value;
         (await SubmitAsync(ConfigureUrl, "#qbo-configure-form", "save", values)).EnsureSuccessStatusCode();
         return await SubmitAsync(ConfigureUrl, "#qbo-configure-form", "createtoken");
+    }
+
+    /// <summary>A paid order of store 1 by John Smith (New York, US), one line per product (made once per SKU).</summary>
+    public async Task<Order> CreateOrderAsync(Action<Order> change = null, params (string Sku, decimal Price, int Quantity)[] lines)
+    {
+        var country = (await AllAsync<Country>()).FirstOrDefault() ?? await InsertAsync(new Country { Name = "United States", TwoLetterIsoCode = "US", Published = true });
+        var state = (await AllAsync<StateProvince>()).FirstOrDefault() ?? await InsertAsync(new StateProvince { CountryId = country.Id, Name = "New York", Abbreviation = "NY", Published = true });
+        var customer = (await AllAsync<Customer>()).FirstOrDefault(c => c.Email == "john.smith@example.com") ?? await InsertAsync(new Customer { Email = "john.smith@example.com", Active = true });
+        var address = await InsertAsync(new Address { FirstName = "John", LastName = "Smith", Email = customer.Email, CountryId = country.Id, StateProvinceId = state.Id, City = "New York", Address1 = "1 Main St", ZipPostalCode = "10001" });
+        var subtotal = lines.Sum(line => line.Price * line.Quantity);
+        var order = new Order
+        {
+            StoreId = 1, CustomerId = customer.Id, BillingAddressId = address.Id, ShippingAddressId = address.Id,
+            OrderStatus = OrderStatus.Processing, PaymentStatus = PaymentStatus.Paid, PaidDateUtc = DateTime.UtcNow,
+            PaymentMethodSystemName = "Payments.CheckMoneyOrder", OrderSubtotalExclTax = subtotal, OrderSubtotalInclTax = subtotal,
+            TaxRates = "0:0;", OrderTotal = subtotal, CreatedOnUtc = DateTime.UtcNow
+        };
+        change?.Invoke(order);
+        await InsertAsync(order);
+        order.CustomOrderNumber ??= order.Id.ToString();
+        await InScopeAsync(provider => provider.GetRequiredService<IRepository<Order>>().UpdateAsync(order));
+        var products = await AllAsync<Product>();
+        foreach (var (sku, price, quantity) in lines)
+        {
+            var product = products.FirstOrDefault(p => p.Sku == sku) ?? await InsertAsync(new Product { Name = "Product " + sku, Sku = sku, Price = price, ProductType = ProductType.SimpleProduct });
+            await InsertAsync(new OrderItem { OrderId = order.Id, ProductId = product.Id, Quantity = quantity, UnitPriceExclTax = price, PriceExclTax = price * quantity });
+        }
+        return order;
     }
 
     public Task<List<QuickBooksLog>> LogsAsync() => AllAsync<QuickBooksLog>();
