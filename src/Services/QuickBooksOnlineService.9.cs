@@ -42,7 +42,7 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
     {
         var stores = await _storeService.GetAllStoresAsync();
 
-        // ── collect enabled stores grouped by connection fingerprint ──
+        // ── collect enabled stores with their connection fingerprint ──
         var connectionGroups = new List<(string ConnectionKey, Store Store)>();
 
         foreach (var store in stores)
@@ -51,8 +51,7 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
             if (IsEnabledAndConfigured(settings))
             {
                 var key = BuildConnectionKey(settings);
-                if (!connectionGroups.Any(g => g.ConnectionKey == key))
-                    connectionGroups.Add((key, store));
+                connectionGroups.Add((key, store));
             }
         }
 
