@@ -45,8 +45,9 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
         //do we need to save refresh token?
         if (quickBooksOnlineSettings.RefreshAccessToken != token.RefreshToken && !string.IsNullOrWhiteSpace(token.RefreshToken))
         {
+            //saved where it was read from: the store's own token, else the shared one
+            var storeId = await _stateService.GetValueAsync<string>(QuickBooksOnlineDefaults.StateRefreshAccessToken, null, store.Id, false) == quickBooksOnlineSettings.RefreshAccessToken ? store.Id : 0;
             quickBooksOnlineSettings.RefreshAccessToken = token.RefreshToken;
-            var storeId = await _stateService.ValueExistsAsync(QuickBooksOnlineDefaults.StateRefreshAccessToken, store.Id) ? store.Id : 0;
             await _stateService.SetValueAsync(QuickBooksOnlineDefaults.StateRefreshAccessToken, token.RefreshToken ?? string.Empty, storeId);
         }
 
