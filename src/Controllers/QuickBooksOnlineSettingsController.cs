@@ -208,8 +208,8 @@ public class QuickBooksOnlineSettingsController : BaseAdminController
         {
             var pmSystemName = pm.PluginDescriptor.SystemName ?? "";
             var nopPm = new ConfigurationModel.NopcommercePaymentMethod { SystemName = pmSystemName, FriendlyName = pm.PluginDescriptor.FriendlyName };
-            nopPm.PaymentMethodId = await _settingService.GetSettingByKeyAsync<string>(QuickBooksOnlineDefaults.PAYMENT_METHODS + pmSystemName, "", storeScope);
-            nopPm.DepositToAccountId = await _settingService.GetSettingByKeyAsync<string>(QuickBooksOnlineDefaults.PAYMENT_METHODS_DEPOSIT_TO_ACCOUNT + pmSystemName, "", storeScope);
+            nopPm.PaymentMethodId = await _settingService.GetSettingByKeyAsync<string>(QuickBooksOnlineDefaults.PAYMENT_METHODS + pmSystemName, "", storeScope, true);
+            nopPm.DepositToAccountId = await _settingService.GetSettingByKeyAsync<string>(QuickBooksOnlineDefaults.PAYMENT_METHODS_DEPOSIT_TO_ACCOUNT + pmSystemName, "", storeScope, true);
             nopPm.UploadUnpaid = await _settingService.GetSettingByKeyAsync<bool>(QuickBooksOnlineDefaults.PAYMENT_METHODS_UPLOAD_UNPAID + pmSystemName, false, storeScope, true);
             settingsViewModel.PaymentMethods.Add(nopPm);
         }
