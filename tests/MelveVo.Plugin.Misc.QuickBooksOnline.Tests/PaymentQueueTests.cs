@@ -146,17 +146,20 @@ public class PaymentQueueTests : IClassFixture<HostFixture>
         await ConfigureAsync(paymentMethodId: "2", uploadUnpaid: true, mode: "Automatic");
         var notUploaded = await _host.CreateOrderAsync(Unpaid, ("PAY-F", 30m, 1));
         var uploaded = await _host.CreateOrderAsync(Unpaid, ("PAY-F", 30m, 1));
+        var skipped = await _host.CreateOrderAsync(Unpaid, ("PAY-F", 30m, 1));
         await BehindLicence.RunAsync(_host, (service, provider) => service.UploadAsync(provider, uploaded));
         Assert.Equal(QuickBooksPaymentStatus.None, (await RecordAsync(uploaded)).PaymentStatus);
+        await InsertRecordAsync(skipped, QuickBooksSyncStatus.Skipped, r => r.LastError = "waiting for paid status");
 
-        foreach (var order in new[] { notUploaded, uploaded })
+        foreach (var order in new[] { notUploaded, uploaded, skipped })
             (await _host.SubmitAsync($"/Admin/Order/Edit/{order.Id}", "form[action*=MarkAsPaid]", null)).EnsureSuccessStatusCode();
 
-        Assert.Equal((QuickBooksSyncStatus.Pending, UploadSource.Event), await RecordAsync(notUploaded) is var row ? (row.Status, row.LastSource) : default);
+        foreach (var order in new[] { notUploaded, skipped })
+            Assert.Equal((QuickBooksSyncStatus.Pending, UploadSource.Event), await RecordAsync(order) is var row ? (row.Status, row.LastSource) : default);
         Assert.Equal((QuickBooksPaymentStatus.Pending, UploadSource.Event), await RecordAsync(uploaded) is var up ? (up.PaymentStatus, up.LastSource) : default);
 
         await BehindLicence.RunAsync(_host, (service, _) => service.RunStoreAsync(Store1));
-        foreach (var order in new[] { notUploaded, uploaded })
+        foreach (var order in new[] { notUploaded, uploaded, skipped })
             Assert.Equal(0m, (await InvoiceAsync(await RecordAsync(order))).Balance);
 
         //Manual mode: a paid order that was never uploaded waits to be queued by hand
