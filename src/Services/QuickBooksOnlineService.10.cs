@@ -80,8 +80,7 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
             while (true)
             {
                 var displayName = customerDisplayName + (nextNumber > 0 ? $" {nextNumber}" : string.Empty);
-                displayName = EscapeQueryValue(displayName);
-                var displayNameQuery = $"SELECT * FROM Customer WHERE DisplayName = '{displayName}'";
+                var displayNameQuery = $"SELECT * FROM Customer WHERE DisplayName = '{EscapeQueryValue(displayName)}'";
 
                 if (_showDebugInfo)
                     await LogMessageAsync($"QuickBooksOnline. Check customer display name: {customerDisplayName}, value: {displayName}, query: {displayNameQuery}");

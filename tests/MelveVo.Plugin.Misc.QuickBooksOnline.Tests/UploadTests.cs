@@ -140,8 +140,7 @@ public class UploadTests : IClassFixture<HostFixture>
         Assert.Contains(await _host.AllAsync<OrderNote>(), n => n.OrderId == order.Id && n.Note.Contains($"QuickBooks invoice: {invoice.Id}"));
         Assert.Contains(await _host.LogsAsync(), l => l.OrderId == order.Id && l.LogTypeId == (int)QuickBooksLogType.OrderUpload && l.Message.StartsWith("Uploaded QuickBooks"));
 
-        // a paid order: a sales receipt; another shopper with the same email is the same QuickBooks customer,
-        // a namesake with another email gets a display name not used yet
+        // a paid order: a sales receipt; another shopper with the same email is the same QuickBooks customer
         var guest = await _host.InsertAsync(new NopCustomer { Email = "john.smith@example.com", Active = true });
         var paid = await _host.CreateOrderAsync(o => o.CustomerId = guest.Id, ("UP-MUG", 10m, 1));
         await UploadAsync(paid);
@@ -150,11 +149,17 @@ public class UploadTests : IClassFixture<HostFixture>
         Assert.Equal((customer.Id, QuickBooksDesctination.SalesReceipt, receipt.Id), (receipt.CustomerRef.Value, record.SalesDocumentType, record.SalesDocumentId));
         Assert.Equal(QuickBooksOnlineDefaults.SalesOrderId, await MarkerAsync(paid, QuickBooksOnlineDefaults.OrderPaymentIdAttribute));
 
-        var namesake = await _host.InsertAsync(new NopCustomer { Email = "j.smith@example.org", Active = true });
-        var address = await _host.InsertAsync(new Address { FirstName = "John", LastName = "Smith", Email = namesake.Email, CountryId = 1, StateProvinceId = 1 });
-        var other = await _host.CreateOrderAsync(o => (o.CustomerId, o.BillingAddressId, o.ShippingAddressId) = (namesake.Id, address.Id, address.Id), ("UP-MUG", 10m, 1));
-        await UploadAsync(other);
-        Assert.Equal("John Smith 1", (await CustomerAsync((await DocumentsAsync<SalesReceipt>(other)).Single().CustomerRef.Value)).DisplayName);
+        // namesakes with other emails: display names not used yet, quotes kept as typed
+        var names = new List<string>();
+        foreach (var email in new[] { "pat@example.org", "pat@example.net" })
+        {
+            var shopper = await _host.InsertAsync(new NopCustomer { Email = email, Active = true });
+            var address = await _host.InsertAsync(new Address { FirstName = "Pat", LastName = "O'Brien", Email = email, CountryId = 1, StateProvinceId = 1 });
+            var other = await _host.CreateOrderAsync(o => (o.CustomerId, o.BillingAddressId, o.ShippingAddressId) = (shopper.Id, address.Id, address.Id), ("UP-MUG", 10m, 1));
+            await UploadAsync(other);
+            names.Add((await CustomerAsync((await DocumentsAsync<SalesReceipt>(other)).Single().CustomerRef.Value)).DisplayName);
+        }
+        Assert.Equal(new[] { "Pat O'Brien", "Pat O'Brien 1" }, names);
     }
 
     /// <summary>An order whose new item takes a name the company already uses ("Garden Hose"): QuickBooks refuses it.</summary>
