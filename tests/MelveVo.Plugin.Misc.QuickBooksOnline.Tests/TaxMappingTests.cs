@@ -24,7 +24,7 @@ public class TaxMappingTests : IClassFixture<HostFixture>
     private Task ConnectAsync() => _host.ConnectAsync(new() { ["Enabled"] = "true", ["QuickBooksDesctination"] = "Invoice", ["CompanyType"] = "USA", ["OverwriteTaxes"] = "true" });
 
     private async Task<JsonElement[]> GridAsync() =>
-        JsonDocument.Parse(await _host.PostAsync(ListUrl, ("Page", "1"), ("PageSize", "50"))).RootElement.GetProperty("Data").EnumerateArray().ToArray();
+        JsonDocument.Parse(await _host.PostAsync(ListUrl, ("Start", "0"), ("Length", "50"))).RootElement.GetProperty("Data").EnumerateArray().ToArray();
 
     /// <summary>Uploads a paid order billed to <paramref name="state"/> and returns the tax code its invoice got in the company.</summary>
     private async Task<string> UploadedTaxCodeAsync(StateProvince state)
