@@ -8,7 +8,6 @@ using MelveVo.Plugin.Misc.QuickBooksOnline.Services;
 using Microsoft.Extensions.DependencyInjection;
 using Nop.Core.Domain.Common;
 using Nop.Core.Domain.Directory;
-using Nop.Core.Domain.Orders;
 using Nop.Services.Stores;
 using Xunit;
 
