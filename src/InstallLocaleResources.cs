@@ -132,7 +132,6 @@ public static class InstallLocaleResources
         [Plugin + "Configure.Title"] = "QuickBooks Online settings",
         [Plugin + "Configure.Licence"] = "Licence",
         [Plugin + "Configure.LicenseStatus"] = "Licence status",
-        [Plugin + "Configure.LicenceMessage"] = "Licence message",
         [Plugin + "Configure.TrialPeriodEnd"] = "Trial period ends",
         [Plugin + "Configure.ExtendTrial"] = "Extend trial",
         [Plugin + "Configure.StoreScopeHint"] = "Tick the box in front of a setting to override it for this store; unticked settings use the value of all stores.",
