@@ -213,7 +213,7 @@ public class StoreScopeTests : IClassFixture<HostFixture>
         await ScopeAsync(1);
 
         var page = await (await _host.SubmitAsync(HostFixture.ConfigureUrl, Form, "pnbtestapi")).Content.ReadAsStringAsync();
-        Assert.Empty(ConnectTests.Notifications(page, "error").Where(note => !note.Contains("licence")));
+        Assert.DoesNotContain(ConnectTests.Notifications(page, "error"), note => !note.Contains("licence"));
     }
 }
 
