@@ -13,8 +13,7 @@ var builder = WebApplication.CreateBuilder(args);
 var configuration = builder.Configuration;
 
 //the database path is read when first used, so that configuration added later (tests) applies
-builder.Services.AddNopStandIn(ConnectionString(configuration, builder.Environment), builder.Environment.ContentRootPath);
-builder.Services.AddSingleton(provider => new NopDataProvider(ConnectionString(provider.GetRequiredService<IConfiguration>(), builder.Environment, true)));
+builder.Services.AddNopStandIn(provider => ConnectionString(provider.GetRequiredService<IConfiguration>(), builder.Environment), builder.Environment.ContentRootPath);
 
 //plugins: found by their plugin.json under Plugins/ in the output folder
 var pluginHost = new PluginHost(AppContext.BaseDirectory);
@@ -80,12 +79,11 @@ app.Run();
 
 public partial class Program
 {
-    /// <summary>SQLite connection string for Host:DatabasePath (relative to the content root); creates its folder on request.</summary>
-    private static string ConnectionString(IConfiguration configuration, IWebHostEnvironment environment, bool createFolder = false)
+    /// <summary>SQLite connection string for Host:DatabasePath (relative to the content root); creates its folder.</summary>
+    private static string ConnectionString(IConfiguration configuration, IWebHostEnvironment environment)
     {
         var path = Path.Combine(environment.ContentRootPath, configuration["Host:DatabasePath"] ?? "App_Data/nop.db");
-        if (createFolder)
-            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         return $"Data Source={path}";
     }
 }

@@ -34,10 +34,10 @@ namespace Nop.Web.Framework.Infrastructure
     public static class NopStandInServiceCollectionExtensions
     {
         /// <summary>Registers the nop stand-in services over the SQLite database (singletons: data provider, cache, file provider, plugins info, migrations).</summary>
-        public static IServiceCollection AddNopStandIn(this IServiceCollection services, string connectionString, string contentRootPath)
+        public static IServiceCollection AddNopStandIn(this IServiceCollection services, Func<IServiceProvider, string> connectionString, string contentRootPath)
         {
             services.AddHttpContextAccessor();
-            services.AddSingleton(new NopDataProvider(connectionString));
+            services.AddSingleton(provider => new NopDataProvider(connectionString(provider)));
             services.AddSingleton<IMigrationManager, MigrationManager>();
             services.AddSingleton<IStaticCacheManager, MemoryCacheManager>();
             services.AddSingleton<INopFileProvider>(new NopFileProvider(contentRootPath));
