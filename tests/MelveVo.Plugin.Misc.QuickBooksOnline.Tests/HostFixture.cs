@@ -1,6 +1,10 @@
 using AngleSharp.Html.Dom;
 using AngleSharp.Html.Parser;
+using Intuit.Ipp.Core;
+using Intuit.Ipp.QueryFilter;
+using Intuit.Ipp.Security;
 using MelveVo.Plugin.Misc.QuickBooksOnline.Domain;
+using MelveVo.Plugin.Misc.QuickBooksOnline.Services;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.DependencyInjection;
@@ -12,6 +16,7 @@ using Nop.Core.Domain.Orders;
 using Nop.Core.Domain.Payments;
 using Nop.Core.Infrastructure;
 using Nop.Data;
+using Nop.Services.Stores;
 using Xunit;
 
 //one host at a time: the nop stand-in's engine and the Intuit company are process-wide
@@ -144,6 +149,20 @@ public class HostFixture : WebApplicationFactory<Program>
         }
         return order;
     }
+
+    /// <summary>Runs <paramref name="call"/> on the connected QuickBooks company (store 1) with a service context built as the plugin builds it.</summary>
+    public Task<T> CompanyAsync<T>(Func<ServiceContext, T> call) => BehindLicence.RunAsync(this, async (service, provider) =>
+    {
+        var settings = await provider.GetRequiredService<IQuickBooksOnlineStateService>().LoadSettingsAsync(1);
+        var token = await service.GetAccessTokenAsync(settings, await provider.GetRequiredService<IStoreService>().GetStoreByIdAsync(1));
+        return call(new ServiceContext(settings.RealmId, IntuitServicesType.QBO, new OAuth2RequestValidator(token.AccessToken)));
+    });
+
+    public Task<List<T>> QueryCompanyAsync<T>(string query) where T : Intuit.Ipp.Data.IEntity =>
+        CompanyAsync(context => new QueryService<T>(context).ExecuteIdsQuery(query).ToList());
+
+    public async Task<QuickBooksOrderSync> RecordAsync(Order order) =>
+        (await AllAsync<QuickBooksOrderSync>()).Single(record => record.OrderId == order.Id);
 
     public Task<List<QuickBooksLog>> LogsAsync() => AllAsync<QuickBooksLog>();
 

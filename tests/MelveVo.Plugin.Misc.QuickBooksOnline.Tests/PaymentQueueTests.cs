@@ -1,7 +1,4 @@
-using Intuit.Ipp.Core;
 using Intuit.Ipp.Data;
-using Intuit.Ipp.QueryFilter;
-using Intuit.Ipp.Security;
 using MelveVo.Plugin.Misc.QuickBooksOnline.Domain;
 using MelveVo.Plugin.Misc.QuickBooksOnline.Services;
 using Microsoft.Extensions.DependencyInjection;
@@ -12,7 +9,6 @@ using Nop.Core.Domain.Payments;
 using Nop.Core.Domain.Stores;
 using Nop.Services.ScheduleTasks;
 using Xunit;
-using Order = Nop.Core.Domain.Orders.Order;
 
 namespace MelveVo.Plugin.Misc.QuickBooksOnline.Tests;
 
@@ -32,18 +28,18 @@ public class PaymentQueueTests : IClassFixture<HostFixture>
         await ConfigureAsync(paymentMethodId: "");
         var order = await _host.CreateOrderAsync(null, ("PAY-A", 40m, 1));
         await BehindLicence.RunAsync(_host, (service, provider) => service.UploadAsync(provider, order));
-        var record = await RecordAsync(order);
+        var record = await _host.RecordAsync(order);
         Assert.Equal(QuickBooksPaymentStatus.Skipped, record.PaymentStatus);
         Assert.Contains("Unsupported Payment method", record.LastError);
         Assert.Equal(40m, (await InvoiceAsync(record)).Balance);
 
         Assert.Contains(SyncUrl + "CreatePayment", await _host.GetAsync($"/Admin/Order/Edit/{order.Id}"));
         Assert.Contains("false", await _host.PostAsync(SyncUrl + "CreatePayment", ("orderId", order.Id.ToString())));
-        Assert.Equal(QuickBooksPaymentStatus.Skipped, (await RecordAsync(order)).PaymentStatus);
+        Assert.Equal(QuickBooksPaymentStatus.Skipped, (await _host.RecordAsync(order)).PaymentStatus);
 
         await ConfigureAsync(paymentMethodId: "2");
         var result = await BehindLicence.RunAsync(_host, (service, provider) => service.CreatePaymentAsync(provider, order));
-        record = await RecordAsync(order);
+        record = await _host.RecordAsync(order);
         Assert.Equal((QuickBooksPaymentStatus.Created, result.PaymentId), (record.PaymentStatus, record.PaymentId));
         var payment = (await CompanyAsync<Payment>()).Single(p => p.Id == record.PaymentId);
         Assert.Equal(("2", "6", 40m), (payment.PaymentMethodRef.Value, payment.DepositToAccountRef.Value, payment.TotalAmt));
@@ -67,7 +63,7 @@ public class PaymentQueueTests : IClassFixture<HostFixture>
         foreach (var order in new[] { unpaid, paid, receipt })
             results.Add(await BehindLicence.RunAsync(_host, (service, provider) => service.CreatePaymentAsync(provider, order)));
 
-        Assert.Equal(QuickBooksPaymentStatus.Skipped, (await RecordAsync(unpaid)).PaymentStatus);
+        Assert.Equal(QuickBooksPaymentStatus.Skipped, (await _host.RecordAsync(unpaid)).PaymentStatus);
         Assert.Contains("not marked as paid", results[0].ErrorMessage);
         Assert.Contains("Payment already exists", results[1].ErrorMessage);
         Assert.Contains("must be uploaded as an invoice", results[2].ErrorMessage);
@@ -83,17 +79,17 @@ public class PaymentQueueTests : IClassFixture<HostFixture>
         await InsertRecordAsync(order, QuickBooksSyncStatus.Uploaded, r => (r.SalesDocumentType, r.SalesDocumentId, r.PaymentStatus) = (QuickBooksDesctination.Invoice, "999", QuickBooksPaymentStatus.Pending));
 
         var result = await BehindLicence.RunAsync(_host, (service, provider) => service.CreatePaymentAsync(provider, order));
-        var record = await RecordAsync(order);
+        var record = await _host.RecordAsync(order);
         Assert.Equal((QuickBooksPaymentStatus.Failed, 1, true), (record.PaymentStatus, record.Attempts, result.Retryable));
         Assert.Contains("Invoice 999 does not exist", record.LastError);
         Assert.InRange(record.NextAttemptOnUtc.Value, DateTime.UtcNow.AddMinutes(4), DateTime.UtcNow.AddMinutes(6));
         Assert.Contains(await _host.LogsAsync(), log => log.OrderId == order.Id && log.LogLevel == QuickBooksLogLevel.Error && log.LogType == QuickBooksLogType.Payment);
 
         await BehindLicence.RunAsync(_host, (service, _) => service.RunStoreAsync(Store1));
-        Assert.Equal(1, (await RecordAsync(order)).Attempts);
+        Assert.Equal(1, (await _host.RecordAsync(order)).Attempts);
 
         Assert.Contains("1 order(s) queued again", await _host.PostAsync(SyncUrl + "RetrySelected", ("selectedIds", record.Id.ToString())));
-        record = await RecordAsync(order);
+        record = await _host.RecordAsync(order);
         Assert.Equal((QuickBooksPaymentStatus.Pending, 0, null, null), (record.PaymentStatus, record.Attempts, record.LastError, record.NextAttemptOnUtc));
     }
 
@@ -107,7 +103,7 @@ public class PaymentQueueTests : IClassFixture<HostFixture>
         Assert.Contains("1 order(s) queued again", await _host.PostAsync(SyncUrl + "RetrySelected", ("selectedIds", failed.Id.ToString())));
         await BehindLicence.RunAsync(_host, (service, _) => service.RunStoreAsync(Store1));
 
-        var record = await RecordAsync(order);
+        var record = await _host.RecordAsync(order);
         Assert.Equal((QuickBooksSyncStatus.Uploaded, QuickBooksPaymentStatus.Created, UploadSource.Scheduled), (record.Status, record.PaymentStatus, record.LastSource));
         Assert.Equal((24m, 0m), await InvoiceAsync(record) is var invoice ? (invoice.TotalAmt, invoice.Balance) : default);
     }
@@ -127,14 +123,14 @@ public class PaymentQueueTests : IClassFixture<HostFixture>
 
         var ids = string.Join(",", new[] { skippedPayment, paidInvoice, fresh, cancelled, unpaid }.Select(o => o.Id).Append(99999));
         Assert.Contains("2 order(s) queued for QuickBooks Online, 4 skipped", await _host.PostAsync(SyncUrl + "QueueSelected", ("selectedIds", ids)));
-        Assert.Equal(QuickBooksPaymentStatus.Pending, (await RecordAsync(skippedPayment)).PaymentStatus);
-        Assert.Equal((QuickBooksSyncStatus.Pending, UploadSource.Bulk), await RecordAsync(fresh) is var row ? (row.Status, row.LastSource) : default);
+        Assert.Equal(QuickBooksPaymentStatus.Pending, (await _host.RecordAsync(skippedPayment)).PaymentStatus);
+        Assert.Equal((QuickBooksSyncStatus.Pending, UploadSource.Bulk), await _host.RecordAsync(fresh) is var row ? (row.Status, row.LastSource) : default);
         Assert.DoesNotContain(await _host.AllAsync<QuickBooksOrderSync>(), r => r.OrderId == cancelled.Id || r.OrderId == unpaid.Id);
 
         await BehindLicence.RunAsync(_host, (service, _) => service.RunStoreAsync(Store1));
         foreach (var order in new[] { skippedPayment, fresh })
         {
-            var record = await RecordAsync(order);
+            var record = await _host.RecordAsync(order);
             Assert.Equal((QuickBooksSyncStatus.Uploaded, QuickBooksPaymentStatus.Created), (record.Status, record.PaymentStatus));
             Assert.Equal(0m, (await InvoiceAsync(record)).Balance);
         }
@@ -148,19 +144,19 @@ public class PaymentQueueTests : IClassFixture<HostFixture>
         var uploaded = await _host.CreateOrderAsync(Unpaid, ("PAY-F", 30m, 1));
         var skipped = await _host.CreateOrderAsync(Unpaid, ("PAY-F", 30m, 1));
         await BehindLicence.RunAsync(_host, (service, provider) => service.UploadAsync(provider, uploaded));
-        Assert.Equal(QuickBooksPaymentStatus.None, (await RecordAsync(uploaded)).PaymentStatus);
+        Assert.Equal(QuickBooksPaymentStatus.None, (await _host.RecordAsync(uploaded)).PaymentStatus);
         await InsertRecordAsync(skipped, QuickBooksSyncStatus.Skipped, r => r.LastError = "waiting for paid status");
 
         foreach (var order in new[] { notUploaded, uploaded, skipped })
             (await _host.SubmitAsync($"/Admin/Order/Edit/{order.Id}", "form[action*=MarkAsPaid]", null)).EnsureSuccessStatusCode();
 
         foreach (var order in new[] { notUploaded, skipped })
-            Assert.Equal((QuickBooksSyncStatus.Pending, UploadSource.Event), await RecordAsync(order) is var row ? (row.Status, row.LastSource) : default);
-        Assert.Equal((QuickBooksPaymentStatus.Pending, UploadSource.Event), await RecordAsync(uploaded) is var up ? (up.PaymentStatus, up.LastSource) : default);
+            Assert.Equal((QuickBooksSyncStatus.Pending, UploadSource.Event), await _host.RecordAsync(order) is var row ? (row.Status, row.LastSource) : default);
+        Assert.Equal((QuickBooksPaymentStatus.Pending, UploadSource.Event), await _host.RecordAsync(uploaded) is var up ? (up.PaymentStatus, up.LastSource) : default);
 
         await BehindLicence.RunAsync(_host, (service, _) => service.RunStoreAsync(Store1));
         foreach (var order in new[] { notUploaded, uploaded, skipped })
-            Assert.Equal(0m, (await InvoiceAsync(await RecordAsync(order))).Balance);
+            Assert.Equal(0m, (await InvoiceAsync(await _host.RecordAsync(order))).Balance);
 
         //Manual mode: a paid order that was never uploaded waits to be queued by hand
         await ConfigureAsync(paymentMethodId: "2", uploadUnpaid: true);
@@ -188,7 +184,7 @@ public class PaymentQueueTests : IClassFixture<HostFixture>
         });
 
         Assert.Contains(await _host.AllAsync<Log>(), log => log.LogLevel == LogLevel.Warning && log.ShortMessage.Contains("refused"));
-        var backfilled = await RecordAsync(legacy);
+        var backfilled = await _host.RecordAsync(legacy);
         Assert.Equal((QuickBooksSyncStatus.Uploaded, "900", UploadSource.Backfill), (backfilled.Status, backfilled.SalesDocumentId, backfilled.LastSource));
         Assert.True(await _host.InScopeAsync(provider => provider.GetRequiredService<IQuickBooksOnlineStateService>().GetValueAsync<bool>(QuickBooksOnlineDefaults.BackfillStateKey)));
         var logs = await _host.LogsAsync();
@@ -197,11 +193,11 @@ public class PaymentQueueTests : IClassFixture<HostFixture>
         Assert.DoesNotContain(await _host.AllAsync<QuickBooksOrderSync>(), r => r.OrderId == order.Id);
 
         var run = await BehindLicence.RunAsync(_host, (service, _) => service.RunStoreAsync(Store1));
-        var record = await RecordAsync(order);
+        var record = await _host.RecordAsync(order);
         Assert.Equal((QuickBooksSyncStatus.Uploaded, UploadSource.Scheduled, QuickBooksPaymentStatus.Created), (record.Status, record.LastSource, record.PaymentStatus));
         Assert.Equal(0m, (await InvoiceAsync(record)).Balance);
         Assert.False(run.IsBusy);
-        Assert.Equal(UploadSource.Backfill, (await RecordAsync(legacy)).LastSource);
+        Assert.Equal(UploadSource.Backfill, (await _host.RecordAsync(legacy)).LastSource);
     }
 
     #region Utilities
@@ -227,20 +223,11 @@ public class PaymentQueueTests : IClassFixture<HostFixture>
         return _host.InsertAsync(record);
     }
 
-    private async Task<QuickBooksOrderSync> RecordAsync(Order order) =>
-        (await _host.AllAsync<QuickBooksOrderSync>()).Single(record => record.OrderId == order.Id);
-
     private async Task<Invoice> InvoiceAsync(QuickBooksOrderSync record) =>
         (await CompanyAsync<Invoice>()).Single(invoice => invoice.Id == record.SalesDocumentId);
 
     /// <summary>The entities of one type in the connected QuickBooks company.</summary>
-    private Task<List<T>> CompanyAsync<T>() where T : IEntity => BehindLicence.RunAsync(_host, async (service, provider) =>
-    {
-        var settings = await provider.GetRequiredService<IQuickBooksOnlineStateService>().LoadSettingsAsync(1);
-        var token = await service.GetAccessTokenAsync(settings, Store1);
-        var context = new ServiceContext(settings.RealmId, IntuitServicesType.QBO, new OAuth2RequestValidator(token.AccessToken));
-        return new QueryService<T>(context).ExecuteIdsQuery("SELECT * FROM " + typeof(T).Name).ToList();
-    });
+    private Task<List<T>> CompanyAsync<T>() where T : IEntity => _host.QueryCompanyAsync<T>("SELECT * FROM " + typeof(T).Name);
 
     #endregion
 }

@@ -1,14 +1,10 @@
 using System.Text.Json;
-using Intuit.Ipp.Core;
 using Intuit.Ipp.Data;
-using Intuit.Ipp.QueryFilter;
-using Intuit.Ipp.Security;
 using MelveVo.Plugin.Misc.QuickBooksOnline.Domain;
 using MelveVo.Plugin.Misc.QuickBooksOnline.Services;
 using Microsoft.Extensions.DependencyInjection;
 using Nop.Core.Domain.Common;
 using Nop.Core.Domain.Directory;
-using Nop.Services.Stores;
 using Xunit;
 
 namespace MelveVo.Plugin.Misc.QuickBooksOnline.Tests;
@@ -30,14 +26,8 @@ public class TaxMappingTests : IClassFixture<HostFixture>
     {
         var address = await _host.InsertAsync(new Address { FirstName = "Ann", LastName = "Lee", Email = "ann.lee@example.com", CountryId = state.CountryId, StateProvinceId = state.Id, City = "Town", Address1 = "2 High St" });
         var order = await _host.CreateOrderAsync(o => o.BillingAddressId = address.Id, ("TAX-" + state.Abbreviation, 10m, 1));
-        return await BehindLicence.RunAsync(_host, async (service, provider) =>
-        {
-            Assert.Equal(QuickBooksUploadResult.UploadOutcome.Uploaded, (await service.UploadAsync(provider, order)).Outcome);
-            var settings = await provider.GetRequiredService<IQuickBooksOnlineStateService>().LoadSettingsAsync(1);
-            var token = await service.GetAccessTokenAsync(settings, await provider.GetRequiredService<IStoreService>().GetStoreByIdAsync(1));
-            var context = new ServiceContext(settings.RealmId, IntuitServicesType.QBO, new OAuth2RequestValidator(token.AccessToken));
-            return new QueryService<Invoice>(context).ExecuteIdsQuery($"SELECT * FROM Invoice WHERE DocNumber = '{order.CustomOrderNumber}'").Single().TxnTaxDetail.TxnTaxCodeRef.Value;
-        });
+        Assert.Equal(QuickBooksUploadResult.UploadOutcome.Uploaded, (await BehindLicence.RunAsync(_host, (service, provider) => service.UploadAsync(provider, order))).Outcome);
+        return (await _host.QueryCompanyAsync<Invoice>($"SELECT * FROM Invoice WHERE DocNumber = '{order.CustomOrderNumber}'")).Single().TxnTaxDetail.TxnTaxCodeRef.Value;
     }
 
     /// <summary>A country of this test alone, with two states.</summary>

@@ -1,8 +1,5 @@
-using Intuit.Ipp.Core;
 using Intuit.Ipp.Data;
 using Intuit.Ipp.DataService;
-using Intuit.Ipp.QueryFilter;
-using Intuit.Ipp.Security;
 using MelveVo.Plugin.Misc.QuickBooksOnline.Domain;
 using MelveVo.Plugin.Misc.QuickBooksOnline.Services;
 using Microsoft.Extensions.DependencyInjection;
@@ -29,27 +26,13 @@ public class UploadTests : IClassFixture<HostFixture>
     private Task<QuickBooksUploadResult> UploadAsync(Order order) =>
         BehindLicence.RunAsync(_host, (service, provider) => service.UploadAsync(provider, order));
 
-    private async Task<QuickBooksOrderSync> RecordAsync(Order order) =>
-        (await _host.AllAsync<QuickBooksOrderSync>()).Single(record => record.OrderId == order.Id);
-
     private async Task<string> MarkerAsync(Order order, string key) =>
         (await _host.AllAsync<GenericAttribute>()).SingleOrDefault(a => a.KeyGroup == nameof(Order) && a.EntityId == order.Id && a.Key == key)?.Value;
 
-    /// <summary>Runs <paramref name="call"/> on the company with a service context built as the plugin builds it.</summary>
-    private Task<T> CompanyAsync<T>(Func<ServiceContext, T> call) => BehindLicence.RunAsync(_host, async (service, provider) =>
-    {
-        var settings = await provider.GetRequiredService<IQuickBooksOnlineStateService>().LoadSettingsAsync(1);
-        var token = await service.GetAccessTokenAsync(settings, await provider.GetRequiredService<Nop.Services.Stores.IStoreService>().GetStoreByIdAsync(1));
-        return call(new ServiceContext(settings.RealmId, IntuitServicesType.QBO, new OAuth2RequestValidator(token.AccessToken)));
-    });
-
-    private Task<List<T>> QueryAsync<T>(string query) where T : IEntity =>
-        CompanyAsync(context => new QueryService<T>(context).ExecuteIdsQuery(query).ToList());
-
     private Task<List<T>> DocumentsAsync<T>(Order order) where T : IEntity =>
-        QueryAsync<T>($"SELECT * FROM {typeof(T).Name} WHERE DocNumber = '{order.CustomOrderNumber}'");
+        _host.QueryCompanyAsync<T>($"SELECT * FROM {typeof(T).Name} WHERE DocNumber = '{order.CustomOrderNumber}'");
 
-    private async Task<Customer> CustomerAsync(string id) => (await QueryAsync<Customer>($"SELECT * FROM Customer WHERE Id = '{id}'")).Single();
+    private async Task<Customer> CustomerAsync(string id) => (await _host.QueryCompanyAsync<Customer>($"SELECT * FROM Customer WHERE Id = '{id}'")).Single();
 
     private async Task<string> ConnectionKeyAsync() =>
         (await _host.InScopeAsync(p => p.GetRequiredService<IQuickBooksOnlineStateService>().LoadSettingsAsync(1))).RealmId + "|sandbox";
@@ -86,7 +69,7 @@ public class UploadTests : IClassFixture<HostFixture>
     {
         await ConnectAsync("SalesReceipt", ("SupportBundledProducts", "true"));
         await _host.InScopeAsync(provider => provider.GetRequiredService<ISettingService>().SetSettingAsync(QuickBooksOnlineDefaults.PAYMENT_METHODS_UPLOAD_UNPAID + "Payments.CheckMoneyOrder", true));
-        await CompanyAsync(context => new DataService(context).Add(new Item
+        await _host.CompanyAsync(context => new DataService(context).Add(new Item
         {
             Name = "Garden Set", Sku = "SET-01", Type = ItemTypeEnum.Group,
             ItemGroupDetail = [new() { ItemRef = new() { Value = "2", name = "HOSE-25" }, Qty = 1 }, new() { ItemRef = new() { Value = "3", name = "PUMP-01" }, Qty = 2 }]
@@ -120,7 +103,7 @@ public class UploadTests : IClassFixture<HostFixture>
         var invoice = (await DocumentsAsync<Invoice>(order)).Single();
         var customer = await CustomerAsync(invoice.CustomerRef.Value);
         Assert.Equal(("John Smith", "john.smith@example.com"), (customer.DisplayName, customer.PrimaryEmailAddr.Address));
-        var items = await QueryAsync<Item>("SELECT * FROM Item");
+        var items = await _host.QueryCompanyAsync<Item>("SELECT * FROM Item");
         var lines = invoice.Line.Where(l => Detail(l) != null && Detail(l).ItemRef.Value != "Shipping").ToList();
         Assert.Equal(new[] { "UP-MUG", "HOSE-25", noSku.Id.ToString(), "UP-TEE-RED", "PaymentMethodAdditionalFee", "FEE-" + wrap.Id },
             lines.Select(l => items.Single(i => i.Id == Detail(l).ItemRef.Value).Sku));
@@ -132,7 +115,7 @@ public class UploadTests : IClassFixture<HostFixture>
         var shipping = invoice.Line.Single(l => Detail(l)?.ItemRef.Value == "Shipping");
         Assert.Equal((5m, "Ground", 3m), (shipping.Amount, shipping.Description, invoice.Line.Single(l => l.AnyIntuitObject is DiscountLineDetail).Amount));
 
-        var record = await RecordAsync(order);
+        var record = await _host.RecordAsync(order);
         var connectionKey = await ConnectionKeyAsync();
         Assert.Equal((QuickBooksSyncStatus.Uploaded, QuickBooksDesctination.Invoice, invoice.Id, order.CustomOrderNumber, connectionKey, QuickBooksPaymentStatus.None, true),
             (record.Status, record.SalesDocumentType, record.SalesDocumentId, record.DocNumber, record.ConnectionKey, record.PaymentStatus, record.UploadedOnUtc.HasValue));
@@ -145,7 +128,7 @@ public class UploadTests : IClassFixture<HostFixture>
         var paid = await _host.CreateOrderAsync(o => o.CustomerId = guest.Id, ("UP-MUG", 10m, 1));
         await UploadAsync(paid);
         var receipt = (await DocumentsAsync<SalesReceipt>(paid)).Single();
-        record = await RecordAsync(paid);
+        record = await _host.RecordAsync(paid);
         Assert.Equal((customer.Id, QuickBooksDesctination.SalesReceipt, receipt.Id), (receipt.CustomerRef.Value, record.SalesDocumentType, record.SalesDocumentId));
         Assert.Equal(QuickBooksOnlineDefaults.SalesOrderId, await MarkerAsync(paid, QuickBooksOnlineDefaults.OrderPaymentIdAttribute));
 
@@ -180,7 +163,7 @@ public class UploadTests : IClassFixture<HostFixture>
         {
             var started = DateTime.UtcNow;
             var result = await UploadAsync(order);
-            var record = await RecordAsync(order);
+            var record = await _host.RecordAsync(order);
 
             Assert.Equal((QuickBooksUploadResult.UploadOutcome.Failed, attempt), (result.Outcome, record.Attempts));
             Assert.Contains("The name provided already exists", record.LastError);
@@ -214,10 +197,10 @@ public class UploadTests : IClassFixture<HostFixture>
         })
         {
             Assert.Equal(QuickBooksUploadResult.UploadOutcome.Skipped, (await UploadAsync(order)).Outcome);
-            var record = await RecordAsync(order);
+            var record = await _host.RecordAsync(order);
             Assert.Equal((QuickBooksSyncStatus.Skipped, reason), (record.Status, record.LastError));
         }
-        Assert.Empty(await QueryAsync<Item>("SELECT * FROM Item WHERE Sku = 'SKIP-1'"));
+        Assert.Empty(await _host.QueryCompanyAsync<Item>("SELECT * FROM Item WHERE Sku = 'SKIP-1'"));
     }
 
     [Fact]
@@ -230,16 +213,16 @@ public class UploadTests : IClassFixture<HostFixture>
         var uploaded = await _host.CreateOrderAsync(null, ("DUP-1", 5m, 1));
         await UploadAsync(uploaded);
         var again = await UploadAsync(uploaded);
-        Assert.Equal((QuickBooksUploadResult.UploadOutcome.AlreadyUploaded, (await RecordAsync(uploaded)).SalesDocumentId), (again.Outcome, again.Id));
+        Assert.Equal((QuickBooksUploadResult.UploadOutcome.AlreadyUploaded, (await _host.RecordAsync(uploaded)).SalesDocumentId), (again.Outcome, again.Id));
         Assert.Single(await DocumentsAsync<Invoice>(uploaded));
 
         // a failed attempt whose invoice reached QuickBooks anyway: the retry finds it by its doc number
         var retried = await ClashingOrderAsync("DUP-HOSE");
         await UploadAsync(retried);
-        var customer = (await QueryAsync<Customer>("SELECT * FROM Customer WHERE PrimaryEmailAddr = 'john.smith@example.com'")).Single();
-        var invoice = await CompanyAsync(context => new DataService(context).Add(new Invoice { DocNumber = retried.CustomOrderNumber, CustomerRef = new() { Value = customer.Id }, TotalAmt = 30m }));
+        var customer = (await _host.QueryCompanyAsync<Customer>("SELECT * FROM Customer WHERE PrimaryEmailAddr = 'john.smith@example.com'")).Single();
+        var invoice = await _host.CompanyAsync(context => new DataService(context).Add(new Invoice { DocNumber = retried.CustomOrderNumber, CustomerRef = new() { Value = customer.Id }, TotalAmt = 30m }));
         var linked = await UploadAsync(retried);
-        var record = await RecordAsync(retried);
+        var record = await _host.RecordAsync(retried);
         Assert.Equal((QuickBooksUploadResult.UploadOutcome.AlreadyUploaded, invoice.Id), (linked.Outcome, linked.Id));
         Assert.Equal((QuickBooksSyncStatus.Uploaded, invoice.Id, connectionKey, 0, null), (record.Status, record.SalesDocumentId, record.ConnectionKey, record.Attempts, record.LastError));
         Assert.Single(await DocumentsAsync<Invoice>(retried));
@@ -250,7 +233,7 @@ public class UploadTests : IClassFixture<HostFixture>
         foreach (var (key, value) in new[] { (QuickBooksOnlineDefaults.OrderInvoiceIdAttribute, "901"), (QuickBooksOnlineDefaults.OrderConnectionKeyAttribute, "4620816365|production") })
             await _host.InsertAsync(new GenericAttribute { KeyGroup = nameof(Order), EntityId = foreign.Id, StoreId = 1, Key = key, Value = value });
         var reported = await UploadAsync(foreign);
-        record = await RecordAsync(foreign);
+        record = await _host.RecordAsync(foreign);
         Assert.Equal((QuickBooksUploadResult.UploadOutcome.AlreadyUploaded, "901", "4620816365|production"), (reported.Outcome, record.SalesDocumentId, record.ConnectionKey));
         Assert.Contains("already linked to another QuickBooks connection (4620816365|production) as invoice 901", reported.ErrorMessage);
         Assert.Empty(await DocumentsAsync<Invoice>(foreign));
