@@ -196,7 +196,7 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
                 await LogMessageAsync($"GeEntityAsync allAccounts: {ObjectToJson(depositAccounts, false)}");
             }
 
-            depositAccounts = depositAccounts.Where(a => (a.AccountType == AccountTypeEnum.Bank) || (a.AccountType == AccountTypeEnum.FixedAsset && a.AccountSubType == "SalesOfProductIncome")).ToList();
+            depositAccounts = depositAccounts.Where(a => (a.AccountType == AccountTypeEnum.Bank) || (a.AccountType == AccountTypeEnum.Income && a.AccountSubType == "SalesOfProductIncome")).ToList();
             if (_showDebugInfo)
             {
                 await LogMessageAsync($"GeEntityAsync depositAccounts: {ObjectToJson(depositAccounts, false)}");
@@ -215,6 +215,8 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
             }
 
             await _logger.ErrorAsync($"QuickBooksOnline: Error - Get Account Ids Fails. {exc.Message}", exc);
+            errorMessage = exc.Message;
+            depositAccounts.Clear();
         }
 
         return (depositAccounts, errorMessage);
@@ -256,6 +258,7 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
             }
 
             await _logger.ErrorAsync($"QuickBooksOnline: Error - Get Payment Methods Fails. {exc.Message}", exc);
+            errorMessage = exc.Message;
         }
 
         return (paymentMethods, errorMessage);

@@ -236,7 +236,7 @@ public class Payment : Transaction
     public ReferenceType DepositToAccountRef { get; set; }
 }
 
-public enum AccountTypeEnum { Bank, OtherCurrentAsset, FixedAsset, Income, CostofGoodsSold }
+public enum AccountTypeEnum { Bank, OtherCurrentAsset, Income, CostofGoodsSold }
 
 public enum ItemTypeEnum { Inventory, Service, Group }
 

@@ -34,7 +34,10 @@ public class ConnectTests : IClassFixture<HostFixture>
         var page = new HtmlParser().ParseDocument(await response.Content.ReadAsStringAsync());
         Assert.Contains(page.QuerySelectorAll("#DefaultTaxId option"), option => option.TextContent == "California");
         Assert.Contains(page.QuerySelectorAll("select[name='pmId_Payments.CheckMoneyOrder'] option"), option => option.TextContent == "Visa");
-        Assert.Contains(page.QuerySelectorAll("select[name='depositAccount_Payments.Manual'] option"), option => option.TextContent == "Sales");
+        Assert.Equal(new[] { "Sales", "Sales of Product Income" }, page.QuerySelectorAll("select[name='depositAccount_Payments.Manual'] option").Skip(1).Select(option => option.TextContent));
+        var settings = await _host.SettingsAsync(0);
+        var (accounts, error) = await _host.InScopeAsync(provider => provider.GetRequiredService<IQuickBooksOnlineService>().GetAccountIdsAsync(settings, "expired"));
+        Assert.Equal((0, true), (accounts.Count, error.Contains("AuthenticationFailed"))); //a refused query is reported
 
         (await _host.SubmitAsync(HostFixture.ConfigureUrl, Form, "pnbtestapi")).EnsureSuccessStatusCode();
         Assert.Contains(await _host.LogsAsync(), log => log.LogTypeId == (int)QuickBooksLogType.Connection && log.Message.Contains("Sandbox Company US"));
