@@ -64,7 +64,7 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
                 GivenName = address.FirstName,
                 FamilyName = address.LastName,
                 CompanyName = address.Company,
-                PrimaryEmailAddr = new EmailAddress { Address = address.Email },
+                PrimaryEmailAddr = new EmailAddress { Address = email },
                 BillAddr = await GetPhysicalAddressAsync(address),
                 Notes = $"Customer email='{email}'"
             };

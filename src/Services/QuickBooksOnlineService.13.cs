@@ -38,7 +38,7 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
             await LogMessageAsync("Shipping item: " + shippingItemName);
 
         var itemLineDetail = new SalesItemLineDetail();
-        itemLineDetail.ItemRef = new ReferenceType { Value = shippingItemName };
+        itemLineDetail.ItemRef = new ReferenceType { Value = "SHIPPING_ITEM_ID", name = shippingItemName };
 
         var taxValue = "NON";
         if (!string.Equals(shippingTaxCodeId, "NON", StringComparison.OrdinalIgnoreCase))

@@ -372,7 +372,7 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
                 {
                     salesReceipt.TxnTaxDetail = txnTaxDetail;
                     salesReceipt.GlobalTaxCalculationSpecified = true;
-                    salesReceipt.GlobalTaxCalculation = GlobalTaxCalculationEnum.TaxInclusive;
+                    salesReceipt.GlobalTaxCalculation = GlobalTaxCalculationEnum.TaxExcluded;
                 }
                 else
                 {
@@ -452,7 +452,7 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
                 {
                     invoice.TxnTaxDetail = txnTaxDetail;
                     invoice.GlobalTaxCalculationSpecified = true;
-                    invoice.GlobalTaxCalculation = GlobalTaxCalculationEnum.TaxInclusive;
+                    invoice.GlobalTaxCalculation = GlobalTaxCalculationEnum.TaxExcluded;
                 }
                 else
                 {

@@ -139,7 +139,7 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
         {
             var foundReceipt = QueryAll<SalesReceipt>(serviceContext, "SELECT * FROM SalesReceipt WHERE DocNumber ='" + replacedOrderNumber + "'")
                 .FirstOrDefault(
-                    e => ((e.CustomerRef?.Value == customerId) || !string.IsNullOrEmpty(e.CustomerRef?.name))
+                    e => (e.CustomerRef?.Value == customerId)
                             && e.TotalAmt == orderTotal);
             if (foundReceipt is null)
                 return false;
@@ -150,7 +150,7 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
         else
         {
             var foundInvoice = QueryAll<Invoice>(serviceContext, "SELECT * FROM Invoice WHERE DocNumber ='" + replacedOrderNumber + "'")
-                .FirstOrDefault(e => (e.CustomerRef?.Value == customerId) || !string.IsNullOrEmpty(e.CustomerRef?.name));
+                .FirstOrDefault(e => e.CustomerRef?.Value == customerId);
             if (foundInvoice is null)
                 return false;
             foundReceiptId = foundInvoice.Id;

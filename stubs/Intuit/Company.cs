@@ -135,6 +135,9 @@ internal static class QboCompany
                 case Payment payment:
                     ApplyPayment(realm, payment);
                     break;
+                case SalesTransaction document:
+                    CheckItemRefs(realm, document.Line);
+                    break;
             }
 
             added.Id = (realm.NextId++).ToString();
@@ -161,6 +164,18 @@ internal static class QboCompany
             invoice.Balance -= line.Amount;
             invoice.BalanceSpecified = true;
             invoice.SyncToken = (int.Parse(invoice.SyncToken ?? "0") + 1).ToString();
+        }
+    }
+
+    // every item line names an item of the company, or the company's shipping item
+    private static void CheckItemRefs(Realm realm, Line[] lines)
+    {
+        foreach (var line in lines ?? Array.Empty<Line>())
+        {
+            if (line?.AnyIntuitObject is GroupLineDetail group)
+                CheckItemRefs(realm, group.Line);
+            else if (line?.AnyIntuitObject is SalesItemLineDetail { ItemRef.Value: var id } && id != "SHIPPING_ITEM_ID" && Find<Item>(realm, i => i.Id == id) == null)
+                throw Fault(400, "ValidationException", "Invalid Reference Id", "2500", $"Invalid Reference Id : Item {id} does not exist.");
         }
     }
 

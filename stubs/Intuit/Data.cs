@@ -248,4 +248,4 @@ public enum PaymentTypeEnum { CreditCard }
 
 public enum EmailStatusEnum { NotSet }
 
-public enum GlobalTaxCalculationEnum { TaxInclusive }
+public enum GlobalTaxCalculationEnum { TaxInclusive, TaxExcluded }

@@ -7,6 +7,7 @@ using Nop.Core.Domain.Catalog;
 using Nop.Core.Domain.Common;
 using Nop.Core.Domain.Orders;
 using Nop.Core.Domain.Payments;
+using Nop.Data;
 using Nop.Services.Configuration;
 using Xunit;
 using NopCustomer = Nop.Core.Domain.Customers.Customer;
@@ -104,7 +105,7 @@ public class UploadTests : IClassFixture<HostFixture>
         var customer = await CustomerAsync(invoice.CustomerRef.Value);
         Assert.Equal(("John Smith", "john.smith@example.com"), (customer.DisplayName, customer.PrimaryEmailAddr.Address));
         var items = await _host.QueryCompanyAsync<Item>("SELECT * FROM Item");
-        var lines = invoice.Line.Where(l => Detail(l) != null && Detail(l).ItemRef.Value != "Shipping").ToList();
+        var lines = invoice.Line.Where(l => Detail(l) != null && Detail(l).ItemRef.Value != "SHIPPING_ITEM_ID").ToList();
         Assert.Equal(new[] { "UP-MUG", "HOSE-25", noSku.Id.ToString(), "UP-TEE-RED", "PaymentMethodAdditionalFee", "FEE-" + wrap.Id },
             lines.Select(l => items.Single(i => i.Id == Detail(l).ItemRef.Value).Sku));
         Assert.Equal(new[] { 20m, 30m, 3m, 12m, 1.5m, 2m }, lines.Select(l => l.Amount));
@@ -112,7 +113,7 @@ public class UploadTests : IClassFixture<HostFixture>
         Assert.Equal("T-shirt- Color - Red", items.Single(i => i.Sku == "UP-TEE-RED").Name);
         var bundle = (GroupLineDetail)invoice.Line.Single(l => l.AnyIntuitObject is GroupLineDetail).AnyIntuitObject;
         Assert.Equal(new[] { ("2", 30m), ("3", 30m) }, bundle.Line.Select(l => (Detail(l).ItemRef.Value, l.Amount)));
-        var shipping = invoice.Line.Single(l => Detail(l)?.ItemRef.Value == "Shipping");
+        var shipping = invoice.Line.Single(l => Detail(l)?.ItemRef.Value == "SHIPPING_ITEM_ID");
         Assert.Equal((5m, "Ground", 3m), (shipping.Amount, shipping.Description, invoice.Line.Single(l => l.AnyIntuitObject is DiscountLineDetail).Amount));
 
         var record = await _host.RecordAsync(order);
@@ -132,17 +133,18 @@ public class UploadTests : IClassFixture<HostFixture>
         Assert.Equal((customer.Id, QuickBooksDesctination.SalesReceipt, receipt.Id), (receipt.CustomerRef.Value, record.SalesDocumentType, record.SalesDocumentId));
         Assert.Equal(QuickBooksOnlineDefaults.SalesOrderId, await MarkerAsync(paid, QuickBooksOnlineDefaults.OrderPaymentIdAttribute));
 
-        // namesakes with other emails: display names not used yet, quotes kept as typed
-        var names = new List<string>();
+        // namesakes with other emails on their accounts only: display names not used yet, quotes kept as typed, the email looked up
+        var names = new List<(string, string)>();
         foreach (var email in new[] { "pat@example.org", "pat@example.net" })
         {
             var shopper = await _host.InsertAsync(new NopCustomer { Email = email, Active = true });
-            var address = await _host.InsertAsync(new Address { FirstName = "Pat", LastName = "O'Brien", Email = email, CountryId = 1, StateProvinceId = 1 });
+            var address = await _host.InsertAsync(new Address { FirstName = "Pat", LastName = "O'Brien", CountryId = 1, StateProvinceId = 1 });
             var other = await _host.CreateOrderAsync(o => (o.CustomerId, o.BillingAddressId, o.ShippingAddressId) = (shopper.Id, address.Id, address.Id), ("UP-MUG", 10m, 1));
             await UploadAsync(other);
-            names.Add((await CustomerAsync((await DocumentsAsync<SalesReceipt>(other)).Single().CustomerRef.Value)).DisplayName);
+            var named = await CustomerAsync((await DocumentsAsync<SalesReceipt>(other)).Single().CustomerRef.Value);
+            names.Add((named.DisplayName, named.PrimaryEmailAddr.Address));
         }
-        Assert.Equal(new[] { "Pat O'Brien", "Pat O'Brien 1" }, names);
+        Assert.Equal(new[] { ("Pat O'Brien", "pat@example.org"), ("Pat O'Brien 1", "pat@example.net") }, names);
     }
 
     /// <summary>An order whose new item takes a name the company already uses ("Garden Hose"): QuickBooks refuses it.</summary>
@@ -228,6 +230,16 @@ public class UploadTests : IClassFixture<HostFixture>
         Assert.Single(await DocumentsAsync<Invoice>(retried));
         Assert.Equal(invoice.Id, await MarkerAsync(retried, QuickBooksOnlineDefaults.OrderInvoiceIdAttribute));
 
+        // another customer's invoice with the same doc number is not this order's: the retry sends its own
+        var namesake = await ClashingOrderAsync("DUP-REEL");
+        await UploadAsync(namesake);
+        var foreignInvoice = await _host.CompanyAsync(context => new DataService(context).Add(new Invoice { DocNumber = namesake.CustomOrderNumber, CustomerRef = new() { Value = "58", name = "Amy's Bird Sanctuary" }, TotalAmt = 30m }));
+        var reel = (await _host.AllAsync<Product>()).Single(p => p.Sku == "DUP-REEL");
+        reel.Name = "Hose reel";
+        await _host.InScopeAsync(p => p.GetRequiredService<IRepository<Product>>().UpdateAsync(reel));
+        Assert.Equal(QuickBooksUploadResult.UploadOutcome.Uploaded, (await UploadAsync(namesake)).Outcome);
+        Assert.NotEqual(foreignInvoice.Id, (await _host.RecordAsync(namesake)).SalesDocumentId);
+
         // markers of a document another connection made: linked and reported
         var foreign = await _host.CreateOrderAsync(null, ("DUP-1", 5m, 1));
         foreach (var (key, value) in new[] { (QuickBooksOnlineDefaults.OrderInvoiceIdAttribute, "901"), (QuickBooksOnlineDefaults.OrderConnectionKeyAttribute, "4620816365|production") })
@@ -253,19 +265,19 @@ public class UploadTests : IClassFixture<HostFixture>
         await _host.InScopeAsync(p => p.GetRequiredService<IAdvancedTaxMappingService>().DeleteAsync(mapping));
 
         var invoice = (await DocumentsAsync<Invoice>(order)).Single();
-        Assert.Equal("3", invoice.TxnTaxDetail.TxnTaxCodeRef.Value);
+        Assert.Equal(("3", GlobalTaxCalculationEnum.TaxExcluded), (invoice.TxnTaxDetail.TxnTaxCodeRef.Value, invoice.GlobalTaxCalculation));
         Assert.Equal(new[] { "TAX", "NON" }, invoice.Line.Select(l => Detail(l).TaxCodeRef.Value));
 
         // other companies: the default and tax-exempt codes per line, a tax line per order rate with its QuickBooks rate
-        await ConnectAsync("Invoice", ("CompanyType", "India"), ("OverwriteTaxes", "true"), ("DefaultTaxId", "3"), ("TaxExemptId", "2"));
+        await ConnectAsync("SalesReceipt", ("CompanyType", "India"), ("OverwriteTaxes", "true"), ("DefaultTaxId", "3"), ("TaxExemptId", "2"));
         var india = await _host.CreateOrderAsync(o => (o.TaxRates, o.OrderTax) = ("4:0.4;", 0.4m), ("TAX-A", 10m, 1));
         await ItemAsync(india, exempt, 1);
         await UploadAsync(india);
 
-        invoice = (await DocumentsAsync<Invoice>(india)).Single();
-        Assert.Equal(new[] { "3", "2" }, invoice.Line.Select(l => Detail(l).TaxCodeRef.Value));
-        Assert.Equal("3", invoice.TxnTaxDetail.TxnTaxCodeRef.Value);
-        var taxLine = invoice.TxnTaxDetail.TaxLine.Single();
+        var receipt = (await DocumentsAsync<SalesReceipt>(india)).Single();
+        Assert.Equal(new[] { "3", "2" }, receipt.Line.Select(l => Detail(l).TaxCodeRef.Value));
+        Assert.Equal(("3", GlobalTaxCalculationEnum.TaxExcluded), (receipt.TxnTaxDetail.TxnTaxCodeRef.Value, receipt.GlobalTaxCalculation));
+        var taxLine = receipt.TxnTaxDetail.TaxLine.Single();
         Assert.Equal(("2", 4m, 0.4m), (((TaxLineDetail)taxLine.AnyIntuitObject).TaxRateRef.Value, ((TaxLineDetail)taxLine.AnyIntuitObject).TaxPercent, taxLine.Amount));
     }
 }
