@@ -56,22 +56,22 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
         }
 
         // ── cross-store stock overwrite detection ──
-        if (connectionGroups.Count > 1)
+        foreach (var sharedConnection in connectionGroups.GroupBy(g => g.ConnectionKey).Where(g => g.Count() > 1).ToList())
         {
-            var winner = connectionGroups[0];
+            var winner = sharedConnection.First();
             var winnerSettings = await _stateService.LoadSettingsAsync(0);
             await _logService.LogAsync(
                 winnerSettings, 0,
                 QuickBooksLogType.StockDownloadConfig,
                 QuickBooksLogLevel.Warning,
-                $"⚠ {connectionGroups.Count} stores share the same QuickBooks connection — " +
+                $"⚠ {sharedConnection.Count()} stores share the same QuickBooks connection — " +
                          $"stock quantities will overwrite across stores. " +
                          $"Only store ID {winner.Store.Id} ({winner.Store.Name}) will download stock." +
                          " The other stores are skipped.",
                 null,
                 0,
                 null);
-            connectionGroups = [winner];
+            connectionGroups.RemoveAll(g => g.ConnectionKey == sharedConnection.Key && g.Store != winner.Store);
         }
 
         foreach (var group in connectionGroups)
