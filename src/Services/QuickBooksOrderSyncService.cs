@@ -336,9 +336,9 @@ public class QuickBooksOrderSyncService : IQuickBooksOrderSyncService
 
                 string Marker(string key)
                 {
-                    var attribute = orderMarkers.Where(item => item.Key == key && !string.IsNullOrWhiteSpace(item.Value))
+                    var attribute = orderMarkers.Where(item => (item.Key == key || item.Key == markerPrefix + key) && !string.IsNullOrWhiteSpace(item.Value))
                         .FirstOrDefault(item => item.StoreId == order.StoreId)
-                                    ?? orderMarkers.Where(item => item.Key == key && !string.IsNullOrWhiteSpace(item.Value))
+                                    ?? orderMarkers.Where(item => (item.Key == key || item.Key == markerPrefix + key) && !string.IsNullOrWhiteSpace(item.Value))
                                         .FirstOrDefault();
                     return attribute?.Value?.Trim();
                 }

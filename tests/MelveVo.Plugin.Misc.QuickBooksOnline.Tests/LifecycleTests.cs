@@ -47,6 +47,9 @@ public class LifecycleTests : IClassFixture<HostFixture>
         await MarkAsync(invoiced.Id, QuickBooksOnlineDefaults.OrderPaymentIdAttribute, "55");
         await MarkAsync(invoiced.Id, QuickBooksOnlineDefaults.OrderConnectionKeyAttribute, "9130|sandbox");
         await MarkAsync(untyped.Id, QuickBooksOnlineDefaults.OrderSalesOrderIdAttribute, "202");
+        var prefixed = await _host.CreateOrderAsync(lines: ("LC-1", 10m, 1));
+        foreach (var key in new[] { "", "-" + QuickBooksOnlineDefaults.OrderSalesReceiptIdAttribute, "-" + QuickBooksOnlineDefaults.OrderConnectionKeyAttribute })
+            await MarkAsync(prefixed.Id, QuickBooksOnlineDefaults.OrderSalesOrderIdAttribute + key, key.EndsWith("Key") ? "9130|sandbox" : "303");
 
         await PluginListAsync(_host, "Install");
 
@@ -62,6 +65,8 @@ public class LifecycleTests : IClassFixture<HostFixture>
             (invoice.SalesDocumentType.Value, invoice.SalesDocumentId, invoice.PaymentId, invoice.PaymentStatus, invoice.ConnectionKey, invoice.Status));
         var marker = Assert.Single(rows, row => row.OrderId == untyped.Id);
         Assert.Equal(("202", null), (marker.SalesDocumentId, marker.SalesDocumentType));
+        var receipt = Assert.Single(rows, row => row.OrderId == prefixed.Id);
+        Assert.Equal((QuickBooksDesctination.SalesReceipt, "303", "9130|sandbox"), (receipt.SalesDocumentType, receipt.SalesDocumentId, receipt.ConnectionKey));
         Assert.Contains(await _host.AllAsync<QuickBooksOnlineState>(), state => state.Name == QuickBooksOnlineDefaults.BackfillStateKey && state.Value == "True");
     }
 
