@@ -43,7 +43,7 @@ namespace MelveVo.Plugin.Misc.QuickBooksOnline.Services
         {
             var converter = TypeDescriptor.GetConverter(typeof(T));
 
-            return converter.ConvertToInvariantString(value) ?? string.Empty;
+            return value is null ? null : converter.ConvertToInvariantString(value);
         }
 
         /// <summary>
