@@ -1,5 +1,3 @@
-#region
-
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -13,8 +11,6 @@ using Intuit.Ipp.OAuth2PlatformClient;
 using Nop.Core.Caching;
 using Nop.Core.Domain.Orders;
 using Nop.Core.Domain.Stores;
-
-#endregion
 
 namespace MelveVo.Plugin.Misc.QuickBooksOnline.Services;
 

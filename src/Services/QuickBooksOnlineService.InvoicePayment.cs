@@ -12,17 +12,13 @@ namespace MelveVo.Plugin.Misc.QuickBooksOnline.Services;
 public partial class QuickBooksOnlineService : IQuickBooksOnlineService {
 	#region Fields
 
-	#region Vars
-
 	private const string TRANSACTION_TYPE_INVOICE = "Invoice";
 
 	private string _defaultQuickBooksCountryCode;
 
 	#endregion
 
-	#endregion
-
-	#region GPT5_JSON_Request_Response
+	#region Utilities
 
 	private async System.Threading.Tasks.Task<QuickBooksUploadResult> ApiRequestJsonAsync(Nop.Core.Domain.Orders.Order order, string invoiceId, string customerId, ServiceContext serviceContext) {
 		var result = new QuickBooksUploadResult();

@@ -88,7 +88,7 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
 
     #endregion TestAPIAsync
 
-    #region GetTaxByIdAsync
+    #region GetTaxIdsAsync
 
     public async Task<(IList<TaxCode> taxIds, string errorMessage)> GetTaxIdsAsync(QuickBooksOnlineSettings quickBooksOnlineSettings, string accessToken, bool enableDebug = true)
     {
@@ -129,9 +129,9 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
         return (taxCodes, errorMessage);
     }
 
-    #endregion GetTaxByIdAsync
+    #endregion GetTaxIdsAsync
 
-    #region GetTaxRateByIdAsync
+    #region GetTaxRatesAsync
 
     public async Task<(IList<TaxRate> taxRates, string errorMessage)> GetTaxRatesAsync(QuickBooksOnlineSettings quickBooksOnlineSettings, string accessToken, bool enableDebug = true)
     {
@@ -172,7 +172,7 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
         return (taxTaxRates, errorMessage);
     }
 
-    #endregion GetTaxRateByIdAsync
+    #endregion GetTaxRatesAsync
 
     #region GetAccountIdsAsync
 
