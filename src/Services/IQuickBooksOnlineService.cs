@@ -37,7 +37,7 @@ namespace MelveVo.Plugin.Misc.QuickBooksOnline.Services
         Task<(System.Collections.Generic.IList<TaxCode> taxIds, string errorMessage)> GetTaxIdsAsync(QuickBooksOnlineSettings quickBooksOnlineSettings, string accessToken, bool enableDebug = true);
         Task<(System.Collections.Generic.IList<TaxRate> taxRates, string errorMessage)> GetTaxRatesAsync(QuickBooksOnlineSettings quickBooksOnlineSettings, string accessToken, bool enableDebug = true);
         Task<(System.Collections.Generic.IList<Account> depositAccounts, string errorMessage)> GetAccountIdsAsync(QuickBooksOnlineSettings quickBooksOnlineSettings, string accessToken);
-        Task<(System.Collections.Generic.IList<PaymentMethod> depositAccounts, string errorMessage)> GetPaymentMethodsAsync(QuickBooksOnlineSettings quickBooksOnlineSettings, string accessToken);
+        Task<(System.Collections.Generic.IList<PaymentMethod> paymentMethods, string errorMessage)> GetPaymentMethodsAsync(QuickBooksOnlineSettings quickBooksOnlineSettings, string accessToken);
 
         /// <summary>
         /// This is the only synchronous member, so it can serve as a quick guard before any awaited

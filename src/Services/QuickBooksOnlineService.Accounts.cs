@@ -75,32 +75,32 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
 		return quickBooksToken;
 	}
 
-	public async Task<string> GetPaymentTypeNameAsync(Order order)
+	public async Task<string> GetPaymentMethodIdAsync(Order order)
 	{
-		var paymentGateway = $"{QuickBooksOnlineDefaults.PAYMENT_METHODS}{order.PaymentMethodSystemName}";
-		var paymentTypeName = await _settingService.GetSettingByKeyAsync(paymentGateway, string.Empty, order.StoreId, true);
+		var settingKey = $"{QuickBooksOnlineDefaults.PAYMENT_METHODS}{order.PaymentMethodSystemName}";
+		var paymentMethodId = await _settingService.GetSettingByKeyAsync(settingKey, string.Empty, order.StoreId, true);
 
 		if (_showDebugInfo)
 		{
 			await LogMessageAsync($"GetPaymentTypeName for:{order.Id}, paymentMethod:{order.PaymentMethodSystemName}, paymentTsatus: {order.PaymentStatus}" +
-				$", paymentTypeName: {paymentTypeName}, bankName: {order.CardType}");
+				$", paymentTypeName: {paymentMethodId}, bankName: {order.CardType}");
 		}
 
-		return paymentTypeName;
+		return paymentMethodId;
 	}
 
-	public async Task<string> GetPaymentGatewayMethodNameAsync(Order order)
+	public async Task<string> GetDepositToAccountIdAsync(Order order)
 	{
-		var paymentGateway = $"{QuickBooksOnlineDefaults.PAYMENT_METHODS_DEPOSIT_TO_ACCOUNT}{order.PaymentMethodSystemName}";
-		var paymentGatewayName = await _settingService.GetSettingByKeyAsync(paymentGateway, string.Empty, order.StoreId, true);
+		var settingKey = $"{QuickBooksOnlineDefaults.PAYMENT_METHODS_DEPOSIT_TO_ACCOUNT}{order.PaymentMethodSystemName}";
+		var depositToAccountId = await _settingService.GetSettingByKeyAsync(settingKey, string.Empty, order.StoreId, true);
 
 		if (_showDebugInfo)
 		{
 			await LogMessageAsync($"GetPaymentGatewayMethodName for:{order.Id}, paymentMethod:{order.PaymentMethodSystemName}, paymentTsatus: {order.PaymentStatus}" +
-				$", paymentGatewayMethodName: {paymentGatewayName}, bankName: {order.CardType}");
+				$", paymentGatewayMethodName: {depositToAccountId}, bankName: {order.CardType}");
 		}
 
-		return paymentGatewayName;
+		return depositToAccountId;
 	}
 
 	private async Task<string> GetAccountIdAsync(AccountTypeEnum accountType, ServiceContext serviceContext,

@@ -39,7 +39,7 @@ namespace MelveVo.Plugin.Misc.QuickBooksOnline.Services;
 
 public partial class QuickBooksOnlineService : IQuickBooksOnlineService
 {
-    private async Task LogSalesDocumentUploadAsync(
+    private async Task LogPaymentOutcomeAsync(
         Order order,
         QuickBooksOrderSync record,
         QuickBooksUploadResult result,
@@ -82,7 +82,7 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
         }
     }
 
-    private async Task SaveDocumentPaymentMetadataAsync(
+    private async Task SaveDocumentMarkersAsync(
         Order order,
         QuickBooksDesctination documentType,
         string documentId,

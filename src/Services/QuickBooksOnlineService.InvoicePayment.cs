@@ -20,14 +20,14 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService {
 
 	#region Utilities
 
-	private async System.Threading.Tasks.Task<QuickBooksUploadResult> ApiRequestJsonAsync(Nop.Core.Domain.Orders.Order order, string invoiceId, string customerId, ServiceContext serviceContext) {
+	private async System.Threading.Tasks.Task<QuickBooksUploadResult> CreateInvoicePaymentAsync(Nop.Core.Domain.Orders.Order order, string invoiceId, string customerId, ServiceContext serviceContext) {
 		var result = new QuickBooksUploadResult();
 
-		// 1) Get the bank and deposit accounts for the order's payment method
-		var bankAccountId = await GetPaymentTypeNameAsync(order);
-		var depositToAccountId = await GetPaymentGatewayMethodNameAsync(order);
+		// 1) Get the QuickBooks payment method and deposit account mapped to the order's payment method
+		var paymentMethodId = await GetPaymentMethodIdAsync(order);
+		var depositToAccountId = await GetDepositToAccountIdAsync(order);
 
-		if (string.IsNullOrWhiteSpace(bankAccountId) || bankAccountId == global::b.a("", 62994)) {
+		if (string.IsNullOrWhiteSpace(paymentMethodId) || paymentMethodId == global::b.a("", 62994)) {
 			result.PaymentStatus = QuickBooksPaymentStatus.Skipped;
 			result.ErrorMessage = $"Unsupported Payment method (System name: {order.PaymentMethodSystemName})";
 			return result;
@@ -53,7 +53,7 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService {
 			TotalAmtSpecified = true,
 			ProcessPayment = false,
 			Line = new System.Collections.Generic.List<Line> { paymentLine }.ToArray(),
-			PaymentMethodRef = new ReferenceType { Value = bankAccountId }
+			PaymentMethodRef = new ReferenceType { Value = paymentMethodId }
 		};
 
 		if (!string.IsNullOrWhiteSpace(depositToAccountId) && depositToAccountId != global::b.a("", 62994)) {

@@ -226,7 +226,7 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
 
     #region GetPaymentMethodsAsync
 
-    public async Task<(IList<PaymentMethod> depositAccounts, string errorMessage)> GetPaymentMethodsAsync(QuickBooksOnlineSettings quickBooksOnlineSettings, string accessToken)
+    public async Task<(IList<PaymentMethod> paymentMethods, string errorMessage)> GetPaymentMethodsAsync(QuickBooksOnlineSettings quickBooksOnlineSettings, string accessToken)
     {
         string errorMessage = String.Empty;
         List<PaymentMethod> paymentMethods = new List<PaymentMethod>();

@@ -74,7 +74,7 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
     /// <returns>A task that represents the asynchronous operation</returns>
     public async Task UploadPaymentAndPersistAsync(ServiceContext serviceContext, Order order, string customerId, string invoiceId, QuickBooksUploadResult result)
     {
-        var uploadResult = await ApiRequestJsonAsync(order, invoiceId: invoiceId, customerId: customerId, serviceContext: serviceContext);
+        var uploadResult = await CreateInvoicePaymentAsync(order, invoiceId: invoiceId, customerId: customerId, serviceContext: serviceContext);
 
         result.PaymentStatus = uploadResult.PaymentStatus;
         result.PaymentId = uploadResult.PaymentStatus == QuickBooksPaymentStatus.Created ? uploadResult.Id : null;

@@ -113,16 +113,16 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
     }
 
     /// <summary>
-    /// Uploads or updates the sales document, payment, and credit note of the order.
+    /// Links the order to a sales document already in QuickBooks under its number, and creates a missing payment of a paid invoice.
     /// </summary>
     /// <param name="customerId">The customer id.</param>
     /// <param name="order">The order.</param>
     /// <param name="serviceContext">The service context.</param>
     /// <param name="result">The result.</param>
     /// <param name="documentType">The document type.</param>
-    /// <param name="quickBooksOnlineSettings">The inventory system settings.</param>
+    /// <param name="quickBooksOnlineSettings">QuickBooks Online settings.</param>
     /// <returns></returns>
-    protected virtual async Task<bool> HandleOrderStateSetAsync(string customerId, Order order, QuickBooksDesctination documentType, ServiceContext serviceContext, QuickBooksUploadResult result, QuickBooksOnlineSettings quickBooksOnlineSettings)
+    protected virtual async Task<bool> TryLinkExistingDocumentAsync(string customerId, Order order, QuickBooksDesctination documentType, ServiceContext serviceContext, QuickBooksUploadResult result, QuickBooksOnlineSettings quickBooksOnlineSettings)
     {
         var replacedOrderNumber = order.CustomOrderNumber.Trim()
             .Replace("'", "\\'");
@@ -168,7 +168,7 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
         result.DocNumber = !string.IsNullOrWhiteSpace(foundDocNumber) ? foundDocNumber : order.CustomOrderNumber;
         result.ResponseJson = foundResponseJson;
 
-        await SaveDocumentPaymentMetadataAsync(order, documentType, foundReceiptId, quickBooksOnlineSettings);
+        await SaveDocumentMarkersAsync(order, documentType, foundReceiptId, quickBooksOnlineSettings);
 
         if (documentType == QuickBooksDesctination.SalesReceipt)
         {

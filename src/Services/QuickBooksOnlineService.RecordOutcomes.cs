@@ -53,7 +53,7 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
         }
 
         if (paymentResult != null && paymentResult.PaymentStatus != default)
-            await LogSalesDocumentUploadAsync(order, record, paymentResult, quickBooksOnlineSettings);
+            await LogPaymentOutcomeAsync(order, record, paymentResult, quickBooksOnlineSettings);
 
         return result;
     }

@@ -127,7 +127,7 @@ namespace MelveVo.Plugin.Misc.QuickBooksOnline.Services
                     null, QuickBooksLogType.Customer, true);
             }
 
-            var payment = await ApiRequestJsonAsync(order, invoiceId: record.SalesDocumentId, customerId: customer.Id, serviceContext: context);
+            var payment = await CreateInvoicePaymentAsync(order, invoiceId: record.SalesDocumentId, customerId: customer.Id, serviceContext: context);
             switch (payment.PaymentStatus)
             {
                 case QuickBooksPaymentStatus.Created:

@@ -190,7 +190,7 @@ namespace MelveVo.Plugin.Misc.QuickBooksOnline.Services
                 BuildLog(result.RequestJson, result.ResponseJson),
                 order.Id);
 
-            await LogSalesDocumentUploadAsync(order, record, result, quickBooksOnlineSettings);
+            await LogPaymentOutcomeAsync(order, record, result, quickBooksOnlineSettings);
 
             var paymentSuffix = record.PaymentStatus == QuickBooksPaymentStatus.Created
                 ? $" Payment id: {record.PaymentId}"

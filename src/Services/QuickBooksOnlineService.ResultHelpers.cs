@@ -66,20 +66,20 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
     }
 
     // Decides success/failure and marks a pending payment for the invoice of a paid order
-    private static QuickBooksUploadResult PostProcessResult(QuickBooksUploadResult result, Order order, QuickBooksDesctination destination, string invoiceMessage, string deepLink)
+    private static QuickBooksUploadResult PostProcessResult(QuickBooksUploadResult result, Order order, QuickBooksDesctination destination, string errorMessage, string errorDetails)
     {
         if (result.Outcome == QuickBooksUploadResult.UploadOutcome.Uploaded && !string.IsNullOrWhiteSpace(result.Id))
         {
             if (destination == QuickBooksDesctination.Invoice && order.PaymentStatus == PaymentStatus.Paid && result.PaymentStatus == QuickBooksPaymentStatus.None)
                 result.PaymentStatus = QuickBooksPaymentStatus.Pending;
 
-            result.ErrorDetails = deepLink;
+            result.ErrorDetails = errorDetails;
         }
         else
         {
             result.Outcome = QuickBooksUploadResult.UploadOutcome.Failed;
-            result.ErrorMessage = invoiceMessage;
-            result.ErrorDetails = deepLink;
+            result.ErrorMessage = errorMessage;
+            result.ErrorDetails = errorDetails;
         }
 
         return result;

@@ -47,7 +47,7 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
         {
             try
             {
-                if (await HandleOrderStateSetAsync(customerId, order, quickBooksDestination, serviceContext, result, quickBooksOnlineSettings))
+                if (await TryLinkExistingDocumentAsync(customerId, order, quickBooksDestination, serviceContext, result, quickBooksOnlineSettings))
                     return result;
             }
             catch (IdsException restEx)
@@ -315,8 +315,8 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
         {
             if (quickBooksDestination == QuickBooksDesctination.SalesReceipt)
             {
-                var paymentMethodRefValue = await GetPaymentTypeNameAsync(order);
-                var depositToAccountRefValue = await GetPaymentGatewayMethodNameAsync(order);
+                var paymentMethodRefValue = await GetPaymentMethodIdAsync(order);
+                var depositToAccountRefValue = await GetDepositToAccountIdAsync(order);
 
                 var salesReceipt = new SalesReceipt
                 {
@@ -405,7 +405,7 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
                 result.ResponseJson = ObjectToJson(salesReceiptAdded, true);
                 result.Outcome = QuickBooksUploadResult.UploadOutcome.Uploaded;
 
-                await SaveDocumentPaymentMetadataAsync(order, QuickBooksDesctination.SalesReceipt, salesReceiptAdded.Id, quickBooksOnlineSettings);
+                await SaveDocumentMarkersAsync(order, QuickBooksDesctination.SalesReceipt, salesReceiptAdded.Id, quickBooksOnlineSettings);
                 await _genericAttributeService.SaveAttributeAsync(order, QuickBooksOnlineDefaults.OrderPaymentIdAttribute, QuickBooksOnlineDefaults.SalesOrderId, order.StoreId);
                 result.PaymentId = QuickBooksOnlineDefaults.SalesOrderId;
                 result.PaymentStatus = QuickBooksPaymentStatus.None;
@@ -485,7 +485,7 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
                 result.ResponseJson = ObjectToJson(invoiceAdded, true);
                 result.Outcome = QuickBooksUploadResult.UploadOutcome.Uploaded;
 
-                await SaveDocumentPaymentMetadataAsync(order, QuickBooksDesctination.Invoice, invoiceAdded.Id, quickBooksOnlineSettings);
+                await SaveDocumentMarkersAsync(order, QuickBooksDesctination.Invoice, invoiceAdded.Id, quickBooksOnlineSettings);
 
                 if (order.PaymentStatus == PaymentStatus.Paid)
                 {

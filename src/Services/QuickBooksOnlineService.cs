@@ -195,7 +195,7 @@ namespace MelveVo.Plugin.Misc.QuickBooksOnline.Services
         /// <summary>
         /// Concatenates the labelled non-null/non-empty parts of a log string.
         /// </summary>
-        private static string BuildLog(string part1, string part2, string part3 = null)
+        private static string BuildLog(string requestJson, string responseJson, string details = null)
         {
             var sb = new StringBuilder();
             void Add(string label, string part)
@@ -204,9 +204,9 @@ namespace MelveVo.Plugin.Misc.QuickBooksOnline.Services
                     sb.Append(label + part + ". ");
             }   
 
-            Add("Part 1: ", part1);
-            Add("Part 2: ", part2);
-            Add("Part 3: ", part3);
+            Add("Part 1: ", requestJson);
+            Add("Part 2: ", responseJson);
+            Add("Part 3: ", details);
 
             if (sb.Length > 0)
             {
