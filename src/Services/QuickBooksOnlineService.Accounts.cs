@@ -110,8 +110,8 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
 
 		string accountId = await _staticCacheManager.GetAsync(cacheKey, async () =>
 		{
-			var querySvc = QueryAll<Account>(serviceContext, "SELECT * FROM Account");
-			IEnumerable<Account> accounts = querySvc.Where(a => a.AccountType == accountType).ToList();
+			var allAccounts = QueryAll<Account>(serviceContext, "SELECT * FROM Account");
+			IEnumerable<Account> accounts = allAccounts.Where(a => a.AccountType == accountType).ToList();
 
 			//no account found
 			if(!accounts.Any())

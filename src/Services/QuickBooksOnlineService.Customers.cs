@@ -37,9 +37,9 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
     {
         try
         {
-            var quickBooksService = new QueryService<Customer>(serviceContext);
+            var customerQueryService = new QueryService<Customer>(serviceContext);
 
-            var currentCustomer = quickBooksService.ExecuteIdsQuery($"SELECT * FROM Customer WHERE PrimaryEmailAddr = '{EscapeQueryValue(email)}'")
+            var currentCustomer = customerQueryService.ExecuteIdsQuery($"SELECT * FROM Customer WHERE PrimaryEmailAddr = '{EscapeQueryValue(email)}'")
                 .FirstOrDefault();
 
             if (_showDebugInfo)
@@ -85,7 +85,7 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
                 if (_showDebugInfo)
                     await LogMessageAsync($"QuickBooksOnline. Check customer display name: {customerDisplayName}, value: {displayName}, query: {displayNameQuery}");
 
-                var existingCustomer = quickBooksService.ExecuteIdsQuery(displayNameQuery).FirstOrDefault();
+                var existingCustomer = customerQueryService.ExecuteIdsQuery(displayNameQuery).FirstOrDefault();
 
                 if (_showDebugInfo)
                     await LogMessageAsync("QuickBooksOnline. Display name " + displayName + ", found customer: " + ObjectToJson(existingCustomer, false));

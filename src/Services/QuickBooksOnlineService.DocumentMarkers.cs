@@ -45,7 +45,7 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
         QuickBooksUploadResult result,
         QuickBooksOnlineSettings settings)
     {
-        var message = GetQboDocNumber(order, record);
+        var docNumber = GetQboDocNumber(order, record);
 
         switch (record.PaymentStatus)
         {
@@ -55,7 +55,7 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
                     record.StoreId,
                     QuickBooksLogType.AutoUpload,
                     QuickBooksLogLevel.Warning,
-                    $"{message} No payment was applied. {result.PaymentError}",
+                    $"{docNumber} No payment was applied. {result.PaymentError}",
                     orderId: record.OrderId);
                 break;
             case QuickBooksPaymentStatus.Created when result.PaymentStatus == QuickBooksPaymentStatus.Created:
@@ -64,7 +64,7 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
                     record.StoreId,
                     QuickBooksLogType.AutoUpload,
                     QuickBooksLogLevel.Information,
-                    $"Payment created. PaymentId: {result.PaymentId}. Payment SalesDocumentId: {record.SalesDocumentId}. {message}",
+                    $"Payment created. PaymentId: {result.PaymentId}. Payment SalesDocumentId: {record.SalesDocumentId}. {docNumber}",
                     BuildLog(result.PaymentRequestJson, result.PaymentResponseJson, null),
                     orderId: record.OrderId);
                 break;
@@ -75,7 +75,7 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
                     record.StoreId,
                     QuickBooksLogType.AutoUpload,
                     QuickBooksLogLevel.Error,
-                    $"Payment SalesDocumentId: {record.SalesDocumentId}. {message} Payment Attempt {record.Attempts} of {Math.Max(1, settings.MaxUploadAttempts)} failed: {result.PaymentError}",
+                    $"Payment SalesDocumentId: {record.SalesDocumentId}. {docNumber} Payment Attempt {record.Attempts} of {Math.Max(1, settings.MaxUploadAttempts)} failed: {result.PaymentError}",
                     BuildLog(result.PaymentRequestJson, result.PaymentResponseJson, result.PaymentErrorDetails),
                     orderId: record.OrderId);
                 break;
@@ -110,12 +110,12 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
         _indiaShippingTaxId = quickBooksOnlineSettings.ShippingTaxId ?? "";
         _indiaTaxExemptId = quickBooksOnlineSettings.TaxExemptId ?? "";
 
-        var settingsKey = BuildConnectionKey(quickBooksOnlineSettings);
-        if (!string.Equals(settingsKey, _indiaTaxCacheKey, StringComparison.OrdinalIgnoreCase))
+        var connectionKey = BuildConnectionKey(quickBooksOnlineSettings);
+        if (!string.Equals(connectionKey, _indiaTaxCacheKey, StringComparison.OrdinalIgnoreCase))
         {
             _indiaTaxCodesCache = new List<TaxCode>();
             _indiaTaxRatesCache = new List<TaxRate>();
-            _indiaTaxCacheKey = settingsKey;
+            _indiaTaxCacheKey = connectionKey;
         }
 
         if (quickBooksOnlineSettings.CompanyType == CompanyType.USA)

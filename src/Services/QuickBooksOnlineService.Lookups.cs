@@ -71,7 +71,7 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
         {
             await LogMessageAsync($"QuickBooksOnline: Error - Connection Fail. {exc.Message}");
             await _logger.ErrorAsync($"QuickBooksOnline: Connection Fail for storeId: {store.Id}.", exc);
-            await _logService.LogAsync(quickBooksOnlineSettings, store.Id, QuickBooksLogType.Connection, QuickBooksLogLevel.Error, $"QuickBooksOnline: Connection Fail. Store: {store.Name}. {exc.Message}", exc is IdsException _exc ? FormatIdsException(_exc) : exc.ToString());
+            await _logService.LogAsync(quickBooksOnlineSettings, store.Id, QuickBooksLogType.Connection, QuickBooksLogLevel.Error, $"QuickBooksOnline: Connection Fail. Store: {store.Name}. {exc.Message}", exc is IdsException idsException ? FormatIdsException(idsException) : exc.ToString());
             return false;
         }
 
@@ -136,7 +136,7 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
     public async Task<(IList<TaxRate> taxRates, string errorMessage)> GetTaxRatesAsync(QuickBooksOnlineSettings quickBooksOnlineSettings, string accessToken, bool enableDebug = true)
     {
         string errorMessage = String.Empty;
-        List<TaxRate> taxTaxRates = new List<TaxRate>();
+        List<TaxRate> taxRates = new List<TaxRate>();
 
         if (_showDebugInfo && enableDebug)
         {
@@ -169,7 +169,7 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
             errorMessage = exc.Message;
         }
 
-        return (taxTaxRates, errorMessage);
+        return (taxRates, errorMessage);
     }
 
     #endregion GetTaxRatesAsync

@@ -64,30 +64,30 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
     /// <returns>The state order.</returns>
     protected virtual async Task<QuickBooksOrderState> GetQuickBooksOrderStateAsync(Order order)
     {
-        var storedId = order.StoreId;
-        var intuitOrderStateAttributeSet = await _genericAttributeService.GetAttributeAsync<string>(order, QuickBooksOnlineDefaults.OrderInvoiceIdAttribute, storedId, null);
-        var intuitSalesReceiptStateAttributeSet = await _genericAttributeService.GetAttributeAsync<string>(order, QuickBooksOnlineDefaults.OrderSalesReceiptIdAttribute, storedId, null);
-        var intuitSalesOrderStateAttributeSet = await _genericAttributeService.GetAttributeAsync<string>(order, QuickBooksOnlineDefaults.OrderSalesOrderIdAttribute, storedId, null);
+        var storeId = order.StoreId;
+        var invoiceId = await _genericAttributeService.GetAttributeAsync<string>(order, QuickBooksOnlineDefaults.OrderInvoiceIdAttribute, storeId, null);
+        var salesReceiptId = await _genericAttributeService.GetAttributeAsync<string>(order, QuickBooksOnlineDefaults.OrderSalesReceiptIdAttribute, storeId, null);
+        var salesOrderId = await _genericAttributeService.GetAttributeAsync<string>(order, QuickBooksOnlineDefaults.OrderSalesOrderIdAttribute, storeId, null);
 
         var state = new QuickBooksOrderState
         {
-            PaymentId = await _genericAttributeService.GetAttributeAsync<string>(order, QuickBooksOnlineDefaults.OrderPaymentIdAttribute, storedId, null),
-            ConnectionKey = await _genericAttributeService.GetAttributeAsync<string>(order, QuickBooksOnlineDefaults.OrderConnectionKeyAttribute, storedId, null)
+            PaymentId = await _genericAttributeService.GetAttributeAsync<string>(order, QuickBooksOnlineDefaults.OrderPaymentIdAttribute, storeId, null),
+            ConnectionKey = await _genericAttributeService.GetAttributeAsync<string>(order, QuickBooksOnlineDefaults.OrderConnectionKeyAttribute, storeId, null)
         };
 
-        if (!string.IsNullOrWhiteSpace(intuitOrderStateAttributeSet))
+        if (!string.IsNullOrWhiteSpace(invoiceId))
         {
-            state.SalesDocumentId = intuitOrderStateAttributeSet;
+            state.SalesDocumentId = invoiceId;
             state.SalesDocumentType = QuickBooksDesctination.Invoice;
         }
-        else if (!string.IsNullOrWhiteSpace(intuitSalesReceiptStateAttributeSet))
+        else if (!string.IsNullOrWhiteSpace(salesReceiptId))
         {
-            state.SalesDocumentId = intuitSalesReceiptStateAttributeSet;
+            state.SalesDocumentId = salesReceiptId;
             state.SalesDocumentType = QuickBooksDesctination.SalesReceipt;
         }
         else
         {
-            state.SalesDocumentId = intuitSalesOrderStateAttributeSet;
+            state.SalesDocumentId = salesOrderId;
         }
 
         return state;
@@ -130,7 +130,7 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
         // Round the calculated order total to whole cents before the existence lookup.
         var orderTotal = Math.Round(order.OrderTotal, 2, MidpointRounding.AwayFromZero);
 
-        string foundReceiptId;
+        string foundDocumentId;
         string foundDocNumber;
         string foundResponseJson;
         var balance = 0M;
@@ -143,7 +143,7 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
                             && e.TotalAmt == orderTotal);
             if (foundReceipt is null)
                 return false;
-            foundReceiptId = foundReceipt.Id;
+            foundDocumentId = foundReceipt.Id;
             foundDocNumber = foundReceipt.DocNumber;
             foundResponseJson = ObjectToJson(foundReceipt, true);
         }
@@ -153,22 +153,22 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
                 .FirstOrDefault(e => e.CustomerRef?.Value == customerId);
             if (foundInvoice is null)
                 return false;
-            foundReceiptId = foundInvoice.Id;
+            foundDocumentId = foundInvoice.Id;
             foundDocNumber = foundInvoice.DocNumber;
             foundResponseJson = ObjectToJson(foundInvoice, true);
             balance = foundInvoice.Balance;
         }
 
         if (_showDebugInfo)
-            await LogMessageAsync($"Order OK: Nop={order.Id} entity={documentType} id={foundReceiptId} docNo={foundDocNumber} balance={balance}");
+            await LogMessageAsync($"Order OK: Nop={order.Id} entity={documentType} id={foundDocumentId} docNo={foundDocNumber} balance={balance}");
 
         result.Outcome = QuickBooksUploadResult.UploadOutcome.AlreadyUploaded;
-        result.Id = foundReceiptId;
+        result.Id = foundDocumentId;
         result.DocumentType = documentType;
         result.DocNumber = !string.IsNullOrWhiteSpace(foundDocNumber) ? foundDocNumber : order.CustomOrderNumber;
         result.ResponseJson = foundResponseJson;
 
-        await SaveDocumentMarkersAsync(order, documentType, foundReceiptId, quickBooksOnlineSettings);
+        await SaveDocumentMarkersAsync(order, documentType, foundDocumentId, quickBooksOnlineSettings);
 
         if (documentType == QuickBooksDesctination.SalesReceipt)
         {
@@ -180,7 +180,7 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
         else if (order.PaymentStatus == Nop.Core.Domain.Payments.PaymentStatus.Paid && balance > 0)
         {
             // Paid order with an open invoice balance needs a payment
-            await UploadPaymentAndPersistAsync(serviceContext, order, customerId, foundReceiptId, result);
+            await UploadPaymentAndPersistAsync(serviceContext, order, customerId, foundDocumentId, result);
         }
 
         return true;

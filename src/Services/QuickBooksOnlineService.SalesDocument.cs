@@ -201,9 +201,9 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
 
         var orderDiscountExclTax = order.OrderSubTotalDiscountExclTax + order.OrderDiscount;
         var appliedGiftCardsAmount = new decimal();
-        foreach (var giftCart in await _giftCardService.GetGiftCardUsageHistoryAsync(order))
+        foreach (var giftCardUsage in await _giftCardService.GetGiftCardUsageHistoryAsync(order))
         {
-            appliedGiftCardsAmount += giftCart.UsedValue;
+            appliedGiftCardsAmount += giftCardUsage.UsedValue;
         }
 
         if (orderDiscountExclTax != decimal.Zero)
@@ -239,15 +239,15 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
                     resultTaxRates = _taxRatesCache.ToList();
 
                 var taxRatesString = resultTaxRates.Select(r => r.Id).ToList();
-                var nonTaxableOrderTotal = new decimal();
+                var taxableOrderTotal = new decimal();
                 if (order.OrderSubtotalExclTax < order.OrderSubtotalInclTax)
-                    nonTaxableOrderTotal += order.OrderSubtotalExclTax;
+                    taxableOrderTotal += order.OrderSubtotalExclTax;
 
                 if (order.OrderShippingExclTax < order.OrderShippingInclTax)
-                    nonTaxableOrderTotal += order.OrderShippingExclTax;
+                    taxableOrderTotal += order.OrderShippingExclTax;
 
                 if (order.PaymentMethodAdditionalFeeExclTax < order.PaymentMethodAdditionalFeeInclTax)
-                    nonTaxableOrderTotal += order.PaymentMethodAdditionalFeeExclTax;
+                    taxableOrderTotal += order.PaymentMethodAdditionalFeeExclTax;
 
                 foreach (var taxRateOrder in taxRates)
                 {
@@ -279,7 +279,7 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
                         DetailTypeSpecified = true,
                         AnyIntuitObject = new TaxLineDetail
                         {
-                            NetAmountTaxable = nonTaxableOrderTotal,
+                            NetAmountTaxable = taxableOrderTotal,
                             NetAmountTaxableSpecified = true,
                             PercentBased = true,
                             PercentBasedSpecified = true,

@@ -59,9 +59,9 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
         foreach (var sharedConnection in connectionGroups.GroupBy(g => g.ConnectionKey).Where(g => g.Count() > 1).ToList())
         {
             var winner = sharedConnection.First();
-            var winnerSettings = await _stateService.LoadSettingsAsync(0);
+            var allStoresSettings = await _stateService.LoadSettingsAsync(0);
             await _logService.LogAsync(
-                winnerSettings, 0,
+                allStoresSettings, 0,
                 QuickBooksLogType.StockDownloadConfig,
                 QuickBooksLogLevel.Warning,
                 $"⚠ {sharedConnection.Count()} stores share the same QuickBooks connection — " +
@@ -100,9 +100,9 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
     #region Tax debug/change-report helpers
 
     /// <summary>
-    /// Registry of semaphores keyed by ID.
+    /// Upload locks keyed by store id.
     /// </summary>
-    private static readonly ConcurrentDictionary<int, SemaphoreSlim> _pushMutexes = new();
+    private static readonly ConcurrentDictionary<int, SemaphoreSlim> _uploadLocks = new();
 
     /// <summary>
     /// Configured tax code ids matched by the predicates below (not set by the current code).
@@ -110,9 +110,9 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
     private string _taxCode_AK, _taxCode_GST, _taxCode_HST;
 
     /// <summary>
-    /// Debug and change report state used while comparing tax data.
+    /// Debug and change report state used while comparing prices and stock quantities.
     /// </summary>
-    private struct TaxChangeReport
+    private struct ChangeReport
     {
         public System.Text.StringBuilder Debug;
         public System.Text.StringBuilder Changes;
@@ -149,16 +149,16 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
     /// Appends a single line to the tax debug and change reports.
     /// A pending item header is written to the change report first and the item is counted.
     /// </summary>
-    private static void AppendChange(string line, ref TaxChangeReport ctrl)
+    private static void AppendChange(string line, ref ChangeReport report)
     {
-        ctrl.Debug.AppendLine(line);
-        if (ctrl.ChangeHeader != null)
+        report.Debug.AppendLine(line);
+        if (report.ChangeHeader != null)
         {
-            ctrl.Changes.AppendLine(ctrl.ChangeHeader);
-            ctrl.ChangeHeader = null;
-            ctrl.ChangedItems++;
+            report.Changes.AppendLine(report.ChangeHeader);
+            report.ChangeHeader = null;
+            report.ChangedItems++;
         }
-        ctrl.Changes.AppendLine(line);
+        report.Changes.AppendLine(line);
     }
 
     #endregion

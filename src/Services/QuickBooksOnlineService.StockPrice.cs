@@ -70,7 +70,7 @@ namespace MelveVo.Plugin.Misc.QuickBooksOnline.Services
                 await LogMessageAsync($"QBO, UploadStockPrice, store={store.Id}, token exists");
 
             var serviceContext = GetServiceContext(settings, qboToken.AccessToken);
-            TaxChangeReport context = new()
+            ChangeReport context = new()
             {
                 Debug = new StringBuilder()
             };
@@ -238,7 +238,7 @@ namespace MelveVo.Plugin.Misc.QuickBooksOnline.Services
                 context.Debug.AppendLine($"Upload stock to price ended with error - {exception.Message}");
                 success = false;
                 exceptionMessage = exception.Message;
-                exceptionDebug = exception is IdsException qboInvalidResponseException ? FormatIdsException(qboInvalidResponseException) : exception.ToString();
+                exceptionDebug = exception is IdsException idsException ? FormatIdsException(idsException) : exception.ToString();
             }
 
             if (_showDebugInfo)

@@ -224,7 +224,7 @@ namespace MelveVo.Plugin.Misc.QuickBooksOnline.Services
         /// <returns>Semaphore shared by all uploads for that store</returns>
         protected static SemaphoreSlim GetUploadLock(int storeId)
         {
-            return _pushMutexes.GetOrAdd(storeId, _ => new SemaphoreSlim(1, 1));
+            return _uploadLocks.GetOrAdd(storeId, _ => new SemaphoreSlim(1, 1));
         }
 
         /// <summary>

@@ -198,13 +198,13 @@ public class QuickBooksOrderSyncService : IQuickBooksOrderSyncService
         // Only uploaded invoices are queried in QuickBooks for a payment, so the payment cycle never
         // walks the sales receipt rows.
         var uploadedId = (int)QuickBooksSyncStatus.Uploaded;
-        var invoiceId = (int)QuickBooksDesctination.Invoice;
+        var invoiceTypeId = (int)QuickBooksDesctination.Invoice;
         var pendingId = (int)QuickBooksPaymentStatus.Pending;
         var failedId = (int)QuickBooksPaymentStatus.Failed;
 
         var query = _orderSyncRepository.Table
             .Where(record => record.StoreId == storeId)
-            .Where(record => record.StatusId == uploadedId && record.SalesDocumentTypeId == invoiceId)
+            .Where(record => record.StatusId == uploadedId && record.SalesDocumentTypeId == invoiceTypeId)
             .Where(record => record.PaymentStatusId == pendingId || record.PaymentStatusId == failedId)
             .Where(record => !record.NextAttemptOnUtc.HasValue || record.NextAttemptOnUtc <= utcNow);
 
