@@ -151,21 +151,10 @@ namespace MelveVo.Plugin.Misc.QuickBooksOnline
         public const string LogTableName = "ZENDATRA_QBO_Log";
         public const string StateTableName = "ZENDATRA_QBO_State";
 
-        /// <summary>Schedule tasks (queue worker; price and stock download).</summary>
-        public const string ProcessQueueTask = TaskType;
-        public const string ProcessQueueTaskName = TaskName;
-        public const string PurgeIntegrationsTask = PriceQuantityTaskType;
-        public const string PurgeIntegrationsTaskName = PriceQuantityTaskName;
-        public const string SCHEDULE_TASK_TYPE = TaskType;
-
         /// <summary>State names.</summary>
-        public const string SETTING_REFRESH_ACCESS_TOKEN = StateRefreshAccessToken;
-        public const string SETTING_LAST_UPDATED = StateLastUpdated;
-        public const string BackfillStateKey = StateOrderSyncBackfillCompleted;
         public const string InstallDateStateKey = "InstallDate";
 
-        /// <summary>Prefix of the per-admin generic attributes removed at uninstall.</summary>
-        public const string StateKeyPrefix = AdminPageAttributePrefix;
+        /// <summary>Per-admin generic attribute (under the prefix removed at uninstall).</summary>
         public const string ShowOrderSyncForAllDocuments_CustomerAttributeName = AdminPageAttributePrefix + ".ShowOrderSyncForAllDocuments";
 
         /// <summary>Configuration page path (relative to the store location).</summary>
@@ -182,7 +171,7 @@ namespace MelveVo.Plugin.Misc.QuickBooksOnline
         public const string PAYMENT_METHODS_UPLOAD_UNPAID = "QuickBooksOnline.UploadUnpaid.";
 
         /// <summary>Common prefix of the plugin's cache keys.</summary>
-        public const string PREFIX_PRIMARY_KEY = "MelveVo.QuickBooksOnline.";
+        public const string CacheKeyPrefix = "MelveVo.QuickBooksOnline.";
 
         /// <summary>Order generic attributes (markers) of uploaded documents and payments.</summary>
         public const string OrderInvoiceIdAttribute = "Invoice";

@@ -126,7 +126,7 @@ public class QuickBooksOnlinePlugin : BasePlugin, IMiscPlugin, IWidgetPlugin
 
         var stateService = EngineContext.Current.Resolve<IQuickBooksOnlineStateService>();
         await stateService.SetValueAsync(QuickBooksOnlineDefaults.InstallDateStateKey, installedOnUtc);
-        await stateService.SetValueAsync(QuickBooksOnlineDefaults.BackfillStateKey, backfillCompleted);
+        await stateService.SetValueAsync(QuickBooksOnlineDefaults.StateOrderSyncBackfillCompleted, backfillCompleted);
 
         var widgetSettings = EngineContext.Current.Resolve<WidgetSettings>();
         if (!widgetSettings.ActiveWidgetSystemNames.Contains(PluginDescriptor.SystemName))
@@ -135,25 +135,25 @@ public class QuickBooksOnlinePlugin : BasePlugin, IMiscPlugin, IWidgetPlugin
             await this._settingService.SaveSettingAsync(widgetSettings);
         }
 
-        if (await this._scheduleTaskService.GetTaskByTypeAsync(QuickBooksOnlineDefaults.ProcessQueueTask) == null)
+        if (await this._scheduleTaskService.GetTaskByTypeAsync(QuickBooksOnlineDefaults.TaskType) == null)
         {
             await this._scheduleTaskService.InsertTaskAsync(new ScheduleTask
             {
-                Name = QuickBooksOnlineDefaults.ProcessQueueTaskName,
+                Name = QuickBooksOnlineDefaults.TaskName,
                 Seconds = 600,
-                Type = QuickBooksOnlineDefaults.ProcessQueueTask,
+                Type = QuickBooksOnlineDefaults.TaskType,
                 Enabled = true,
                 StopOnError = false
             });
         }
 
-        if (await this._scheduleTaskService.GetTaskByTypeAsync(QuickBooksOnlineDefaults.PurgeIntegrationsTask) == null)
+        if (await this._scheduleTaskService.GetTaskByTypeAsync(QuickBooksOnlineDefaults.PriceQuantityTaskType) == null)
         {
             await this._scheduleTaskService.InsertTaskAsync(new ScheduleTask
             {
-                Name = QuickBooksOnlineDefaults.PurgeIntegrationsTaskName,
+                Name = QuickBooksOnlineDefaults.PriceQuantityTaskName,
                 Seconds = 3600,
-                Type = QuickBooksOnlineDefaults.PurgeIntegrationsTask,
+                Type = QuickBooksOnlineDefaults.PriceQuantityTaskType,
                 Enabled = true,
                 StopOnError = false
             });
@@ -172,13 +172,13 @@ public class QuickBooksOnlinePlugin : BasePlugin, IMiscPlugin, IWidgetPlugin
         await InstallLocaleResources.UnInstallAsync("QuickBooksOnline");
 
         ////schedule tasks
-        var scheduleTask = await this._scheduleTaskService.GetTaskByTypeAsync(QuickBooksOnlineDefaults.ProcessQueueTask);
+        var scheduleTask = await this._scheduleTaskService.GetTaskByTypeAsync(QuickBooksOnlineDefaults.TaskType);
         if (scheduleTask != null)
             await this._scheduleTaskService.DeleteTaskAsync(scheduleTask);
 
-        var purgeScheduleTask = await this._scheduleTaskService.GetTaskByTypeAsync(QuickBooksOnlineDefaults.PurgeIntegrationsTask);
-        if (purgeScheduleTask != null)
-            await this._scheduleTaskService.DeleteTaskAsync(purgeScheduleTask);
+        var priceQuantityScheduleTask = await this._scheduleTaskService.GetTaskByTypeAsync(QuickBooksOnlineDefaults.PriceQuantityTaskType);
+        if (priceQuantityScheduleTask != null)
+            await this._scheduleTaskService.DeleteTaskAsync(priceQuantityScheduleTask);
 
         ////widgets
         var widgetSettings = EngineContext.Current.Resolve<WidgetSettings>();
@@ -187,7 +187,7 @@ public class QuickBooksOnlinePlugin : BasePlugin, IMiscPlugin, IWidgetPlugin
 
         ////Settings
         await this._settingService.DeleteSettingAsync<QuickBooksOnlineSettings>();
-        await this._genericAttributeRepository.DeleteAsync(x => x.Key.StartsWith(QuickBooksOnlineDefaults.StateKeyPrefix));
+        await this._genericAttributeRepository.DeleteAsync(x => x.Key.StartsWith(QuickBooksOnlineDefaults.AdminPageAttributePrefix));
 
         await base.UninstallAsync();
     }
@@ -245,7 +245,7 @@ public class QuickBooksOnlinePlugin : BasePlugin, IMiscPlugin, IWidgetPlugin
                 }
 
                 var stateService = EngineContext.Current.Resolve<IQuickBooksOnlineStateService>();
-                await stateService.SetValueAsync(QuickBooksOnlineDefaults.BackfillStateKey, backfillCompleted);
+                await stateService.SetValueAsync(QuickBooksOnlineDefaults.StateOrderSyncBackfillCompleted, backfillCompleted);
             }
 
             settings.Version = 205;

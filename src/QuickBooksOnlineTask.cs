@@ -56,11 +56,11 @@ public class QuickBooksOnlineTask : IScheduleTask
         // Per-block so a failure here never blocks sync.
         try
         {
-            var backfilled = await _stateService.GetValueAsync(QuickBooksOnlineDefaults.BackfillStateKey, false, 0, true);
+            var backfilled = await _stateService.GetValueAsync(QuickBooksOnlineDefaults.StateOrderSyncBackfillCompleted, false, 0, true);
             if (!backfilled)
             {
                 await _orderSyncService.BackfillFromGenericAttributesAsync(500);
-                await _stateService.SetValueAsync(QuickBooksOnlineDefaults.BackfillStateKey, true, 0);
+                await _stateService.SetValueAsync(QuickBooksOnlineDefaults.StateOrderSyncBackfillCompleted, true, 0);
             }
         }
         catch (Exception ex)

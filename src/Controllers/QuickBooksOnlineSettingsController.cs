@@ -118,11 +118,11 @@ public class QuickBooksOnlineSettingsController : BaseAdminController
     {
         if (overrideForStore || storeScope == 0)
         {
-            await _stateService.SetValueAsync(QuickBooksOnlineDefaults.SETTING_REFRESH_ACCESS_TOKEN, refreshToken ?? string.Empty, storeScope);
+            await _stateService.SetValueAsync(QuickBooksOnlineDefaults.StateRefreshAccessToken, refreshToken ?? string.Empty, storeScope);
         }
         else if (storeScope > 0)
         {
-            await _stateService.DeleteValueAsync(QuickBooksOnlineDefaults.SETTING_REFRESH_ACCESS_TOKEN, storeScope);
+            await _stateService.DeleteValueAsync(QuickBooksOnlineDefaults.StateRefreshAccessToken, storeScope);
         }
     }
 
@@ -253,7 +253,7 @@ public class QuickBooksOnlineSettingsController : BaseAdminController
             settingsViewModel.Enabled_OverrideForStore = await _settingService.SettingExistsAsync(quickBooksOnlineSettings, x => x.Enabled, storeScope);
             settingsViewModel.ClientID_OverrideForStore = await _settingService.SettingExistsAsync(quickBooksOnlineSettings, x => x.ClientID, storeScope);
             settingsViewModel.ClientSecret_OverrideForStore = await _settingService.SettingExistsAsync(quickBooksOnlineSettings, x => x.ClientSecret, storeScope);
-            settingsViewModel.RefreshAccessToken_OverrideForStore = await _stateService.ValueExistsAsync(QuickBooksOnlineDefaults.SETTING_REFRESH_ACCESS_TOKEN, storeScope);
+            settingsViewModel.RefreshAccessToken_OverrideForStore = await _stateService.ValueExistsAsync(QuickBooksOnlineDefaults.StateRefreshAccessToken, storeScope);
             settingsViewModel.RealmId_OverrideForStore = await _settingService.SettingExistsAsync(quickBooksOnlineSettings, x => x.RealmId, storeScope);
             settingsViewModel.DefaultTaxId_OverrideForStore = await _settingService.SettingExistsAsync(quickBooksOnlineSettings, x => x.DefaultTaxId, storeScope);
             settingsViewModel.ShippingTaxId_OverrideForStore = await _settingService.SettingExistsAsync(quickBooksOnlineSettings, x => x.ShippingTaxId, storeScope);
@@ -346,7 +346,7 @@ public class QuickBooksOnlineSettingsController : BaseAdminController
 
         await _settingService.SaveSettingAsync(quickBooksOnlineSettings, x => x.showDebugInfo, 0);
         await _settingService.SaveSettingAsync(quickBooksOnlineSettings, x => x.SerialNumber, 0);
-        await _stateService.SetValueAsync(QuickBooksOnlineDefaults.SETTING_LAST_UPDATED, quickBooksOnlineSettings.LastUpdated, 0);
+        await _stateService.SetValueAsync(QuickBooksOnlineDefaults.StateLastUpdated, quickBooksOnlineSettings.LastUpdated, 0);
         await _settingService.SaveSettingAsync(quickBooksOnlineSettings, x => x.LogRetentionDays, 0);
         await _settingService.SaveSettingOverridablePerStoreAsync(quickBooksOnlineSettings, x => x.Enabled, model.Enabled_OverrideForStore, storeScope);
         await _settingService.SaveSettingOverridablePerStoreAsync(quickBooksOnlineSettings, x => x.ClientID, model.ClientID_OverrideForStore, storeScope);
@@ -485,7 +485,7 @@ public class QuickBooksOnlineSettingsController : BaseAdminController
 
                 if (taskid == 1)
                 {
-                    scheduleTask = await _scheduleTaskService.GetTaskByTypeAsync(QuickBooksOnlineDefaults.SCHEDULE_TASK_TYPE);
+                    scheduleTask = await _scheduleTaskService.GetTaskByTypeAsync(QuickBooksOnlineDefaults.TaskType);
                 }
 
                 if (scheduleTask == null)
@@ -569,7 +569,7 @@ public class QuickBooksOnlineSettingsController : BaseAdminController
             await _staticCacheManager.RemoveAsync(NopSettingsDefaults.SettingsAllAsDictionaryCacheKey);
 
             //now clear settings cache
-            await _staticCacheManager.RemoveByPrefixAsync(QuickBooksOnlineDefaults.PREFIX_PRIMARY_KEY);
+            await _staticCacheManager.RemoveByPrefixAsync(QuickBooksOnlineDefaults.CacheKeyPrefix);
         }
         catch (Exception ex)
         {

@@ -67,7 +67,7 @@ public class LifecycleTests : IClassFixture<HostFixture>
         Assert.Equal(("202", null), (marker.SalesDocumentId, marker.SalesDocumentType));
         var receipt = Assert.Single(rows, row => row.OrderId == prefixed.Id);
         Assert.Equal((QuickBooksDesctination.SalesReceipt, "303", "9130|sandbox"), (receipt.SalesDocumentType, receipt.SalesDocumentId, receipt.ConnectionKey));
-        Assert.Contains(await _host.AllAsync<QuickBooksOnlineState>(), state => state.Name == QuickBooksOnlineDefaults.BackfillStateKey && state.Value == "True");
+        Assert.Contains(await _host.AllAsync<QuickBooksOnlineState>(), state => state.Name == QuickBooksOnlineDefaults.StateOrderSyncBackfillCompleted && state.Value == "True");
     }
 
     [Fact]

@@ -172,7 +172,7 @@ public class PaymentQueueTests : IClassFixture<HostFixture>
         var legacy = await _host.CreateOrderAsync(null, ("PAY-G", 8m, 1));
         foreach (var key in new[] { "NopCommerceWebOrderNumber", "Invoice" })
             await _host.InsertAsync(new GenericAttribute { EntityId = legacy.Id, KeyGroup = nameof(Order), Key = key, Value = "900", StoreId = 1 });
-        await _host.InScopeAsync(provider => provider.GetRequiredService<IQuickBooksOnlineStateService>().SetValueAsync(QuickBooksOnlineDefaults.BackfillStateKey, false));
+        await _host.InScopeAsync(provider => provider.GetRequiredService<IQuickBooksOnlineStateService>().SetValueAsync(QuickBooksOnlineDefaults.StateOrderSyncBackfillCompleted, false));
         var old = await _host.InsertAsync(new QuickBooksLog { Message = "old", CreatedOnUtc = DateTime.UtcNow.AddDays(-6) });
         var recent = await _host.InsertAsync(new QuickBooksLog { Message = "recent", CreatedOnUtc = DateTime.UtcNow.AddDays(-4) });
         var order = await _host.CreateOrderAsync(null, ("PAY-G", 8m, 1));
@@ -186,7 +186,7 @@ public class PaymentQueueTests : IClassFixture<HostFixture>
         Assert.Contains(await _host.AllAsync<Log>(), log => log.LogLevel == LogLevel.Warning && log.ShortMessage.Contains("refused"));
         var backfilled = await _host.RecordAsync(legacy);
         Assert.Equal((QuickBooksSyncStatus.Uploaded, "900", UploadSource.Backfill), (backfilled.Status, backfilled.SalesDocumentId, backfilled.LastSource));
-        Assert.True(await _host.InScopeAsync(provider => provider.GetRequiredService<IQuickBooksOnlineStateService>().GetValueAsync<bool>(QuickBooksOnlineDefaults.BackfillStateKey)));
+        Assert.True(await _host.InScopeAsync(provider => provider.GetRequiredService<IQuickBooksOnlineStateService>().GetValueAsync<bool>(QuickBooksOnlineDefaults.StateOrderSyncBackfillCompleted)));
         var logs = await _host.LogsAsync();
         Assert.DoesNotContain(logs, log => log.Id == old.Id);
         Assert.Contains(logs, log => log.Id == recent.Id);

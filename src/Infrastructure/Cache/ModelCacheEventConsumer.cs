@@ -6,7 +6,7 @@ using Nop.Services.Events;
 namespace MelveVo.Plugin.Misc.QuickBooksOnline.Infrastructure.Cache;
 
 /// <summary>
-/// The plugin's cache keys (all under <see cref="QuickBooksOnlineDefaults.PREFIX_PRIMARY_KEY"/>); drops the tax mapping cache when a mapping changes.
+/// The plugin's cache keys (all under <see cref="QuickBooksOnlineDefaults.CacheKeyPrefix"/>); drops the tax mapping cache when a mapping changes.
 /// </summary>
 public class ModelCacheEventConsumer :
     IConsumer<EntityInsertedEvent<AdvancedTaxMapping>>,
@@ -15,18 +15,18 @@ public class ModelCacheEventConsumer :
 {
     #region Cache keys
 
-    public const string AdvancedTaxMappingPrefix = QuickBooksOnlineDefaults.PREFIX_PRIMARY_KEY + "advancedtaxmapping.";
+    public const string AdvancedTaxMappingPrefix = QuickBooksOnlineDefaults.CacheKeyPrefix + "advancedtaxmapping.";
 
     public static CacheKey AdvancedTaxMappingAll_CacheKey => new(AdvancedTaxMappingPrefix + "all", AdvancedTaxMappingPrefix);
 
     /// <remarks>{0}: company key, {1}: store id, {2}: account type</remarks>
-    public static CacheKey QuickBooksAccountId_CacheKey => new(QuickBooksOnlineDefaults.PREFIX_PRIMARY_KEY + "accountid.{0}-{1}-{2}", QuickBooksOnlineDefaults.PREFIX_PRIMARY_KEY);
+    public static CacheKey QuickBooksAccountId_CacheKey => new(QuickBooksOnlineDefaults.CacheKeyPrefix + "accountid.{0}-{1}-{2}", QuickBooksOnlineDefaults.CacheKeyPrefix);
 
     /// <remarks>{0}: company key, {1}: store id, {2}: customer id</remarks>
-    public static CacheKey QuickBooksCustomerId_CacheKey => new(QuickBooksOnlineDefaults.PREFIX_PRIMARY_KEY + "customerid.{0}-{1}-{2}", QuickBooksOnlineDefaults.PREFIX_PRIMARY_KEY);
+    public static CacheKey QuickBooksCustomerId_CacheKey => new(QuickBooksOnlineDefaults.CacheKeyPrefix + "customerid.{0}-{1}-{2}", QuickBooksOnlineDefaults.CacheKeyPrefix);
 
     /// <remarks>{0}: company key, {1}: store id, {2}: sku</remarks>
-    public static CacheKey QuickBooksProductId_CacheKey => new(QuickBooksOnlineDefaults.PREFIX_PRIMARY_KEY + "productid.{0}-{1}-{2}", QuickBooksOnlineDefaults.PREFIX_PRIMARY_KEY);
+    public static CacheKey QuickBooksProductId_CacheKey => new(QuickBooksOnlineDefaults.CacheKeyPrefix + "productid.{0}-{1}-{2}", QuickBooksOnlineDefaults.CacheKeyPrefix);
 
     #endregion
 
