@@ -58,7 +58,7 @@ namespace MelveVo.Plugin.Misc.QuickBooksOnline.Components
         public async Task<IViewComponentResult> InvokeAsync(string widgetZone, object additionalData = null)
         {
             if (widgetZone.Equals(AdminWidgetZones.OrderListButtons))
-                return (await _permissionService.AuthorizeAsync(QuickBooksOnlinePermissionProvider.SettingsPermissionRecord) ? View("~/Plugins/Misc.MelveVo.QuickBooksOnline/Views/OrderListButtons.cshtml") : (IViewComponentResult)Content(string.Empty));
+                return (await _permissionService.AuthorizeAsync(QuickBooksOnlinePermissionProvider.SettingsPermissionRecord) ? View("~/Plugins/Misc.MelveVo.QuickBooksOnline/Views/OrderListButtons.cshtml") : Content(string.Empty));
 
             if (
                 !widgetZone.Equals(AdminWidgetZones.OrderDetailsBlock) ||
@@ -136,7 +136,7 @@ namespace MelveVo.Plugin.Misc.QuickBooksOnline.Components
                             syncRecord.NextAttemptOnUtc.Value,
                             DateTimeKind.Utc
                         )
-                        : (DateTime?)null
+                        : null
                 );
                 viewModel.UploadedOn = (
                     syncRecord.UploadedOnUtc.HasValue
@@ -144,7 +144,7 @@ namespace MelveVo.Plugin.Misc.QuickBooksOnline.Components
                             syncRecord.UploadedOnUtc.Value,
                             DateTimeKind.Utc
                         )
-                        : (DateTime?)null
+                        : null
                 );
                 viewModel.PaymentCreatedOn = (
                     syncRecord.PaymentCreatedOnUtc.HasValue
@@ -152,7 +152,7 @@ namespace MelveVo.Plugin.Misc.QuickBooksOnline.Components
                             syncRecord.PaymentCreatedOnUtc.Value,
                             DateTimeKind.Utc
                         )
-                        : (DateTime?)null
+                        : null
                 );
                 viewModel.UpdatedOn = await _dateTimeHelper.ConvertToUserTimeAsync(
                     syncRecord.UpdatedOnUtc,

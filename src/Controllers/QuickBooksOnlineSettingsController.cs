@@ -114,7 +114,7 @@ public class QuickBooksOnlineSettingsController : BaseAdminController
         }
     }
 
-    private async Task DeleteSettingAsync(string refreshToken, bool overrideForStore, int storeScope)
+    private async Task SaveRefreshTokenAsync(string refreshToken, bool overrideForStore, int storeScope)
     {
         if (overrideForStore || storeScope == 0)
         {
@@ -144,66 +144,61 @@ public class QuickBooksOnlineSettingsController : BaseAdminController
 
         settingsViewModel.StoreUrl = await _TestData.GetStoreUrlAsync();
         settingsViewModel.TrialPeriodEnd = _TestData.GetTrialPeriodEnd();
-        foreach (ProductKey product_key in Enum.GetValues(typeof(ProductKey)))
+        foreach (ProductKey productKey in Enum.GetValues(typeof(ProductKey)))
         {
-            var productKeys = settingsViewModel.AvailableProductKeys;
-            SelectListItem productKey = new()
+            SelectListItem productKeyItem = new()
             {
-                Text = await _localizationService.GetLocalizedEnumAsync(product_key),
-                Value = product_key.ToString(),
-                Selected = product_key == quickBooksOnlineSettings.ProductKey
+                Text = await _localizationService.GetLocalizedEnumAsync(productKey),
+                Value = productKey.ToString(),
+                Selected = productKey == quickBooksOnlineSettings.ProductKey
             };
-            productKeys.Add(productKey);
+            settingsViewModel.AvailableProductKeys.Add(productKeyItem);
         }
         foreach (CompanyType companyType in Enum.GetValues(typeof(CompanyType)))
         {
-            var companyTypes = settingsViewModel.AvailableCompanyTypes;
             SelectListItem companyTypeItem = new()
             {
                 Text = await _localizationService.GetLocalizedEnumAsync(companyType),
                 Value = companyType.ToString(),
                 Selected = companyType == quickBooksOnlineSettings.CompanyType
             };
-            companyTypes.Add(companyTypeItem);
+            settingsViewModel.AvailableCompanyTypes.Add(companyTypeItem);
         }
         foreach (QuickBooksDesctination quickBooksDesctination in Enum.GetValues(typeof(QuickBooksDesctination)))
         {
-            var quickBooksDesctinations = settingsViewModel.AvailableQuickBooksDesctinations;
             SelectListItem quickBooksDesctinationItem = new()
             {
                 Text = await _localizationService.GetLocalizedEnumAsync(quickBooksDesctination),
                 Value = quickBooksDesctination.ToString(),
                 Selected = quickBooksDesctination == quickBooksOnlineSettings.QuickBooksDesctination
             };
-            quickBooksDesctinations.Add(quickBooksDesctinationItem);
+            settingsViewModel.AvailableQuickBooksDesctinations.Add(quickBooksDesctinationItem);
         }
         foreach (UploadMode uploadMode in Enum.GetValues(typeof(UploadMode)))
         {
-            var uploadModes = settingsViewModel.AvailableUploadModes;
             SelectListItem uploadModeItem = new()
             {
                 Text = await _localizationService.GetLocalizedEnumAsync(uploadMode),
                 Value = uploadMode.ToString(),
                 Selected = uploadMode == quickBooksOnlineSettings.UploadMode
             };
-            uploadModes.Add(uploadModeItem);
+            settingsViewModel.AvailableUploadModes.Add(uploadModeItem);
         }
         foreach (IntegrationLogMode logMode in Enum.GetValues(typeof(IntegrationLogMode)))
         {
-            var logModes = settingsViewModel.AvailableLogModes;
             SelectListItem logModeItem = new()
             {
                 Text = await _localizationService.GetLocalizedEnumAsync(logMode),
                 Value = logMode.ToString(),
                 Selected = logMode == quickBooksOnlineSettings.LogMode
             };
-            logModes.Add(logModeItem);
+            settingsViewModel.AvailableLogModes.Add(logModeItem);
         }
         if (storeScope > 0)
         {
             settingsViewModel.LogRetentionDays = (await _settingService.LoadSettingAsync<QuickBooksOnlineSettings>(0)).LogRetentionDays;
         }
-        var paymentMethods = await ((IPluginManager<IPaymentMethod>)_paymentPluginManager).LoadAllPluginsAsync();
+        var paymentMethods = await _paymentPluginManager.LoadAllPluginsAsync();
         foreach (var pm in paymentMethods)
         {
             var pmSystemName = pm.PluginDescriptor.SystemName ?? "";
@@ -222,11 +217,11 @@ public class QuickBooksOnlineSettingsController : BaseAdminController
             }
             else
             {
-                (IList<TaxCode> taxids, string taxCodeNotaxError) = await _quickBooksOnlineService.GetTaxIdsAsync(quickBooksOnlineSettings, qbo_token.AccessToken, true);
+                (IList<TaxCode> taxids, string taxCodesError) = await _quickBooksOnlineService.GetTaxIdsAsync(quickBooksOnlineSettings, qbo_token.AccessToken, true);
                 settingsViewModel.AvailableTaxIds = taxids.Select(taxcode => new SelectListItem() { Text = taxcode.Name, Value = taxcode.Id }).ToList();
-                if (!String.IsNullOrWhiteSpace(taxCodeNotaxError))
+                if (!String.IsNullOrWhiteSpace(taxCodesError))
                 {
-                    ErrorNotification(String.Concat("Production Notes : ", taxCodeNotaxError), true);
+                    ErrorNotification(String.Concat("Production Notes : ", taxCodesError), true);
                 }
                 (IList<PaymentMethod> paymentMethodItems, string paymentMethodsError) = await _quickBooksOnlineService.GetPaymentMethodsAsync(quickBooksOnlineSettings, qbo_token.AccessToken);
                 settingsViewModel.AvailablePaymentMethods = paymentMethodItems
@@ -351,7 +346,7 @@ public class QuickBooksOnlineSettingsController : BaseAdminController
         await _settingService.SaveSettingOverridablePerStoreAsync(quickBooksOnlineSettings, x => x.Enabled, model.Enabled_OverrideForStore, storeScope);
         await _settingService.SaveSettingOverridablePerStoreAsync(quickBooksOnlineSettings, x => x.ClientID, model.ClientID_OverrideForStore, storeScope);
         await _settingService.SaveSettingOverridablePerStoreAsync(quickBooksOnlineSettings, x => x.ClientSecret, model.ClientSecret_OverrideForStore, storeScope);
-        await DeleteSettingAsync(quickBooksOnlineSettings.RefreshAccessToken, model.RefreshAccessToken_OverrideForStore, storeScope);
+        await SaveRefreshTokenAsync(quickBooksOnlineSettings.RefreshAccessToken, model.RefreshAccessToken_OverrideForStore, storeScope);
         await _settingService.SaveSettingOverridablePerStoreAsync(quickBooksOnlineSettings, x => x.RealmId, model.RealmId_OverrideForStore, storeScope);
         await _settingService.SaveSettingOverridablePerStoreAsync(quickBooksOnlineSettings, x => x.DefaultTaxId, model.DefaultTaxId_OverrideForStore, storeScope);
         await _settingService.SaveSettingOverridablePerStoreAsync(quickBooksOnlineSettings, x => x.ShippingTaxId, model.ShippingTaxId_OverrideForStore, storeScope);
@@ -370,7 +365,7 @@ public class QuickBooksOnlineSettingsController : BaseAdminController
         await _settingService.SaveSettingOverridablePerStoreAsync(quickBooksOnlineSettings, x => x.LogMode, model.LogMode_OverrideForStore, storeScope);
         await _settingService.SaveSettingOverridablePerStoreAsync(quickBooksOnlineSettings, x => x.MaxUploadAttempts, model.MaxUploadAttempts_OverrideForStore, storeScope);
 
-        var paymentMethods = await ((IPluginManager<IPaymentMethod>)_paymentPluginManager).LoadAllPluginsAsync();
+        var paymentMethods = await _paymentPluginManager.LoadAllPluginsAsync();
         foreach (var pm in paymentMethods)
         {
             await _settingService.SetSettingAsync(QuickBooksOnlineDefaults.PAYMENT_METHODS + pm.PluginDescriptor.SystemName, form[$"pmId_{pm.PluginDescriptor.SystemName}"], storeScope);
@@ -550,19 +545,19 @@ public class QuickBooksOnlineSettingsController : BaseAdminController
             store = await _storeService.GetStoreByIdAsync(storeScope);
         }
 
-        string accessToken = "";
+        string refreshToken = "";
         try
         {
-            accessToken = await _quickBooksOnlineService.GetRefreshTokenAsync(quickBooksOnlineSettings, store, code);
-            if (string.IsNullOrWhiteSpace(accessToken))
+            refreshToken = await _quickBooksOnlineService.GetRefreshTokenAsync(quickBooksOnlineSettings, store, code);
+            if (string.IsNullOrWhiteSpace(refreshToken))
             {
                 ErrorNotification(await _localizationService.GetResourceAsync("Plugins.ZENDATRA.QBO.Error.CannotRefreshToken"), true);
                 return RedirectToAction("Configure", "QuickBooksOnlineSettings", new { area = "Admin" });
             }
 
-            quickBooksOnlineSettings.RefreshAccessToken = accessToken;
+            quickBooksOnlineSettings.RefreshAccessToken = refreshToken;
             quickBooksOnlineSettings.RealmId = realmId;
-            await DeleteSettingAsync(quickBooksOnlineSettings.RefreshAccessToken, storeScope != 0, storeScope);
+            await SaveRefreshTokenAsync(quickBooksOnlineSettings.RefreshAccessToken, storeScope != 0, storeScope);
             await _settingService.SaveSettingOverridablePerStoreAsync(quickBooksOnlineSettings, x => x.RealmId, storeScope != 0, storeScope);
 
             await _settingService.ClearCacheAsync();
@@ -602,7 +597,7 @@ public class QuickBooksOnlineSettingsController : BaseAdminController
                 if (!String.IsNullOrWhiteSpace(qbo_token.RefreshToken) && storedRefreshToken != qbo_token.RefreshToken)
                 {
                     quickBooksOnlineSettings.RefreshAccessToken = qbo_token.RefreshToken;
-                    await DeleteSettingAsync(quickBooksOnlineSettings.RefreshAccessToken, storeScope != 0, storeScope);
+                    await SaveRefreshTokenAsync(quickBooksOnlineSettings.RefreshAccessToken, storeScope != 0, storeScope);
                 }
                 SuccessNotification(await _localizationService.GetResourceAsync("Plugins.ZENDATRA.QBO.Info.TokenRefreshed"), true);
             }

@@ -61,11 +61,8 @@ namespace MelveVo.Plugin.Misc.QuickBooksOnline.Services
                 BuildConnectionKey(quickBooksOnlineSettings),
                 order.StoreId, order.CustomerId);
             quickBooksResponce.Id = await _staticCacheManager.GetAsync(quickBooksCustomerCacheKey, async () =>
-            {
-                var quickBooksIntegrationService = await CreateCustomerAsync(quickBooksOnlineSettings, quickBooksResponce,
-                    email, order, billingAddress, shippingAddress, serviceContext);
-                return quickBooksIntegrationService;
-            });
+                await CreateCustomerAsync(quickBooksOnlineSettings, quickBooksResponce,
+                    email, order, billingAddress, shippingAddress, serviceContext));
 
             if (_showDebugInfo)
                 await LogMessageAsync($"Found Customer for email: {email} Id: {quickBooksResponce.Id}");
@@ -101,10 +98,7 @@ namespace MelveVo.Plugin.Misc.QuickBooksOnline.Services
                 BuildConnectionKey(quickBooksOnlineSettings),
                 store.Id, sku);
             var quickBooksProductResponce = await _staticCacheManager.GetAsync(quickBooksProductCacheKey, async () =>
-            {
-                var quickBooksProductResponce = await AddItemAsync(serviceContext, store, quickBooksOnlineSettings, orderId, quickProduct);
-                return quickBooksProductResponce;
-            });
+                await AddItemAsync(serviceContext, store, quickBooksOnlineSettings, orderId, quickProduct));
 
             if (string.IsNullOrWhiteSpace(quickBooksProductResponce.Id))
             {

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 using MelveVo.Plugin.Misc.QuickBooksOnline.Domain;
@@ -18,26 +17,22 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
         Order order = await _orderService.GetOrderByIdAsync(orderId);
         if (order == null || order.Deleted)
         {
-            DefaultInterpolatedStringHandler handler = new DefaultInterpolatedStringHandler(25, 1);
-            handler.AppendLiteral(b.a("", 58714));
-            handler.AppendFormatted(orderId);
-            handler.AppendLiteral(b.a("", 60404));
-            return ((QuickBooksOrderSync)null, Failure(handler.ToStringAndClear()));
+            return (null, Failure($"{b.a("", 58714)}{orderId}{b.a("", 60404)}"));
         }
         QuickBooksOnlineSettings quickBooksOnlineSettings = await _stateService.LoadSettingsAsync(order.StoreId);
         if (!IsEnabledAndConfigured(quickBooksOnlineSettings))
         {
-            return ((QuickBooksOrderSync)null, Failure(b.a("", 57837)));
+            return (null, Failure(b.a("", 57837)));
         }
         string licenseError = await GetLicenseStatusAsync();
         if (!string.IsNullOrEmpty(licenseError))
         {
-            return ((QuickBooksOrderSync)null, Failure(licenseError));
+            return (null, Failure(licenseError));
         }
         SemaphoreSlim uploadLock = GetUploadLock(order.StoreId);
         if (!(await uploadLock.WaitAsync(QuickBooksOnlineDefaults.ManualRunWait)))
         {
-            return ((QuickBooksOrderSync)null, Failure(b.a("", 59903)));
+            return (null, Failure(b.a("", 59903)));
         }
         try
         {
@@ -56,8 +51,7 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
                 syncRecord.Attempts = 0;
             }
             syncRecord.PaymentStatus = QuickBooksPaymentStatus.Pending;
-            QuickBooksUploadResult item = await CreatePaymentForRecordAsync(syncRecord, order, quickBooksOnlineSettings, UploadSource.Manual, null, null);
-            return (syncRecord, item);
+            return (syncRecord, await CreatePaymentForRecordAsync(syncRecord, order, quickBooksOnlineSettings, UploadSource.Manual, null, null));
         }
         finally
         {
@@ -113,13 +107,12 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
                 continue;
             }
             QuickBooksOrderSync quickBooksOrderSync = orderState.SyncRecord ?? await _orderSyncService.GetOrCreateAsync(order, QuickBooksSyncStatus.Pending, source, null);
-            QuickBooksOrderSync quickBooksOrderSync2 = quickBooksOrderSync;
-            quickBooksOrderSync2.Status = QuickBooksSyncStatus.Pending;
-            quickBooksOrderSync2.Attempts = 0;
-            quickBooksOrderSync2.LastError = null;
-            quickBooksOrderSync2.NextAttemptOnUtc = null;
-            quickBooksOrderSync2.LastSource = source;
-            await _orderSyncService.UpdateAsync(quickBooksOrderSync2);
+            quickBooksOrderSync.Status = QuickBooksSyncStatus.Pending;
+            quickBooksOrderSync.Attempts = 0;
+            quickBooksOrderSync.LastError = null;
+            quickBooksOrderSync.NextAttemptOnUtc = null;
+            quickBooksOrderSync.LastSource = source;
+            await _orderSyncService.UpdateAsync(quickBooksOrderSync);
             queued++;
         }
         return (Queued: queued, Skipped: ids.Length - queued);
@@ -176,12 +169,7 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
         }
         catch (Exception ex)
         {
-            DefaultInterpolatedStringHandler handler = new DefaultInterpolatedStringHandler(44, 2);
-            handler.AppendLiteral(b.a("", 58379));
-            handler.AppendFormatted(order.Id);
-            handler.AppendLiteral(b.a("", 62419));
-            handler.AppendFormatted(ex.Message);
-            await LogMessageAsync(handler.ToStringAndClear());
+            await LogMessageAsync($"{b.a("", 58379)}{order.Id}{b.a("", 62419)}{ex.Message}");
         }
     }
 
@@ -212,20 +200,9 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
             {
                 resultPerStore = false;
                 result.Errors.Add(store.Name + b.a("", 63572) + exc.Message);
-                DefaultInterpolatedStringHandler errorHandler = new DefaultInterpolatedStringHandler(46, 2);
-                errorHandler.AppendLiteral(b.a("", 62733));
-                errorHandler.AppendFormatted(store.Id);
-                errorHandler.AppendLiteral(b.a("", 63416));
-                errorHandler.AppendFormatted(store.Name);
-                errorHandler.AppendLiteral(b.a("", 61883));
-                await _logger.ErrorAsync(errorHandler.ToStringAndClear(), exc, null);
+                await _logger.ErrorAsync($"{b.a("", 62733)}{store.Id}{b.a("", 63416)}{store.Name}{b.a("", 61883)}", exc, null);
                 QuickBooksOnlineSettings quickBooksOnlineSettings = await _stateService.LoadSettingsAsync(store.Id);
-                DefaultInterpolatedStringHandler handler = new DefaultInterpolatedStringHandler(31, 2);
-                handler.AppendLiteral(b.a("", 63356));
-                handler.AppendFormatted(store.Name);
-                handler.AppendLiteral(b.a("", 62604));
-                handler.AppendFormatted(exc.Message);
-                await _logService.LogAsync(quickBooksOnlineSettings, store.Id, QuickBooksLogType.Connection, QuickBooksLogLevel.Error, handler.ToStringAndClear(), exc.ToString(), 0, null);
+                await _logService.LogAsync(quickBooksOnlineSettings, store.Id, QuickBooksLogType.Connection, QuickBooksLogLevel.Error, $"{b.a("", 63356)}{store.Name}{b.a("", 62604)}{exc.Message}", exc.ToString(), 0, null);
             }
             if (_showDebugInfo)
             {

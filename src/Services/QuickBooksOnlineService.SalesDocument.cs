@@ -32,7 +32,7 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
         const string paymentFeeItemName = "Payment method additional fee";
         var result = new QuickBooksUploadResult();
 
-        var quickBooksDestination = (int)quickBooksOnlineSettings.QuickBooksDesctination == (int)QuickBooksDesctination.SalesReceipt
+        var quickBooksDestination = quickBooksOnlineSettings.QuickBooksDesctination == QuickBooksDesctination.SalesReceipt
             && order.PaymentStatus == PaymentStatus.Paid
             ? QuickBooksDesctination.SalesReceipt
             : QuickBooksDesctination.Invoice;
