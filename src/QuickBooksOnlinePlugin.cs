@@ -102,7 +102,7 @@ public class QuickBooksOnlinePlugin : BasePlugin, IMiscPlugin, IWidgetPlugin
         try
         {
             var syncService = EngineContext.Current.Resolve<IQuickBooksOrderSyncService>();
-            await syncService.BackfillFromGenericAttributesAsync(500);
+            await syncService.BackfillFromGenericAttributesAsync(QuickBooksOnlineDefaults.BackfillPageSize);
             backfillCompleted = true;
         }
         catch (Exception ex)
@@ -235,7 +235,7 @@ public class QuickBooksOnlinePlugin : BasePlugin, IMiscPlugin, IWidgetPlugin
                 try
                 {
                     var syncService = EngineContext.Current.Resolve<IQuickBooksOrderSyncService>();
-                    await syncService.BackfillFromGenericAttributesAsync(500);
+                    await syncService.BackfillFromGenericAttributesAsync(QuickBooksOnlineDefaults.BackfillPageSize);
                     backfillCompleted = true;
                 }
                 catch (Exception ex)

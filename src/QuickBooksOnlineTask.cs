@@ -59,7 +59,7 @@ public class QuickBooksOnlineTask : IScheduleTask
             var backfilled = await _stateService.GetValueAsync(QuickBooksOnlineDefaults.StateOrderSyncBackfillCompleted, false, 0, true);
             if (!backfilled)
             {
-                await _orderSyncService.BackfillFromGenericAttributesAsync(500);
+                await _orderSyncService.BackfillFromGenericAttributesAsync(QuickBooksOnlineDefaults.BackfillPageSize);
                 await _stateService.SetValueAsync(QuickBooksOnlineDefaults.StateOrderSyncBackfillCompleted, true, 0);
             }
         }

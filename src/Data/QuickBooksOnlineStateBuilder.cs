@@ -18,7 +18,7 @@ public class QuickBooksOnlineStateBuilder : NopEntityBuilder<QuickBooksOnlineSta
     public override void MapEntity(CreateTableExpressionBuilder table)
     {
         table
-            .WithColumn(nameof(QuickBooksOnlineState.Name)).AsString(200).NotNullable()
+            .WithColumn(nameof(QuickBooksOnlineState.Name)).AsString(QuickBooksOnlineDefaults.MaxStateNameLength).NotNullable()
             .WithColumn(nameof(QuickBooksOnlineState.Value)).AsString(int.MaxValue).Nullable();
     }
 

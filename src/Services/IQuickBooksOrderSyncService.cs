@@ -42,6 +42,6 @@ namespace MelveVo.Plugin.Misc.QuickBooksOnline.Services
         /// <summary>
         /// Processes in pages of 500 by default and returns an int count.
         /// </summary>
-        Task<int> BackfillFromGenericAttributesAsync(int pageSize = 500);
+        Task<int> BackfillFromGenericAttributesAsync(int pageSize = QuickBooksOnlineDefaults.BackfillPageSize);
     }
 }

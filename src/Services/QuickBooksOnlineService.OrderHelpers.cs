@@ -40,8 +40,8 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
         var itemLineDetail = new SalesItemLineDetail();
         itemLineDetail.ItemRef = new ReferenceType { Value = "SHIPPING_ITEM_ID", name = shippingItemName };
 
-        var taxValue = "NON";
-        if (!string.Equals(shippingTaxCodeId, "NON", StringComparison.OrdinalIgnoreCase))
+        var taxValue = Domain.QuickBooksOnline.TaxCodeNonTaxable;
+        if (!string.Equals(shippingTaxCodeId, Domain.QuickBooksOnline.TaxCodeNonTaxable, StringComparison.OrdinalIgnoreCase))
             taxValue = shippingTaxCodeId;
 
         itemLineDetail.TaxCodeRef = new ReferenceType { Value = taxValue };

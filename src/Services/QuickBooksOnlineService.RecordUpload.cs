@@ -168,7 +168,7 @@ namespace MelveVo.Plugin.Misc.QuickBooksOnline.Services
         {
             record.Status = QuickBooksSyncStatus.Uploaded;
             record.SalesDocumentType = result.DocumentType;
-            record.SalesDocumentId = CommonHelper.EnsureMaximumLength(result.Id, 100);
+            record.SalesDocumentId = CommonHelper.EnsureMaximumLength(result.Id, QuickBooksOnlineDefaults.MaxSalesDocumentIdLength);
             record.DocNumber = result.DocNumber;
             record.ConnectionKey = BuildConnectionKey(quickBooksOnlineSettings);
             record.PaymentId = result.PaymentId;

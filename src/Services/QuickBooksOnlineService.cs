@@ -370,10 +370,10 @@ namespace MelveVo.Plugin.Misc.QuickBooksOnline.Services
 
             while (true)
             {
-                List<T> page = queryService.ExecuteIdsQuery($"{query} STARTPOSITION {startPosition} MAXRESULTS {1000}")?.ToList() ?? new List<T>();
+                List<T> page = queryService.ExecuteIdsQuery($"{query} STARTPOSITION {startPosition} MAXRESULTS {QuickBooksOnlineDefaults.QueryPageSize}")?.ToList() ?? new List<T>();
                 result.AddRange(page);
 
-                if (page.Count < 1000)
+                if (page.Count < QuickBooksOnlineDefaults.QueryPageSize)
                 {
                     break;
                 }
@@ -406,7 +406,7 @@ namespace MelveVo.Plugin.Misc.QuickBooksOnline.Services
         {
             syncRecord.Status = QuickBooksSyncStatus.Uploaded;
             syncRecord.SalesDocumentType = state.SalesDocumentType;
-            syncRecord.SalesDocumentId = CommonHelper.EnsureMaximumLength(state.SalesDocumentId?.Trim(), 100);
+            syncRecord.SalesDocumentId = CommonHelper.EnsureMaximumLength(state.SalesDocumentId?.Trim(), QuickBooksOnlineDefaults.MaxSalesDocumentIdLength);
             syncRecord.DocNumber = !string.IsNullOrWhiteSpace(state.DocNumber) ? state.DocNumber : order.CustomOrderNumber;
             syncRecord.ConnectionKey = state.ConnectionKey;
             syncRecord.PaymentId = state.PaymentId;

@@ -63,7 +63,7 @@ public class QuickBooksOrderSyncService : IQuickBooksOrderSyncService
         if (documentType == QuickBooksDesctination.SalesReceipt)
             return QuickBooksPaymentStatus.None;
 
-        return string.IsNullOrWhiteSpace(paymentId) || paymentId.Trim().Equals("0", StringComparison.OrdinalIgnoreCase)
+        return string.IsNullOrWhiteSpace(paymentId) || paymentId.Trim().Equals(QuickBooksOnlineDefaults.SalesOrderId, StringComparison.OrdinalIgnoreCase)
             ? QuickBooksPaymentStatus.None
             : QuickBooksPaymentStatus.Created;
     }
@@ -284,13 +284,13 @@ public class QuickBooksOrderSyncService : IQuickBooksOrderSyncService
     /// </summary>
     /// <param name="pageSize">Number of orders scanned per batch.</param>
     /// <returns>Number of rows created.</returns>
-    public virtual async Task<int> BackfillFromGenericAttributesAsync(int pageSize = 500)
+    public virtual async Task<int> BackfillFromGenericAttributesAsync(int pageSize = QuickBooksOnlineDefaults.BackfillPageSize)
     {
         if (pageSize <= 0)
-            pageSize = 500;
+            pageSize = QuickBooksOnlineDefaults.BackfillPageSize;
 
         const string keyGroup = nameof(Order);
-        const string canonicalKey = "NopCommerceWebOrderNumber";
+        const string canonicalKey = QuickBooksOnlineDefaults.OrderSalesOrderIdAttribute;
         const string markerPrefix = $"{canonicalKey}-";
 
         var created = 0;
@@ -343,8 +343,8 @@ public class QuickBooksOrderSyncService : IQuickBooksOrderSyncService
                     return attribute?.Value?.Trim();
                 }
 
-                var invoiceId = Marker(nameof(QuickBooksDesctination.Invoice));
-                var receiptId = Marker(nameof(QuickBooksDesctination.SalesReceipt));
+                var invoiceId = Marker(QuickBooksOnlineDefaults.OrderInvoiceIdAttribute);
+                var receiptId = Marker(QuickBooksOnlineDefaults.OrderSalesReceiptIdAttribute);
                 QuickBooksDesctination? documentType;
                 string documentId;
                 if (!string.IsNullOrWhiteSpace(invoiceId))
@@ -366,18 +366,18 @@ public class QuickBooksOrderSyncService : IQuickBooksOrderSyncService
                 if (string.IsNullOrWhiteSpace(documentId))
                     continue;
 
-                var paymentId = Marker("QuickBooksPaymentId");
+                var paymentId = Marker(QuickBooksOnlineDefaults.OrderPaymentIdAttribute);
                 records.Add(new QuickBooksOrderSync
                 {
                     OrderId = order.Id,
                     StoreId = order.StoreId,
                     Status = QuickBooksSyncStatus.Uploaded,
                     SalesDocumentType = documentType,
-                    SalesDocumentId = CommonHelper.EnsureMaximumLength(documentId, 100),
+                    SalesDocumentId = CommonHelper.EnsureMaximumLength(documentId, QuickBooksOnlineDefaults.MaxSalesDocumentIdLength),
                     DocNumber = order.CustomOrderNumber,
                     PaymentId = paymentId,
                     PaymentStatus = GetPaymentStatusFromMarker(documentType, paymentId),
-                    ConnectionKey = Marker("QuickBooksConnectionKey"),
+                    ConnectionKey = Marker(QuickBooksOnlineDefaults.OrderConnectionKeyAttribute),
                     LastSource = UploadSource.Backfill,
                     CreatedOnUtc = now,
                     UpdatedOnUtc = now
