@@ -34,7 +34,7 @@ namespace MelveVo.Plugin.Misc.QuickBooksOnline.Services
         /// both parts; only the tax code and tax rate lookups take enableDebug, which defaults to
         /// true.
         /// </summary>
-        Task<(System.Collections.Generic.IList<TaxCode> taxIds, string errorMessage)> GetTaxIdsAsync(QuickBooksOnlineSettings quickBooksOnlineSettings, string accessToken, bool enableDebug = true);
+        Task<(System.Collections.Generic.IList<TaxCode> taxCodes, string errorMessage)> GetTaxIdsAsync(QuickBooksOnlineSettings quickBooksOnlineSettings, string accessToken, bool enableDebug = true);
         Task<(System.Collections.Generic.IList<TaxRate> taxRates, string errorMessage)> GetTaxRatesAsync(QuickBooksOnlineSettings quickBooksOnlineSettings, string accessToken, bool enableDebug = true);
         Task<(System.Collections.Generic.IList<Account> depositAccounts, string errorMessage)> GetAccountIdsAsync(QuickBooksOnlineSettings quickBooksOnlineSettings, string accessToken);
         Task<(System.Collections.Generic.IList<PaymentMethod> paymentMethods, string errorMessage)> GetPaymentMethodsAsync(QuickBooksOnlineSettings quickBooksOnlineSettings, string accessToken);

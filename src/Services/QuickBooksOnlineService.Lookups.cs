@@ -90,7 +90,7 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
 
     #region GetTaxIdsAsync
 
-    public async Task<(IList<TaxCode> taxIds, string errorMessage)> GetTaxIdsAsync(QuickBooksOnlineSettings quickBooksOnlineSettings, string accessToken, bool enableDebug = true)
+    public async Task<(IList<TaxCode> taxCodes, string errorMessage)> GetTaxIdsAsync(QuickBooksOnlineSettings quickBooksOnlineSettings, string accessToken, bool enableDebug = true)
     {
         string errorMessage = String.Empty;
         List<TaxCode> taxCodes = new List<TaxCode>();
@@ -104,15 +104,15 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
 
         try
         {
-            List<TaxCode> taxInfoIds = QueryAll<TaxCode>(serviceContext, "Select * From TaxCode");
+            List<TaxCode> fetchedTaxCodes = QueryAll<TaxCode>(serviceContext, "Select * From TaxCode");
             if (_showDebugInfo && enableDebug)
             {
-                await LogMessageAsync($"GetTaxIdsAsync Success {ObjectToJson(taxInfoIds, false)}");
+                await LogMessageAsync($"GetTaxIdsAsync Success {ObjectToJson(fetchedTaxCodes, false)}");
             }
 
-            if (taxInfoIds != null && taxInfoIds.Any())
+            if (fetchedTaxCodes != null && fetchedTaxCodes.Any())
             {
-                return (taxInfoIds, errorMessage);
+                return (fetchedTaxCodes, errorMessage);
             }
         }
         catch (Exception exc)
@@ -147,15 +147,15 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
 
         try
         {
-            List<TaxRate> taxInfoIds = QueryAll<TaxRate>(serviceContext, "Select * From TaxRate");
+            List<TaxRate> fetchedTaxRates = QueryAll<TaxRate>(serviceContext, "Select * From TaxRate");
             if (_showDebugInfo && enableDebug)
             {
-                await LogMessageAsync($"GetTaxRateById Success {ObjectToJson(taxInfoIds, false)}");
+                await LogMessageAsync($"GetTaxRateById Success {ObjectToJson(fetchedTaxRates, false)}");
             }
 
-            if (taxInfoIds != null && taxInfoIds.Any())
+            if (fetchedTaxRates != null && fetchedTaxRates.Any())
             {
-                return (taxInfoIds, errorMessage);
+                return (fetchedTaxRates, errorMessage);
             }
         }
         catch (Exception exc)

@@ -64,12 +64,12 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
             }
         }
 
-        var defaultTaxRate = await GetAdvancedTaxIdAsync(order);
-        defaultTaxRate = !string.IsNullOrWhiteSpace(defaultTaxRate)
-            ? defaultTaxRate
+        var taxCodeId = await GetAdvancedTaxIdAsync(order);
+        taxCodeId = !string.IsNullOrWhiteSpace(taxCodeId)
+            ? taxCodeId
             : _indiaDefaultTaxId;
 
-        var nonTaxableTaxRate = Domain.QuickBooksOnline.TaxCodeNonTaxable;
+        var nonTaxableTaxCode = Domain.QuickBooksOnline.TaxCodeNonTaxable;
 
         var orderItems = await _orderService.GetOrderItemsAsync(order.Id);
         var lines = new List<Line>();
@@ -116,7 +116,7 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
                 Product = product
             };
 
-            var codeResult = await PreparePropertiesForQuickBooksProductItem(serviceContext, quickProduct, store, quickBooksOnlineSettings, order.Id, defaultTaxRate, customer, lines);
+            var codeResult = await PreparePropertiesForQuickBooksProductItem(serviceContext, quickProduct, store, quickBooksOnlineSettings, order.Id, taxCodeId, customer, lines);
             if (!string.IsNullOrWhiteSpace(codeResult))
             {
                 result.ErrorMessage = codeResult;
@@ -128,7 +128,7 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
 
         if (order.OrderShippingExclTax > decimal.Zero)
         {
-            var codeResult = await AddShippingDetailsAsync(order, nonTaxableTaxRate, lines);
+            var codeResult = await AddShippingDetailsAsync(order, nonTaxableTaxCode, lines);
             if (!string.IsNullOrWhiteSpace(codeResult))
             {
                 result.ErrorMessage = codeResult;
@@ -150,7 +150,7 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
                 IsTaxExempt = true,
             };
 
-            var codeResult = await PreparePropertiesForQuickBooksProductItem(serviceContext, quickProduct, store, quickBooksOnlineSettings, order.Id, defaultTaxRate, customer, lines);
+            var codeResult = await PreparePropertiesForQuickBooksProductItem(serviceContext, quickProduct, store, quickBooksOnlineSettings, order.Id, taxCodeId, customer, lines);
             if (!string.IsNullOrWhiteSpace(codeResult))
             {
                 result.ErrorMessage = codeResult;
@@ -186,7 +186,7 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
                             Quantity = 1
                         };
 
-                        var codeResult = await PreparePropertiesForQuickBooksProductItem(serviceContext, quickProduct, store, quickBooksOnlineSettings, order.Id, defaultTaxRate, customer, lines);
+                        var codeResult = await PreparePropertiesForQuickBooksProductItem(serviceContext, quickProduct, store, quickBooksOnlineSettings, order.Id, taxCodeId, customer, lines);
                         if (!string.IsNullOrWhiteSpace(codeResult))
                         {
                             result.ErrorMessage = codeResult;
@@ -221,24 +221,24 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
         {
             if (quickBooksOnlineSettings.CompanyType == CompanyType.USA)
             {
-                txnTaxDetail.TxnTaxCodeRef = new ReferenceType() { Value = defaultTaxRate };
+                txnTaxDetail.TxnTaxCodeRef = new ReferenceType() { Value = taxCodeId };
             }
             else
             {
-                txnTaxDetail.TxnTaxCodeRef = new ReferenceType() { Value = defaultTaxRate };
+                txnTaxDetail.TxnTaxCodeRef = new ReferenceType() { Value = taxCodeId };
 
-                var linesList = new List<Line>();
+                var taxLines = new List<Line>();
                 var taxRates = _orderService.ParseTaxRates(order, order.TaxRates);
                 var resultTaxRates = new List<TaxRate>();
 
-                foreach (var rate in GetFilteredTaxRateListByTaxCodeId(defaultTaxRate).Concat(GetFilteredTaxRateListByTaxCodeId(nonTaxableTaxRate)))
+                foreach (var rate in GetFilteredTaxRateListByTaxCodeId(taxCodeId).Concat(GetFilteredTaxRateListByTaxCodeId(nonTaxableTaxCode)))
                     if (resultTaxRates.All(r => r.Id != rate.Id))
                         resultTaxRates.Add(rate);
 
                 if (!resultTaxRates.Any())
                     resultTaxRates = _taxRatesCache.ToList();
 
-                var taxRatesString = resultTaxRates.Select(r => r.Id).ToList();
+                var unusedTaxRateIds = resultTaxRates.Select(r => r.Id).ToList();
                 var taxableOrderTotal = new decimal();
                 if (order.OrderSubtotalExclTax < order.OrderSubtotalInclTax)
                     taxableOrderTotal += order.OrderSubtotalExclTax;
@@ -252,26 +252,26 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
                 foreach (var taxRateOrder in taxRates)
                 {
                     var taxRateId = string.Empty;
-                    foreach (var taxRateSP in resultTaxRates.Where(r => r.RateValue == taxRateOrder.Key).ToList())
-                        if (taxRatesString.Any(r => r == taxRateSP.Id))
+                    foreach (var taxRate in resultTaxRates.Where(r => r.RateValue == taxRateOrder.Key).ToList())
+                        if (unusedTaxRateIds.Any(r => r == taxRate.Id))
                         {
-                            taxRateId = taxRateSP.Id;
-                            taxRatesString.Remove(taxRateSP.Id);
+                            taxRateId = taxRate.Id;
+                            unusedTaxRateIds.Remove(taxRate.Id);
 
                             break;
                         }
 
                     if (string.IsNullOrWhiteSpace(taxRateId))
-                        foreach (var taxRateSP in resultTaxRates)
-                            if (taxRatesString.Any(r => r == taxRateSP.Id))
+                        foreach (var taxRate in resultTaxRates)
+                            if (unusedTaxRateIds.Any(r => r == taxRate.Id))
                             {
-                                taxRateId = taxRateSP.Id;
-                                taxRatesString.Remove(taxRateSP.Id);
+                                taxRateId = taxRate.Id;
+                                unusedTaxRateIds.Remove(taxRate.Id);
 
                                 break;
                             }
 
-                    linesList.Add(new Line
+                    taxLines.Add(new Line
                     {
                         Amount = taxRateOrder.Value,
                         AmountSpecified = true,
@@ -290,9 +290,9 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
                     });
                 }
 
-                if (taxRatesString.Any())
-                    foreach (var taxNotUsed in taxRatesString)
-                        linesList.Add(new Line
+                if (unusedTaxRateIds.Any())
+                    foreach (var taxNotUsed in unusedTaxRateIds)
+                        taxLines.Add(new Line
                         {
                             Amount = decimal.Zero,
                             DetailType = LineDetailTypeEnum.TaxLineDetail,
@@ -307,7 +307,7 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
                             }
                         });
 
-                txnTaxDetail.TaxLine = linesList.ToArray();
+                txnTaxDetail.TaxLine = taxLines.ToArray();
             }
         }
 
@@ -368,7 +368,7 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
                     salesReceipt.ApplyTaxAfterDiscountSpecified = true;
                 }
 
-                if (!string.Equals(defaultTaxRate, Domain.QuickBooksOnline.TaxCodeNonTaxable, StringComparison.OrdinalIgnoreCase))
+                if (!string.Equals(taxCodeId, Domain.QuickBooksOnline.TaxCodeNonTaxable, StringComparison.OrdinalIgnoreCase))
                 {
                     salesReceipt.TxnTaxDetail = txnTaxDetail;
                     salesReceipt.GlobalTaxCalculationSpecified = true;
@@ -448,7 +448,7 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
                     invoice.ApplyTaxAfterDiscountSpecified = true;
                 }
 
-                if (!string.Equals(defaultTaxRate, Domain.QuickBooksOnline.TaxCodeNonTaxable, StringComparison.OrdinalIgnoreCase))
+                if (!string.Equals(taxCodeId, Domain.QuickBooksOnline.TaxCodeNonTaxable, StringComparison.OrdinalIgnoreCase))
                 {
                     invoice.TxnTaxDetail = txnTaxDetail;
                     invoice.GlobalTaxCalculationSpecified = true;
