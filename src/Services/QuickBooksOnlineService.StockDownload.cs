@@ -97,7 +97,7 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
 
     #endregion
 
-    #region Tax debug/change-report helpers
+    #region Upload locks and change-report helpers
 
     /// <summary>
     /// Upload locks keyed by store id.
@@ -146,7 +146,7 @@ public partial class QuickBooksOnlineService : IQuickBooksOnlineService
     private bool IsTaxCodeHSTMatch(Intuit.Ipp.Data.TaxCode t) => t.Id == _taxCode_HST;
 
     /// <summary>
-    /// Appends a single line to the tax debug and change reports.
+    /// Appends a single line to the price/stock debug and change reports.
     /// A pending item header is written to the change report first and the item is counted.
     /// </summary>
     private static void AppendChange(string line, ref ChangeReport report)
